@@ -1,0 +1,345 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace AutocadPlugin.Catalog
+{
+    /// <summary>
+    /// Read-only lookup over the sign list. The contents are fixed at compile time, and no shown
+    /// member adds to or removes from the list.
+    /// </summary>
+    public static class SignCatalog
+    {
+        /// <summary>
+        /// The fixed reference list, built once by the static initializer on first use of the
+        /// class. The order of entries is the order ByCategory returns within each group. Titles
+        /// repeat across variants, for example the six "1.4.x" entries, so Code is what tells
+        /// entries apart. The comment lines only mark where each group starts; each entry's
+        /// Category is what decides its group. ListCode is set on a single entry, "АПП2", and every
+        /// other entry leaves it at its default.
+        /// </summary>
+        private static readonly List<SignCatalogItem> _items = new List<SignCatalogItem>
+        {
+            // 1.х — Предупреждающие
+            new SignCatalogItem { Code = "1.1", Title = "Железнодорожный переезд со шлагбаумом", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.2", Title = "Железнодорожный переезд без шлагбаума", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.3.1", Title = "Однопутная железная дорога", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.3.2", Title = "Многопутная железная дорога", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.4.1", Title = "Приближение к железнодорожному переезду", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.4.2", Title = "Приближение к железнодорожному переезду", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.4.3", Title = "Приближение к железнодорожному переезду", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.4.4", Title = "Приближение к железнодорожному переезду", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.4.5", Title = "Приближение к железнодорожному переезду", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.4.6", Title = "Приближение к железнодорожному переезду", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.5", Title = "Пересечение с трамвайной линией", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.6", Title = "Пересечение равнозначных дорог", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.7", Title = "Пересечение с круговым движением", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.8", Title = "Светофорное регулирование", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.9", Title = "Разводной мост", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.10", Title = "Выезд на набережную", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.11.1", Title = "Опасный поворот направо", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.11.2", Title = "Опасный поворот налево", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.12.1", Title = "Опасные повороты", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.12.2", Title = "Опасные повороты", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.13", Title = "Крутой спуск", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.14", Title = "Крутой подъем", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.15", Title = "Скользкая дорога", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.16", Title = "Неровная дорога", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.16.1", Title = "Искусственная неровность", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.17", Title = "Выброс гравия", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.18.1", Title = "Сужение дороги", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.18.2", Title = "Сужение дороги", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.18.3", Title = "Сужение дороги", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.19", Title = "Двустороннее движение", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.20", Title = "Пешеходный переход", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.21", Title = "Дети", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.22", Title = "Пересечение с велосипедной дорожкой", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.23", Title = "Дорожные работы", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.24", Title = "Перегон скота", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.25", Title = "Дикие животные", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.26", Title = "Падение камней", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.27", Title = "Боковой ветер", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.28", Title = "Низколетящие самолеты", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.29", Title = "Тоннель", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.30", Title = "Прочие опасности", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.31.1", Title = "Направление поворота", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.31.2", Title = "Направление поворота", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.31.3", Title = "Направление поворота", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.31.4", Title = "Направление поворота", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.31.5", Title = "Направление поворота", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.32.1", Title = "Объезд препятствия", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.32.2", Title = "Объезд препятствия", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.32.3", Title = "Объезд препятствия", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.33", Title = "Опасная обочина", Category = SignCategory.Предупреждающие },
+            new SignCatalogItem { Code = "1.34", Title = "Затор", Category = SignCategory.Предупреждающие },
+
+            // 2.х — Приоритета
+            new SignCatalogItem { Code="2.1", Title="Главная дорога", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.2", Title="Конец главной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.1", Title="Пересечение со второстепенной дорогой", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.2", Title="Примыкание второстепенной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.3", Title="Примыкание второстепенной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.4", Title="Примыкание второстепенной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.5", Title="Примыкание второстепенной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.6", Title="Примыкание второстепенной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.3.7", Title="Примыкание второстепенной дороги", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.4", Title="Уступите дорогу", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.5", Title="Движение без остановки запрещено", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.6", Title="Преимущество встречного движения", Category=SignCategory.Приоритета },
+            new SignCatalogItem { Code="2.7", Title="Преимущество перед встречным движением", Category=SignCategory.Приоритета },
+
+            // 3.х — Запрещающие
+            new SignCatalogItem { Code="3.1", Title="Въезд запрещен", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.2", Title="Движение запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.3", Title="Движение механических транспортных средств запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.4", Title="Движение грузовых автомобилей запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.5", Title="Движение мотоциклов запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.6", Title="Движение тракторов запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.7", Title="Движение транспортных средств с прицепом запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.8", Title="Движение гужевых повозок запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.9", Title="Движение на велосипедах запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.9.1", Title="Движение на электрических самокатах запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.10", Title="Движение пешеходов запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.11", Title="Ограничение массы", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.12", Title="Ограничение нагрузки на ось", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.13", Title="Ограничение высоты", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.14", Title="Ограничение ширины", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.15", Title="Ограничение длины", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.16", Title="Ограничение минимальной дистанции", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.17.1", Title="Таможня", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.17.2", Title="Опасность", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.17.3", Title="Контроль", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.18.1", Title="Поворот направо запрещен", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.18.2", Title="Поворот налево запрещен", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.19", Title="Разворот запрещен", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.20", Title="Обгон запрещен", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.21", Title="Конец зоны запрещения обгона", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.22", Title="Обгон грузовым автомобилям запрещен", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.23", Title="Конец зоны запрещения обгона грузовым автомобилям", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.24", Title="Ограничение максимальной скорости", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.25", Title="Конец зоны ограничения максимальной скорости", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.26", Title="Подача звукового сигнала запрещена", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.27", Title="Остановка запрещена", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.28", Title="Стоянка запрещена", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.29", Title="Стоянка запрещена по нечетным числам месяца", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.30", Title="Стоянка запрещена по четным числам месяца", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.31", Title="Конец зоны всех ограничений", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.32", Title="Движение транспортных средств с опасными грузами запрещено", Category=SignCategory.Запрещающие },
+            new SignCatalogItem { Code="3.33", Title="Движение транспортных средств со взрывчатыми и легковоспламеняющимися грузами запрещено", Category=SignCategory.Запрещающие },
+
+            // 4.х — Предписывающие
+            new SignCatalogItem { Code="4.1.1", Title="Движение прямо", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.1.2", Title="Движение направо", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.1.3", Title="Движение налево", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.1.4", Title="Движение прямо или направо", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.1.5", Title="Движение прямо или налево", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.1.6", Title="Движение направо или налево", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.2.1", Title="Объезд препятствия справа", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.2.2", Title="Объезд препятствия слева", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.2.3", Title="Объезд препятствия справа или слева", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.3", Title="Круговое движение", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.4", Title="Движение легковых автомобилей", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.5", Title="Велосипедная дорожка или велосипедная полоса движения", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.5.1", Title="Конец велосипедной дорожки или велосипедной полосы движения", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.6", Title="Пешеходная дорожка", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.7", Title="Ограничение минимальной скорости", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.8", Title="Конец зоны ограничения минимальной скорости", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.9.1", Title="Направление движения транспортных средств с опасными грузами", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.9.2", Title="Направление движения транспортных средств с опасными грузами", Category=SignCategory.Предписывающие },
+            new SignCatalogItem { Code="4.9.3", Title="Направление движения транспортных средств с опасными грузами", Category=SignCategory.Предписывающие },
+
+            // 5.х — Информационно-указательные
+            new SignCatalogItem { Code="5.1", Title="Автомагистраль", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.2", Title="Конец автомагистрали", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.3", Title="Дорога для автомобилей", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.4", Title="Конец дороги для автомобилей", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.5", Title="Дорога с односторонним движением", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.6", Title="Конец дороги с односторонним движением", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.7.1", Title="Выезд на дорогу с односторонним движением", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.7.2", Title="Выезд на дорогу с односторонним движением", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.1", Title="Направления движения по полосам", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.2", Title="Направления движения по полосе", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.2a", Title="Направление движения по полосам", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.3", Title="Начало полосы", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.3a", Title="Обязательная минимальная скорость на различных полосах движения", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.4", Title="Начало полосы", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.4a", Title="Начало полосы", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.5", Title="Конец полосы", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.6", Title="Конец полосы", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.7", Title="Направление движения по полосам", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.8.8", Title="Направление движения по полосам", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.9", Title="Полоса для маршрутных транспортных средств", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.9.1", Title="Конец полосы для маршрутных транспортных средств", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.10.1", Title="Дорога с полосой для маршрутных транспортных средств", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.10.2", Title="Выезд на дорогу с полосой для маршрутных транспортных средств", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.10.3", Title="Конец дороги с полосой для маршрутных транспортных средств", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.10.4", Title="Конец дороги с полосой для маршрутных транспортных средств", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.11.1", Title="Место для разворота", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.11.2", Title="Зона для разворота", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.12", Title="Место остановки автобуса и (или) троллейбуса", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.13", Title="Место остановки трамвая", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.14", Title="Место стоянки легковых такси", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.15", Title="Место стоянки", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="АПП", Title="Активный пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="АПП2", ListCode="АПП 2", Title="Активный пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.16.1", Title="Пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.16.2", Title="Пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.17.1", Title="Подземный пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.17.2", Title="Подземный пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.17.3", Title="Надземный пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.17.4", Title="Надземный пешеходный переход", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.18", Title="Рекомендуемая скорость", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.18.1", Title="Конец рекомендуемой скорости", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.19.1", Title="Тупик", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.19.2", Title="Тупик", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.19.3", Title="Тупик", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.20.1", Title="Предварительный указатель направлений", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.20.2", Title="Предварительный указатель направления", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.20.3", Title="Схема движения", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.21.1", Title="Указатель направления", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.21.2", Title="Указатель направлений", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.22", Title="Начало населенного пункта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.22a", Title="Начало населенного пункта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.23", Title="Конец населенного пункта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.23a", Title="Конец населенного пункта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.24", Title="Начало населенного пункта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.25", Title="Конец населенного пункта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.26", Title="Наименование объекта", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.27", Title="Указатель расстояний", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.28", Title="Километровый знак", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.29.1", Title="Номер маршрута", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.29.2", Title="Номер маршрута", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.30.1", Title="Направление движения для грузовых автомобилей", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.30.2", Title="Направление движения для грузовых автомобилей", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.30.3", Title="Направление движения для грузовых автомобилей", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.31", Title="Схема объезда", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.32.1", Title="Направление объезда", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.32.2", Title="Направление объезда", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.32.3", Title="Направление объезда", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.33", Title="Стоп-линия", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.34.1", Title="Предварительный указатель перестроения на другую проезжую часть", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.34.2", Title="Предварительный указатель перестроения на другую проезжую часть", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.35", Title="Реверсивное движение", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.36", Title="Конец реверсивного движения", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.37", Title="Выезд на дорогу с реверсивным движением", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.38", Title="Жилая зона", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.39", Title="Конец жилой зоны", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.40", Title="Общие ограничения максимальной скорости", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.41", Title="Площадка для аварийной остановки", Category=SignCategory.ИнформационноУказательные },
+            new SignCatalogItem { Code="5.42", Title="Фотовидеофиксация", Category=SignCategory.ИнформационноУказательные },
+
+            // 6.х — Сервиса
+            new SignCatalogItem { Code="6.1", Title="Пункт первой медицинской помощи", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.2", Title="Больница", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.3", Title="Автозаправочная станция", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.3.a", Title="Автозаправочная станция на сжиженном нефтяном газе (СНГ)", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.3.b", Title="Автозаправочная станция на сжатом природном газе (СПГ)", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.4", Title="Техническое обслуживание автомобилей", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.5", Title="Мойка автомобилей", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.6", Title="Телефон", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.7", Title="Пункт питания", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.8", Title="Питьевая вода", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.9", Title="Гостиница или мотель", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.10", Title="Кемпинг", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.11", Title="Место отдыха", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.12", Title="Пост дорожной полиции", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.13", Title="Пост транспортного контроля", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.14", Title="Полиция", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.15", Title="Зона приема радиостанции, передающей информацию о дорожном движении", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.16", Title="Зона радиосвязи с аварийными службами", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.17", Title="Бассейн или пляж", Category=SignCategory.Сервиса },
+            new SignCatalogItem { Code="6.18", Title="Туалет", Category=SignCategory.Сервиса },
+
+            // 7.х — Таблички
+            new SignCatalogItem { Code="7.1.1", Title="Расстояние до объекта", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.1.2", Title="Расстояние до объекта", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.1.3", Title="Расстояние до объекта", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.1.4", Title="Расстояние до объекта", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.2.1", Title="Зона действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.2.2", Title="Зона действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.2.3", Title="Зона действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.2.4", Title="Зона действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.2.5", Title="Зона действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.2.6", Title="Зона действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.3.1", Title="Направления действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.3.2", Title="Направления действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.3.3", Title="Направления действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.1", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.2", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.3", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.4", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.5", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.6", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.7", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.8", Title="Вид транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.4.8a", Title="Вид маршрутного транспортного средства", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.1", Title="Субботние, воскресные и праздничные дни", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.2", Title="Рабочие дни", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.3", Title="Дни недели", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.4", Title="Время действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.5", Title="Время действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.6", Title="Время действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.5.7", Title="Время действия", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.1", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.2", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.3", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.4", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.5", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.6", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.7", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.8", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.6.9", Title="Способ постановки транспортного средства на стоянку", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.7", Title="Стоянка с неработающим двигателем", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.8", Title="Платные услуги", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.9", Title="Ограничение продолжительности стоянки", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.10", Title="Место для осмотра автомобилей", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.11", Title="Ограничение полной массы", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.12", Title="Опасная обочина", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.13", Title="Направление главной дороги", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.14", Title="Полоса движения", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.15", Title="Слепые пешеходы", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.16", Title="Влажное покрытие", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.17", Title="Инвалиды", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.18", Title="Кроме инвалидов", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.19", Title="Класс опасного груза", Category=SignCategory.Таблички },
+            new SignCatalogItem { Code="7.21.1", Title="Вид маршрутного транспортного средства", Category=SignCategory.Таблички },
+        };
+
+        /// <summary>
+        /// Display order of the groups, kept apart from the enum's declaration order. Callers that
+        /// list groups use this order. A member missing from this array is never listed, even
+        /// though ByCategory would still return its signs.
+        /// </summary>
+        public static readonly SignCategory[] Categories = new[]
+        {
+            SignCategory.Предупреждающие,
+            SignCategory.Приоритета,
+            SignCategory.Запрещающие,
+            SignCategory.Предписывающие,
+            SignCategory.ИнформационноУказательные,
+            SignCategory.Сервиса,
+            SignCategory.Таблички
+        };
+
+        /// <summary>
+        /// Filtering is deferred, so each enumeration scans the whole list again. Matches come back
+        /// in list order, not sorted by code. For example, "1.16.1" follows "1.16", and "АПП" and
+        /// "АПП2" sit between "5.15" and "5.16.1". A group with no entries, or a value outside the
+        /// declared members, yields an empty sequence rather than null.
+        /// </summary>
+        public static IEnumerable<SignCatalogItem> ByCategory(SignCategory category)
+            => _items.Where(x => x.Category == category);
+
+        /// <summary>
+        /// Turns a group into the caption shown to the user. It never throws and never returns null
+        /// for any enum value.
+        /// </summary>
+        public static string GetCategoryTitle(SignCategory category)
+        {
+            var raw = category.ToString();
+            // Enum.ToString returns the member's identifier, or the number as text when the value
+            // matches no declared member. An undefined value, such as one cast from an int,
+            // therefore comes back as digits and passes through unchanged.
+            return raw.Replace("ИнформационноУказательные", "Информационно-указательные");
+        }
+    }
+}
