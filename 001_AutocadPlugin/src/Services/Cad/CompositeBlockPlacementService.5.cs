@@ -12,7 +12,6 @@ using Newtonsoft.Json.Linq;
 using PicketPlugin.Services.AutoCAD;
 using StationingPlugin;
 using AcadColor = Autodesk.AutoCAD.Colors.Color;
-using AcadColorIndex = Autodesk.AutoCAD.Colors.ColorIndex;
 using AcadColorMethod = Autodesk.AutoCAD.Colors.ColorMethod;
 using Draw = System.Drawing;
 

@@ -13,7 +13,6 @@ namespace AutocadPlugin.Services.Cad
     /// </summary>
     public static partial class CompositeBlockPlacementService
     {
-        private const string CompositeRulesPath = @"Data\Composite\rules.composite_blocks.json";
 
         /// <summary>
         /// Обновляет только те составные блоки, которые связаны с переданными объектами:
