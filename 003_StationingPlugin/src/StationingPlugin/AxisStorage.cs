@@ -56,6 +56,19 @@ namespace StationingPlugin
                 get { return string.Equals(Kind, KindAdditional, StringComparison.OrdinalIgnoreCase); }
             }
 
+            /// <summary>
+            /// Sort key among the non-main axes: the number a dependent axis is named by ("1", "2", ...),
+            /// else int.MaxValue.
+            /// </summary>
+            public int AdditionalIndex
+            {
+                get
+                {
+                    int index;
+                    return int.TryParse((Name ?? "").Trim(), out index) ? index : int.MaxValue;
+                }
+            }
+
             public string HandleString
             {
                 get { return AxisId.IsNull ? "" : AxisId.Handle.ToString(); }
@@ -855,6 +868,23 @@ namespace StationingPlugin
                 TrafficDirection = NormalizeTrafficDirection(trafficDirection)
             };
             return true;
+        }
+
+        /// <summary>
+        /// The live marked axes of model space, in drawing order.
+        /// </summary>
+        public static List<ObjectId> CollectAllAxes(Database db, Transaction tr)
+        {
+            List<ObjectId> result = new List<ObjectId>();
+            BlockTableRecord space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in space)
+            {
+                if (!id.IsErased && IsAxis(id, tr))
+                {
+                    result.Add(id);
+                }
+            }
+            return result;
         }
 
         /// <summary>

@@ -285,6 +285,19 @@ namespace StationingPlugin
         }
 
         /// <summary>
+        /// The measured entity whose PK_MEASURED record names the callout block, else ObjectId.Null.
+        /// </summary>
+        private static ObjectId FindLinkedCalloutEntityId(Database db, Transaction tr, ObjectId blockId)
+        {
+            foreach (ObjectId id in MeasuredStorage.CollectAllMeasuredEntities(db, tr))
+            {
+                if (MeasuredStorage.TryReadMeasured(id, tr, out var m) && m.CalloutBlockId == blockId)
+                    return id;
+            }
+            return ObjectId.Null;
+        }
+
+        /// <summary>
         /// After an axis is split, rebinds orphaned measured objects to the longest remaining
         /// marked axis.
         /// </summary>

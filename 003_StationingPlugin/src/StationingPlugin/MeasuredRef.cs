@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Cad;
 using ApsTypedValue = Autodesk.AutoCAD.DatabaseServices.TypedValue;
@@ -133,6 +134,23 @@ namespace StationingPlugin
                 return false;
             br = ent as BlockReference;
             return br != null;
+        }
+
+        /// <summary>
+        /// The live model-space entities that carry a PK_MEASURED record, as a list, so callers may
+        /// rewrite the records while they walk it.
+        /// </summary>
+        public static List<ObjectId> CollectAllMeasuredEntities(Database db, Transaction tr)
+        {
+            var result = new List<ObjectId>();
+            var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in space)
+            {
+                if (id.IsErased) continue;
+                var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                if (ent != null && MeasuredXRecordReader.HasMeasuredData(ent, tr)) result.Add(id);
+            }
+            return result;
         }
 
         // ── helpers ────────────────────────────────────────────────

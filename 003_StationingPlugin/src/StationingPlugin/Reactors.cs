@@ -1216,6 +1216,44 @@ namespace StationingPlugin
         /// Keeps the highest-scoring polyline. On equal scores, the longer one wins, with a 1e-6
         /// margin so that float noise cannot flip the choice.
         /// </summary>
+        /// <summary>
+        /// The polyline a JOIN or PEDIT left: among the modified ids, the one on which most ends of the
+        /// erased axes lie (the longest on a tie), else ObjectId.Null.
+        /// </summary>
+        static ObjectId FindJoinedAxis(Database db, Transaction tr, List<ObjectId> modifiedIds, List<AxisEndpoints> lineages)
+        {
+            ObjectId best = ObjectId.Null;
+            int bestScore = 0;
+            double bestLength = 0;
+            foreach (ObjectId id in modifiedIds)
+            {
+                ConsiderJoinedAxisCandidate(id, tr, lineages, ref best, ref bestScore, ref bestLength);
+            }
+            return best;
+        }
+
+        /// <summary>
+        /// Measured objects whose axis is gone are bound to the current axis. Modified is left as it is,
+        /// since a caller walks it.
+        /// </summary>
+        static void RebindMeasuredToCurrentAxis(Database db, Transaction tr)
+        {
+            if (!DocStateStorage.TryGetCurrentAxis(db, tr, out var current) || current.IsNull || !AxisStorage.IsAxis(current, tr))
+            {
+                return;
+            }
+
+            foreach (ObjectId id in MeasuredStorage.CollectAllMeasuredEntities(db, tr))
+            {
+                if (MeasuredStorage.TryReadMeasured(id, tr, out var m)
+                    && (m.AxisId.IsNull || !m.AxisId.IsValid || m.AxisId.IsErased))
+                {
+                    m.AxisId = current;
+                    MeasuredStorage.WriteMeasured(m, tr);
+                }
+            }
+        }
+
         static void ConsiderJoinedAxisCandidate(
             ObjectId candidate,
             Transaction tr,

@@ -165,6 +165,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public static TextReader Input { get; set; }
         /// <summary>Where the command line is written.</summary>
         public static TextWriter Output { get; set; }
+        /// <summary>How many prompts were cancelled so far; the host compares it around a command.</summary>
+        public static int CancelCount { get; private set; }
 
         readonly Document _document;
         internal Editor(Document document) { _document = document; }
@@ -187,8 +189,8 @@ namespace Autodesk.AutoCAD.EditorInput
                 message += " [" + options.Keywords.GetDisplayString(true) + "]";
             WriteMessage(message);
             string line = (Input ?? Console.In).ReadLine();
-            Out.WriteLine(line ?? "");
-            if (line == null || line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) return null;
+            Out.Write(line ?? "");
+            if (line == null || line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) { CancelCount++; return null; }
             return line.Trim();
         }
 
@@ -269,8 +271,8 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             WriteMessage("\n" + options.MessageForAdding);
             string line = (Input ?? Console.In).ReadLine();
-            Out.WriteLine(line ?? "");
-            if (line == null || line.Trim() == "*cancel*") return new PromptSelectionResult(PromptStatus.Cancel, null);
+            Out.Write(line ?? "");
+            if (line == null || line.Trim() == "*cancel*") { CancelCount++; return new PromptSelectionResult(PromptStatus.Cancel, null); }
             var ids = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseHandle).Where(id => !id.IsNull && !id.IsErased).ToArray();
             return ids.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
@@ -315,8 +317,8 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             WriteMessage(options.Message);
             string line = (Input ?? Console.In).ReadLine();
-            Out.WriteLine(line ?? "");
-            if (line == null || line.Trim() == "*cancel*") return new PromptResult(PromptStatus.Cancel, "");
+            Out.Write(line ?? "");
+            if (line == null || line.Trim() == "*cancel*") { CancelCount++; return new PromptResult(PromptStatus.Cancel, ""); }
             if (line.Length == 0 && options.UseDefaultValue) return new PromptResult(PromptStatus.OK, options.DefaultValue);
             return new PromptResult(PromptStatus.OK, options.AllowSpaces ? line : line.Split(' ')[0]);
         }
