@@ -9,7 +9,6 @@ using System.IO;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PicketPlugin.Services.AutoCAD;
 using StationingPlugin;
 using AcadColor = Autodesk.AutoCAD.Colors.Color;
 using AcadColorMethod = Autodesk.AutoCAD.Colors.ColorMethod;
