@@ -16,8 +16,22 @@ namespace SolreDor.Tests
         public Document Doc => CoreApp.DocumentManager.MdiActiveDocument;
         public Database Db => Doc.Database;
 
+        /// <summary>How the next modal dialogs are answered: the test acts on the shown form (default: Cancel).</summary>
+        public static Action<System.Windows.Forms.Form> OnDialog;
+        static bool _hooked;
+
         public Drawing(params string[] answers)
         {
+            if (!_hooked)
+            {
+                _hooked = true;
+                Autodesk.AutoCAD.ApplicationServices.Application.ModalDialogShown += f =>
+                {
+                    var act = OnDialog ?? (form => form.DialogResult = System.Windows.Forms.DialogResult.Cancel);
+                    OnDialog = null;
+                    act(f);
+                };
+            }
             Host.Start(new StringReader(string.Join("\n", answers)), Output);
         }
 

@@ -106,7 +106,7 @@ namespace AutocadPlugin.Domain
         /// is cut, and a final Cyrillic "а" becomes Latin "a". Example: "5.8.3а__v2 x" gives
         /// "5.8.3a". Blank input gives null.
         /// </summary>
-        private static string GetPublicCode(string codeOrBlockName)
+        internal static string GetPublicCode(string codeOrBlockName)
         {
             if (string.IsNullOrWhiteSpace(codeOrBlockName))
                 return null;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AutocadPlugin.Services.Normative;
 
 namespace AutocadPlugin.Export.Vedomost
 {

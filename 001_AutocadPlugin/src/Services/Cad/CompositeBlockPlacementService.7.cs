@@ -49,8 +49,8 @@ namespace AutocadPlugin.Services.Cad
         public const string LAYER_LEADERS = "Знаки";
         public static void EnsureLayers(Database db)
         {
-            EnsureLayer(db, "");
-            EnsureLayer(db, "");
+            EnsureLayer(db, LAYER_SIGNS);
+            EnsureLayer(db, LAYER_LEADERS);
         }
         private static void EnsureLayer(Database db, string layerName)
         {
