@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using AutocadPlugin.Domain;
+
+namespace AutocadPlugin.Services.Cad
+{
+    /// <summary>
+    /// A post group: the master sign block and its slaves (further signs and plates), laid out by
+    /// SignLayoutGeometryService around the master's layout anchor. Each block's slot in the group (master 1,
+    /// slaves from 2) is kept on the block, apart from SignData, in the extension-dictionary Xrecord
+    /// SOLREDOR_POST_ORDER.
+    /// </summary>
+    public static class PostGroupService
+    {
+        private const string OrderKey = "SOLREDOR_POST_ORDER";
+        internal const string SignsLayer = "Знаки";
+
+        public static int? GetSlaveOrderForBlock(Transaction tr, BlockReference br)
+        {
+            if (tr == null || br == null || br.ExtensionDictionary.IsNull) return null;
+            var ext = (DBDictionary)tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead);
+            if (!ext.Contains(OrderKey)) return null;
+            TypedValue[] values = ((Xrecord)tr.GetObject(ext.GetAt(OrderKey), OpenMode.ForRead)).Data?.AsArray();
+            return values == null || values.Length == 0 ? (int?)null : Convert.ToInt32(values[0].Value);
+        }
+
+        public static void SetSlaveOrderForBlock(Transaction tr, BlockReference br, int order)
+        {
+            if (!br.IsWriteEnabled) br.UpgradeOpen();
+            if (br.ExtensionDictionary.IsNull) br.CreateExtensionDictionary();
+            var ext = (DBDictionary)tr.GetObject(br.ExtensionDictionary, OpenMode.ForWrite);
+            var data = new ResultBuffer(new TypedValue((int)DxfCode.Int32, order));
+            if (ext.Contains(OrderKey))
+            {
+                ((Xrecord)tr.GetObject(ext.GetAt(OrderKey), OpenMode.ForWrite)).Data = data;
+                return;
+            }
+            var record = new Xrecord { Data = data };
+            ext.SetAt(OrderKey, record);
+            tr.AddNewlyCreatedDBObject(record, true);
+        }
+
+        /// <summary>The live blocks of a group by their slot: the master at 1, slaves at their stored order.</summary>
+        public static IDictionary<int, BlockReference> FindGroupBlocks(Transaction tr, Database db, string postGroupId)
+        {
+            var result = new Dictionary<int, BlockReference>();
+            if (tr == null || db == null || string.IsNullOrWhiteSpace(postGroupId)) return result;
+            var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in space)
+            {
+                SignData data;
+                if (id.IsErased || !SignDataService.TryRead(tr, id, out data)
+                    || !string.Equals((data.PostGroupId ?? "").Trim(), postGroupId.Trim(), StringComparison.OrdinalIgnoreCase))
+                    continue;
+                var br = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
+                int order = data.IsMaster ? 1 : GetSlaveOrderForBlock(tr, br) ?? 0;
+                if (order >= 1) result[order] = br;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Lays the group out from the master's anchor, rotation and the sign scale: creates, moves, rescales or
+        /// erases the slave blocks so that they match <paramref name="masterData"/>.Slaves, writes their SignData
+        /// and order, keeps <paramref name="index"/> current, redraws the connectors and post lines and updates
+        /// the traffic marker. <paramref name="touchedIds"/>, when given, receives the group's block ids.
+        /// </summary>
+        public static void ApplyGroupInTransaction(
+            Transaction tr,
+            Database db,
+            ObjectId masterId,
+            SignData masterData,
+            double scale,
+            IDictionary<string, ObjectId> resolvedDefinitions = null,
+            SignScaleDrawingIndex index = null,
+            ICollection<ObjectId> touchedIds = null)
+        {
+            if (tr == null || db == null || masterData == null || masterId.IsNull || masterId.IsErased) return;
+            var master = tr.GetObject(masterId, OpenMode.ForWrite) as BlockReference;
+            if (master == null) return;
+
+            SignLayoutRules.Normalize(masterData);
+            masterData.IsMaster = true;
+            if (string.IsNullOrWhiteSpace(masterData.PostGroupId)) masterData.PostGroupId = Guid.NewGuid().ToString("N");
+            if (string.IsNullOrWhiteSpace(masterData.LayoutElementId)) masterData.LayoutElementId = SignLayoutRules.NewElementId();
+            if (!masterData.HasLayoutAnchor)
+            {
+                masterData.HasLayoutAnchor = true;
+                masterData.LayoutAnchorX = master.Position.X;
+                masterData.LayoutAnchorY = master.Position.Y;
+                masterData.LayoutAnchorZ = master.Position.Z;
+            }
+
+            var anchor = new Point3d(masterData.LayoutAnchorX, masterData.LayoutAnchorY, masterData.LayoutAnchorZ);
+            SignLayoutPlan plan = SignLayoutGeometryService.BuildPlan(tr, db, master.BlockTableRecord, masterData, scale, resolvedDefinitions);
+            double rotation = master.Rotation;
+
+            Place(master, plan.Find(masterData.LayoutElementId), anchor, rotation, scale);
+            SignDataService.Write(tr, master, masterData);
+
+            // Existing slave blocks are matched to the slave list by element id; the rest are erased.
+            IDictionary<int, BlockReference> existing = index?.GetBlockReferencesByGroup(tr, masterData.PostGroupId)
+                ?? FindGroupBlocks(tr, db, masterData.PostGroupId);
+            var byElement = new Dictionary<string, BlockReference>(StringComparer.OrdinalIgnoreCase);
+            foreach (BlockReference block in existing.Values.Where(b => b.ObjectId != masterId))
+            {
+                SignData data;
+                if (SignDataService.TryRead(tr, block.ObjectId, out data) && !string.IsNullOrWhiteSpace(data.LayoutElementId)
+                    && !byElement.ContainsKey(data.LayoutElementId) && masterData.Slaves.Any(s => string.Equals(s.ElementId, data.LayoutElementId, StringComparison.OrdinalIgnoreCase)))
+                    byElement[data.LayoutElementId] = block;
+                else
+                    ((BlockReference)tr.GetObject(block.ObjectId, OpenMode.ForWrite)).Erase();
+            }
+
+            var groupBlocks = new Dictionary<int, BlockReference> { [1] = master };
+            var space = (BlockTableRecord)tr.GetObject(master.OwnerId, OpenMode.ForWrite);
+            foreach (SlaveSpec slave in masterData.Slaves.OrderBy(s => s.OrderIndex))
+            {
+                SignLayoutPlanItem item = plan.Find(slave.ElementId);
+                BlockReference block;
+                byElement.TryGetValue(slave.ElementId ?? "", out block);
+                ObjectId definitionId = item != null && !item.BlockDefinitionId.IsNull ? item.BlockDefinitionId : block?.BlockTableRecord ?? ObjectId.Null;
+                if (item == null || definitionId.IsNull)
+                {
+                    if (block != null) ((BlockReference)tr.GetObject(block.ObjectId, OpenMode.ForWrite)).Erase();
+                    continue;
+                }
+
+                if (block == null)
+                {
+                    block = new BlockReference(anchor, definitionId) { Layer = SignsLayer };
+                    space.AppendEntity(block);
+                    tr.AddNewlyCreatedDBObject(block, true);
+                }
+                else
+                {
+                    block = (BlockReference)tr.GetObject(block.ObjectId, OpenMode.ForWrite);
+                    if (block.BlockTableRecord != definitionId) block.BlockTableRecord = definitionId;
+                }
+
+                Place(block, item, anchor, rotation, scale);
+                SignDataService.Write(tr, block, SlaveData(masterData, slave));
+                SetSlaveOrderForBlock(tr, block, slave.OrderIndex);
+                groupBlocks[slave.OrderIndex] = block;
+            }
+
+            index?.SetBlockReferencesByGroup(masterData.PostGroupId, groupBlocks);
+            if (touchedIds != null)
+                foreach (BlockReference block in groupBlocks.Values) touchedIds.Add(block.ObjectId);
+
+            SignConnectorGraphicsService.RefreshInTransaction(tr, db, master, masterData, groupBlocks, plan);
+            SignPostGraphicsService.DrawPosts(tr, db, master, masterData, plan);
+            SignTrafficMarkerService.UpdateForSign(db, masterId);
+        }
+
+        /// <summary>The world point of a plan position: the anchor plus the plan offset turned by the master's rotation.</summary>
+        internal static Point3d ToWorld(Point3d anchor, double rotation, double x, double y)
+        {
+            var xAxis = new Vector3d(Math.Cos(rotation), Math.Sin(rotation), 0.0);
+            var yAxis = new Vector3d(-Math.Sin(rotation), Math.Cos(rotation), 0.0);
+            return anchor + xAxis * x + yAxis * y;
+        }
+
+        private static void Place(BlockReference block, SignLayoutPlanItem item, Point3d anchor, double rotation, double scale)
+        {
+            block.Position = item == null ? anchor : ToWorld(anchor, rotation, item.X, item.Y);
+            block.Rotation = rotation;
+            block.ScaleFactors = new Scale3d(scale, scale, scale);
+        }
+
+        private static SignData SlaveData(SignData master, SlaveSpec slave)
+        {
+            return new SignData
+            {
+                Code = slave.Code,
+                Size = slave.Size,
+                ShieldSize = slave.ShieldSize,
+                PostGroupId = master.PostGroupId,
+                IsMaster = false,
+                LayoutElementId = slave.ElementId,
+                LayoutParentElementId = slave.ParentElementId,
+                LayoutPlacement = slave.Placement,
+                PicketValue = master.PicketValue,
+                PicketText = master.PicketText,
+                Side = master.Side,
+                AxisHandle = master.AxisHandle,
+                AxisName = master.AxisName,
+                AxisUid = master.AxisUid,
+                AxisKind = master.AxisKind,
+                Slaves = new List<SlaveSpec>()
+            };
+        }
+    }
+}
