@@ -46,6 +46,19 @@ namespace SolreDor.Tests
             return Output.ToString();
         }
 
+        /// <summary>What PK_AXIS_SET does after its licence check: the polyline becomes the current axis, stationed from its first vertex.</summary>
+        public ObjectId SetAxis(ObjectId axis)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                StationingPlugin.AxisStorage.MarkAxis(axis, 1, tr);
+                StationingPlugin.DocStateStorage.SetCurrentAxis(axis, tr);
+                StationingPlugin.RecalcService.RecalcAll(Db, tr);
+                tr.Commit();
+            }
+            return axis;
+        }
+
         public ObjectId AddPolyline(params double[] xy)
         {
             using (var tr = Db.TransactionManager.StartTransaction())

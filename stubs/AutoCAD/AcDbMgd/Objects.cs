@@ -292,7 +292,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum BlockScaling { Any = 0, Uniform = 1 }
 
-    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
+    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -346,7 +346,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (toBottom) _entities.InsertRange(0, moved); else _entities.AddRange(moved);
         }
 
-        public IEnumerator GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
+        public IEnumerator<ObjectId> GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed class DrawOrderTable : DBObject
