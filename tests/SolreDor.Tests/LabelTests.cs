@@ -14,6 +14,7 @@ namespace SolreDor.Tests
 
         public LabelTests()
         {
+            AcadHost.Host.Load(typeof(SignLabelService).Assembly.Location);
             Place("2.1", 10, 10, "ПК0+10", "12.3 м от ПК0+00", new SlaveSpec { OrderIndex = 2, Code = "7.1.1", ElementId = "p", ParentElementId = "m", Placement = "BELOW" });
             Place("3.24", 40, 10, "ПК0+40", "3,5 м от оси");
         }
@@ -52,6 +53,15 @@ namespace SolreDor.Tests
             Assert.Equal(7, Labels().Count);
             Assert.Equal(moved, Labels().First(t => t.TextString == "ПК0+10").Position);
             Assert.Contains("Text = \"ПК0+10\"", _d.Run("LIST", picket.Handle.ToString()));
+        }
+
+        [Fact]
+        public void RS_LABELS_REFRESH_from_the_host_is_refused_by_the_licence()
+        {
+            string output = _d.Run("RS_LABELS_REFRESH");
+            Assert.Contains("[RS] Лицензия не активна: ", output);
+            Assert.DoesNotContain("Подписи обновлены", output);
+            Assert.Empty(Labels());
         }
 
         [Fact]

@@ -284,7 +284,7 @@ namespace AutocadPlugin.Services.Cad
                 TypedValue[] v = ((Xrecord)tr.GetObject(dictionary.GetAt(AppLabelStateKey), OpenMode.ForRead)).Data?.AsArray();
                 string version = GetTypedValueString(v, 0);
                 bool legacy = string.Equals(version, LegacyLabelStateVersion, StringComparison.Ordinal);
-                if (v == null || v.Length < 14 || (!legacy && !string.Equals(version, CurrentLabelStateVersion, StringComparison.Ordinal))) return false;
+                if (v == null || v.Length < 13 || (!legacy && !string.Equals(version, CurrentLabelStateVersion, StringComparison.Ordinal))) return false;
                 Func<int, double> d = i => Convert.ToDouble(v[i].Value, System.Globalization.CultureInfo.InvariantCulture);
                 geometry = new PlacementGeometry
                 {

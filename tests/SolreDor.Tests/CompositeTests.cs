@@ -1,0 +1,80 @@
+using System.Linq;
+using System.Windows.Forms;
+using AutocadPlugin.Commands;
+using AutocadPlugin.Services.Cad;
+using Autodesk.AutoCAD.DatabaseServices;
+using Xunit;
+
+namespace SolreDor.Tests
+{
+    [Collection("process-wide state")]
+    public class CompositeTests
+    {
+        readonly Drawing _d = new Drawing();
+        readonly ObjectId _leader;
+
+        public CompositeTests()
+        {
+            AcadHost.Host.Load(typeof(SignCommands).Assembly.Location);
+            AcadHost.Host.Load(typeof(StationingPlugin.PluginEntry).Assembly.Location);
+            _d.SetAxis(_d.AddPolyline(0, 0, 100, 0));
+            Drawing.OnDialog = f => f.DialogResult = DialogResult.OK;
+            _d.Answer("30,-5", "30,-15");
+            CompositeBlockPlacementService.Place("АПП", out _);
+            _leader = Space<Polyline>().Last().ObjectId;
+        }
+
+        T[] Space<T>() where T : Entity
+        {
+            using (var tr = _d.Db.TransactionManager.StartTransaction())
+                return ((BlockTableRecord)tr.GetObject(_d.Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                    .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToArray();
+        }
+
+        BlockReference Block => Space<BlockReference>().Single(b => b.Name.StartsWith("АПП"));
+        DBText Label(string text) => Space<DBText>().Single(t => t.TextString == text);
+
+        [Fact]
+        public void Moving_the_leader_end_moves_and_relabels_the_sign_and_an_edit_keeps_its_marks()
+        {
+            string before = Block.Name;
+            _d.Run("MOVE", _leader.Handle.ToString(), "0,0", "10,20");
+            Assert.Contains("[RS] АПП обновлено: 1.", _d.Output.ToString());
+            Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(40, 5, 0), Block.Position);
+            Assert.NotEqual(before, Block.Name);
+            Assert.Contains(Space<DBText>(), t => t.TextString == "ПК0+40");
+
+            Drawing.OnDialog = f => f.DialogResult = DialogResult.OK;
+            Assert.True(CompositeBlockPlacementService.TryEdit(_d.Db, Label("АПП").ObjectId, out string error));
+            Assert.Null(error);
+            Assert.Contains("(1 LABEL) (1 " + Block.Handle + ")", _d.Run("LIST", Label("АПП").Handle.ToString()));
+        }
+
+        [Fact]
+        public void Refreshing_all_labels_keeps_a_moved_label_and_export_rows_carry_the_picket()
+        {
+            _d.Run("MOVE", Label("ПК0+30").Handle.ToString(), "0,0", "3,0");
+            var moved = Label("ПК0+30").Position;
+            Assert.Equal(1, CompositeBlockPlacementService.RefreshAllLabels(_d.Db));
+            Assert.Equal(moved, Label("ПК0+30").Position);
+
+            var row = CompositeBlockPlacementService.LoadCompositeRowsForExport(_d.Doc).Single();
+            Assert.Equal("ПК0+30", row.PicketText);
+            Assert.True(row.IsCompositeApp);
+        }
+
+        [Fact]
+        public void A_new_scale_rescales_the_block_and_keeps_label_offsets_in_proportion()
+        {
+            var label = Label("АПП");
+            double before = label.AlignmentPoint.DistanceTo(Block.Position);
+            using (var tr = _d.Db.TransactionManager.StartTransaction())
+            {
+                Assert.Equal(1, CompositeBlockPlacementService.ApplyScaleInTransaction(tr, _d.Db, 0.5, 1.0, 2.5, 2.5, true, true, true));
+                tr.Commit();
+            }
+            Assert.Equal(1.0, Block.ScaleFactors.X);
+            Assert.NotEqual(before, Label("АПП").AlignmentPoint.DistanceTo(Block.Position), 6);
+        }
+    }
+}
