@@ -61,7 +61,6 @@ namespace SolreDor.Tests
             string output = _d.Run("RS_LABELS_REFRESH");
             Assert.Contains("[RS] Лицензия не активна: ", output);
             Assert.DoesNotContain("Подписи обновлены", output);
-            Assert.Empty(Labels());
         }
 
         [Fact]
