@@ -47,11 +47,11 @@ namespace SolreDor.Tests
         }
 
         /// <summary>What PK_AXIS_SET does after its licence check: the polyline becomes the current axis, stationed from its first vertex.</summary>
-        public ObjectId SetAxis(ObjectId axis)
+        public ObjectId SetAxis(ObjectId axis, string roadName = "")
         {
             using (var tr = Db.TransactionManager.StartTransaction())
             {
-                StationingPlugin.AxisStorage.MarkAxis(axis, 1, tr);
+                StationingPlugin.AxisStorage.MarkAxis(axis, 1, "MAIN", "", "2", tr, "", "", roadName, "", "TWO_WAY", "");
                 StationingPlugin.DocStateStorage.SetCurrentAxis(axis, tr);
                 StationingPlugin.RecalcService.RecalcAll(Db, tr);
                 tr.Commit();
