@@ -156,6 +156,28 @@ namespace AutocadPlugin.Services.Cad
             SignTrafficMarkerService.UpdateForSign(db, masterId);
         }
 
+        /// <summary>
+        /// Erases a whole group: its blocks, connectors, post lines, the master's leader and its traffic marker.
+        /// The labels of the erased signs go with the next label rebuild.
+        /// </summary>
+        internal static void EraseGroupInTransaction(Transaction tr, Database db, ObjectId masterId)
+        {
+            SignData data;
+            if (!SignDataService.TryRead(tr, masterId, out data) || string.IsNullOrWhiteSpace(data.PostGroupId)) return;
+            var master = (BlockReference)tr.GetObject(masterId, OpenMode.ForWrite);
+            SignConnectorGraphicsService.EraseForMasterInTransaction(tr, db, master);
+            SignPostGraphicsService.CollectPosts(tr, (BlockTableRecord)tr.GetObject(master.OwnerId, OpenMode.ForRead), data.PostGroupId, 0);
+            foreach (ObjectId leaderId in StationingPlugin.MeasuredStorage.CollectAllMeasuredEntities(db, tr))
+            {
+                StationingPlugin.MeasuredRef measured;
+                if (!StationingPlugin.MeasuredStorage.TryReadMeasured(leaderId, tr, out measured) || measured.CalloutBlockId != masterId) continue;
+                SignTrafficMarkerService.ClearMarkerById(tr, leaderId);
+                tr.GetObject(leaderId, OpenMode.ForWrite).Erase();
+            }
+            foreach (BlockReference block in FindGroupBlocks(tr, db, data.PostGroupId).Values)
+                tr.GetObject(block.ObjectId, OpenMode.ForWrite).Erase();
+        }
+
         /// <summary>The world point of a plan position: the anchor plus the plan offset turned by the master's rotation.</summary>
         internal static Point3d ToWorld(Point3d anchor, double rotation, double x, double y)
         {

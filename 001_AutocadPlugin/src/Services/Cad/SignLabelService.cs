@@ -82,6 +82,13 @@ namespace AutocadPlugin.Services.Cad
             Rebuild(tr, db, null, !textHeightChanged || preserveManualTextHeights);
         }
 
+        /// <summary>The sign a label belongs to; ObjectId.Null for any other text.</summary>
+        internal static ObjectId GetLabelOwner(Transaction tr, Database db, ObjectId textId)
+        {
+            LabelRecord label;
+            return tr.GetObject(textId, OpenMode.ForRead) is DBText text && TryReadLabel(tr, text, out label) ? ResolveHandle(db, label.Owner) : ObjectId.Null;
+        }
+
         public static double GetSignTextHeight(double height)
         {
             return ProjectSettingsService.NormalizeSignTextHeight(height);

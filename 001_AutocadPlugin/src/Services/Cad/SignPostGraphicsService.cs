@@ -53,6 +53,23 @@ namespace AutocadPlugin.Services.Cad
             }
         }
 
+        /// <summary>The group's post lines by post number; lines past <paramref name="keep"/> posts are erased.</summary>
+        internal static Dictionary<int, Line> CollectPosts(Transaction tr, BlockTableRecord space, string postGroupId, int keep)
+        {
+            var existing = new Dictionary<int, Line>();
+            foreach (ObjectId id in space)
+            {
+                var line = tr.GetObject(id, OpenMode.ForRead) as Line;
+                string group;
+                int order;
+                if (line == null || !TryGetPostGroup(tr, line, out group, out order)
+                    || !string.Equals(group, postGroupId, StringComparison.OrdinalIgnoreCase)) continue;
+                if (order >= 1 && order <= keep && !existing.ContainsKey(order)) existing[order] = line;
+                else ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
+            }
+            return existing;
+        }
+
         internal static void DrawPosts(Transaction tr, Database db, BlockReference master, SignData data, SignLayoutPlan plan)
         {
             if (string.IsNullOrWhiteSpace(data.PostGroupId) || plan.Items.Count == 0) return;
@@ -65,17 +82,7 @@ namespace AutocadPlugin.Services.Cad
             int posts = Math.Max(1, data.PostCount);
 
             var space = (BlockTableRecord)tr.GetObject(master.OwnerId, OpenMode.ForWrite);
-            var existing = new Dictionary<int, Line>();
-            foreach (ObjectId id in space)
-            {
-                var line = tr.GetObject(id, OpenMode.ForRead) as Line;
-                string group;
-                int order;
-                if (line == null || !TryGetPostGroup(tr, line, out group, out order)
-                    || !string.Equals(group, data.PostGroupId, StringComparison.OrdinalIgnoreCase)) continue;
-                if (order >= 1 && order <= posts && !existing.ContainsKey(order)) existing[order] = line;
-                else ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
-            }
+            Dictionary<int, Line> existing = CollectPosts(tr, space, data.PostGroupId, posts);
 
             for (int post = 1; post <= posts; post++)
             {
