@@ -36,7 +36,7 @@ namespace SolreDor.Tests
         }
 
         /// <summary>The next prompts take these lines.</summary>
-        public void Answer(params string[] answers) => Host.Start(new StringReader(string.Join("\n", answers)), Output, false);
+        public void Answer(params string[] answers) => Host.Start(new StringReader(string.Join("\n", answers) + "\n"), Output, false);
 
         /// <summary>Runs one command through the host; its prompts take the next input lines.</summary>
         public string Run(string command, params string[] answers)
