@@ -214,6 +214,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal void CloneEntriesFrom(DBDictionary source)
         {
+            // A copied dictionary starts with the source's entries; they are replaced by copies, never shared.
+            _entries.Clear();
             foreach (var entry in source)
             {
                 var original = entry.Value.Target;

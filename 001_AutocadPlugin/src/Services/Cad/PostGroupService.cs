@@ -163,19 +163,26 @@ namespace AutocadPlugin.Services.Cad
         internal static void EraseGroupInTransaction(Transaction tr, Database db, ObjectId masterId)
         {
             SignData data;
-            if (!SignDataService.TryRead(tr, masterId, out data) || string.IsNullOrWhiteSpace(data.PostGroupId)) return;
-            var master = (BlockReference)tr.GetObject(masterId, OpenMode.ForWrite);
+            if (SignDataService.TryRead(tr, masterId, out data))
+                EraseGroupInTransaction(tr, db, (BlockReference)tr.GetObject(masterId, OpenMode.ForWrite), data.PostGroupId);
+        }
+
+        /// <summary>The same for a master that may already be erased, given its group id.</summary>
+        internal static void EraseGroupInTransaction(Transaction tr, Database db, BlockReference master, string postGroupId)
+        {
+            if (string.IsNullOrWhiteSpace(postGroupId)) return;
             SignConnectorGraphicsService.EraseForMasterInTransaction(tr, db, master);
-            SignPostGraphicsService.CollectPosts(tr, (BlockTableRecord)tr.GetObject(master.OwnerId, OpenMode.ForRead), data.PostGroupId, 0);
+            SignPostGraphicsService.CollectPosts(tr, (BlockTableRecord)tr.GetObject(master.OwnerId, OpenMode.ForRead), postGroupId, 0);
             foreach (ObjectId leaderId in StationingPlugin.MeasuredStorage.CollectAllMeasuredEntities(db, tr))
             {
                 StationingPlugin.MeasuredRef measured;
-                if (!StationingPlugin.MeasuredStorage.TryReadMeasured(leaderId, tr, out measured) || measured.CalloutBlockId != masterId) continue;
+                if (!StationingPlugin.MeasuredStorage.TryReadMeasured(leaderId, tr, out measured) || measured.CalloutBlockId != master.ObjectId) continue;
                 SignTrafficMarkerService.ClearMarkerById(tr, leaderId);
                 tr.GetObject(leaderId, OpenMode.ForWrite).Erase();
             }
-            foreach (BlockReference block in FindGroupBlocks(tr, db, data.PostGroupId).Values)
+            foreach (BlockReference block in FindGroupBlocks(tr, db, postGroupId).Values)
                 tr.GetObject(block.ObjectId, OpenMode.ForWrite).Erase();
+            if (!master.IsErased) tr.GetObject(master.ObjectId, OpenMode.ForWrite).Erase();
         }
 
         /// <summary>The world point of a plan position: the anchor plus the plan offset turned by the master's rotation.</summary>

@@ -31,13 +31,27 @@ namespace AutocadPlugin.Services.Cad
             try
             {
                 if (tr == null || blockId.IsNull || !blockId.IsValid || blockId.IsErased) return false;
-                var block = tr.GetObject(blockId, OpenMode.ForRead) as BlockReference;
+                return TryReadBlock(tr, tr.GetObject(blockId, OpenMode.ForRead) as BlockReference, out data);
+            }
+            catch (Exception)
+            {
+                data = null;
+                return false;
+            }
+        }
+
+        /// <summary>Reads the record of a block that may already be erased (see SignDeletionReactorService).</summary>
+        internal static bool TryReadBlock(Transaction tr, BlockReference block, out SignData data)
+        {
+            data = null;
+            try
+            {
                 if (block == null || block.ExtensionDictionary.IsNull) return false;
-                var ext = (DBDictionary)tr.GetObject(block.ExtensionDictionary, OpenMode.ForRead);
+                var ext = (DBDictionary)tr.GetObject(block.ExtensionDictionary, OpenMode.ForRead, true);
                 if (!ext.Contains(DictionaryKey)) return false;
-                var dict = tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForRead) as DBDictionary;
+                var dict = tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForRead, true) as DBDictionary;
                 if (dict == null || !dict.Contains(RecordKey)) return false;
-                var record = tr.GetObject(dict.GetAt(RecordKey), OpenMode.ForRead) as Xrecord;
+                var record = tr.GetObject(dict.GetAt(RecordKey), OpenMode.ForRead, true) as Xrecord;
                 TypedValue[] values = record?.Data?.AsArray();
                 if (values == null) return false;
 
