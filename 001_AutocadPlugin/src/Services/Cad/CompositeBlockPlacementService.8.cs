@@ -20,12 +20,8 @@ namespace AutocadPlugin.Services.Cad
             marker = null;
             try
             {
-                if (entity == null || entity.Database == null || entity.ExtensionDictionary.IsNull) return false;
-                Transaction tr = entity.Database.TransactionManager.TopTransaction;
-                if (tr == null) return false;
-                var dictionary = (DBDictionary)tr.GetObject(entity.ExtensionDictionary, OpenMode.ForRead);
-                if (!dictionary.Contains(CompositeBlockKey)) return false;
-                TypedValue[] values = ((Xrecord)tr.GetObject(dictionary.GetAt(CompositeBlockKey), OpenMode.ForRead)).Data?.AsArray();
+                if (entity == null || entity.Database == null) return false;
+                TypedValue[] values = XrecordStore.Read(entity.Database.TransactionManager.TopTransaction, entity, CompositeBlockKey);
                 if (values == null || values.Length < 12) return false;
 
                 int index = 1;
@@ -56,11 +52,7 @@ namespace AutocadPlugin.Services.Cad
         private static void WriteCompositeMarker(Transaction tr, Entity entity, string publicCode, string blockCode, string kind, string ownerHandle, AxisContext axis)
         {
             if (tr == null || entity == null) return;
-            if (!entity.IsWriteEnabled) entity.UpgradeOpen();
-            if (entity.ExtensionDictionary.IsNull) entity.CreateExtensionDictionary();
-
-            var dictionary = (DBDictionary)tr.GetObject(entity.ExtensionDictionary, OpenMode.ForWrite);
-            var data = new ResultBuffer(
+            XrecordStore.Write(tr, entity, CompositeBlockKey,
                 new TypedValue((int)DxfCode.Text, CurrentFormatVersion),
                 new TypedValue((int)DxfCode.Text, publicCode ?? ""),
                 new TypedValue((int)DxfCode.Text, blockCode ?? ""),
@@ -73,15 +65,6 @@ namespace AutocadPlugin.Services.Cad
                 new TypedValue((int)DxfCode.Text, axis?.Note3 ?? ""),
                 new TypedValue((int)DxfCode.Text, axis?.PicketText3 ?? ""),
                 new TypedValue((int)DxfCode.Text, axis?.PicketNote2 ?? ""));
-
-            if (dictionary.Contains(CompositeBlockKey))
-            {
-                ((Xrecord)tr.GetObject(dictionary.GetAt(CompositeBlockKey), OpenMode.ForWrite)).Data = data;
-                return;
-            }
-            var record = new Xrecord { Data = data };
-            dictionary.SetAt(CompositeBlockKey, record);
-            tr.AddNewlyCreatedDBObject(record, true);
         }
 
         private static void WriteCompositeAxisMetadata(Transaction tr, Polyline entity, string publicCode, string blockCode, string kind, string ownerHandle, AxisContext axis)
@@ -248,10 +231,7 @@ namespace AutocadPlugin.Services.Cad
         private static void CaptureCompositeLabelTextPosition(Transaction tr, DBText label, Point3d defaultPos, double defaultRot, Point3d ownerBase, Point3d actualPos, double actualRot, double height)
         {
             if (tr == null || label == null) return;
-            if (!label.IsWriteEnabled) label.UpgradeOpen();
-            if (label.ExtensionDictionary.IsNull) label.CreateExtensionDictionary();
-            var dictionary = (DBDictionary)tr.GetObject(label.ExtensionDictionary, OpenMode.ForWrite);
-            var data = new ResultBuffer(
+            XrecordStore.Write(tr, label, AppLabelStateKey,
                 new TypedValue((int)DxfCode.Text, CurrentLabelStateVersion),
                 new TypedValue((int)DxfCode.Real, defaultPos.X), new TypedValue((int)DxfCode.Real, defaultPos.Y), new TypedValue((int)DxfCode.Real, defaultPos.Z),
                 new TypedValue((int)DxfCode.Real, defaultRot),
@@ -259,14 +239,6 @@ namespace AutocadPlugin.Services.Cad
                 new TypedValue((int)DxfCode.Real, actualPos.X), new TypedValue((int)DxfCode.Real, actualPos.Y), new TypedValue((int)DxfCode.Real, actualPos.Z),
                 new TypedValue((int)DxfCode.Real, actualRot),
                 new TypedValue((int)DxfCode.Real, height));
-            if (dictionary.Contains(AppLabelStateKey))
-            {
-                ((Xrecord)tr.GetObject(dictionary.GetAt(AppLabelStateKey), OpenMode.ForWrite)).Data = data;
-                return;
-            }
-            var record = new Xrecord { Data = data };
-            dictionary.SetAt(AppLabelStateKey, record);
-            tr.AddNewlyCreatedDBObject(record, true);
         }
 
         /// <summary>
@@ -278,10 +250,7 @@ namespace AutocadPlugin.Services.Cad
             geometry = null;
             try
             {
-                if (tr == null || text == null || text.ExtensionDictionary.IsNull) return false;
-                var dictionary = (DBDictionary)tr.GetObject(text.ExtensionDictionary, OpenMode.ForRead);
-                if (!dictionary.Contains(AppLabelStateKey)) return false;
-                TypedValue[] v = ((Xrecord)tr.GetObject(dictionary.GetAt(AppLabelStateKey), OpenMode.ForRead)).Data?.AsArray();
+                TypedValue[] v = XrecordStore.Read(tr, text, AppLabelStateKey);
                 string version = GetTypedValueString(v, 0);
                 bool legacy = string.Equals(version, LegacyLabelStateVersion, StringComparison.Ordinal);
                 if (v == null || v.Length < 13 || (!legacy && !string.Equals(version, CurrentLabelStateVersion, StringComparison.Ordinal))) return false;

@@ -20,27 +20,13 @@ namespace AutocadPlugin.Services.Cad
 
         public static int? GetSlaveOrderForBlock(Transaction tr, BlockReference br)
         {
-            if (tr == null || br == null || br.ExtensionDictionary.IsNull) return null;
-            var ext = (DBDictionary)tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead);
-            if (!ext.Contains(OrderKey)) return null;
-            TypedValue[] values = ((Xrecord)tr.GetObject(ext.GetAt(OrderKey), OpenMode.ForRead)).Data?.AsArray();
+            TypedValue[] values = XrecordStore.Read(tr, br, OrderKey);
             return values == null || values.Length == 0 ? (int?)null : Convert.ToInt32(values[0].Value);
         }
 
         public static void SetSlaveOrderForBlock(Transaction tr, BlockReference br, int order)
         {
-            if (!br.IsWriteEnabled) br.UpgradeOpen();
-            if (br.ExtensionDictionary.IsNull) br.CreateExtensionDictionary();
-            var ext = (DBDictionary)tr.GetObject(br.ExtensionDictionary, OpenMode.ForWrite);
-            var data = new ResultBuffer(new TypedValue((int)DxfCode.Int32, order));
-            if (ext.Contains(OrderKey))
-            {
-                ((Xrecord)tr.GetObject(ext.GetAt(OrderKey), OpenMode.ForWrite)).Data = data;
-                return;
-            }
-            var record = new Xrecord { Data = data };
-            ext.SetAt(OrderKey, record);
-            tr.AddNewlyCreatedDBObject(record, true);
+            XrecordStore.Write(tr, br, OrderKey, new TypedValue((int)DxfCode.Int32, order));
         }
 
         /// <summary>The live blocks of a group by their slot: the master at 1, slaves at their stored order.</summary>

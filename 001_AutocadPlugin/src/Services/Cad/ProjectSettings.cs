@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -51,9 +52,7 @@ namespace AutocadPlugin.Services.Cad
         public static ProjectSettings Load(Database db, Transaction tr)
         {
             var settings = new ProjectSettings();
-            var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            if (!nod.Contains(RecordKey)) return settings;
-            TypedValue[] values = ((Xrecord)tr.GetObject(nod.GetAt(RecordKey), OpenMode.ForRead)).Data?.AsArray() ?? new TypedValue[0];
+            TypedValue[] values = XrecordStore.Read(tr, (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead), RecordKey) ?? new TypedValue[0];
             for (int i = 0; i + 1 < values.Length; i += 2)
             {
                 var property = typeof(ProjectSettings).GetProperty(values[i].Value as string ?? "");
@@ -68,23 +67,14 @@ namespace AutocadPlugin.Services.Cad
 
         public static void Save(Database db, Transaction tr, ProjectSettings settings)
         {
-            var values = new ResultBuffer();
+            var values = new List<TypedValue>();
             foreach (var property in typeof(ProjectSettings).GetProperties())
             {
                 object value = property.GetValue(settings);
                 values.Add(new TypedValue((int)DxfCode.Text, property.Name));
                 values.Add(value is bool b ? new TypedValue((int)DxfCode.Int32, b ? 1 : 0) : new TypedValue((int)DxfCode.Real, (double)value));
             }
-
-            var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
-            if (nod.Contains(RecordKey))
-            {
-                ((Xrecord)tr.GetObject(nod.GetAt(RecordKey), OpenMode.ForWrite)).Data = values;
-                return;
-            }
-            var record = new Xrecord { Data = values };
-            nod.SetAt(RecordKey, record);
-            tr.AddNewlyCreatedDBObject(record, true);
+            XrecordStore.Write(tr, (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite), RecordKey, values.ToArray());
         }
     }
 }

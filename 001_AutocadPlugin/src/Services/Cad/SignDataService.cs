@@ -50,9 +50,7 @@ namespace AutocadPlugin.Services.Cad
                 var ext = (DBDictionary)tr.GetObject(block.ExtensionDictionary, OpenMode.ForRead, true);
                 if (!ext.Contains(DictionaryKey)) return false;
                 var dict = tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForRead, true) as DBDictionary;
-                if (dict == null || !dict.Contains(RecordKey)) return false;
-                var record = tr.GetObject(dict.GetAt(RecordKey), OpenMode.ForRead, true) as Xrecord;
-                TypedValue[] values = record?.Data?.AsArray();
+                TypedValue[] values = dict == null ? null : XrecordStore.Read(tr, dict, RecordKey);
                 if (values == null) return false;
 
                 var result = new SignData { Slaves = new List<SlaveSpec>() };
@@ -108,17 +106,7 @@ namespace AutocadPlugin.Services.Cad
                 ext.SetAt(DictionaryKey, dict);
                 tr.AddNewlyCreatedDBObject(dict, true);
             }
-
-            if (dict.Contains(RecordKey))
-            {
-                ((Xrecord)tr.GetObject(dict.GetAt(RecordKey), OpenMode.ForWrite)).Data = new ResultBuffer(values.ToArray());
-            }
-            else
-            {
-                var record = new Xrecord { Data = new ResultBuffer(values.ToArray()) };
-                dict.SetAt(RecordKey, record);
-                tr.AddNewlyCreatedDBObject(record, true);
-            }
+            XrecordStore.Write(tr, dict, RecordKey, values.ToArray());
         }
 
         private static void AddFields(List<TypedValue> values, FieldInfo[] fields, object owner)

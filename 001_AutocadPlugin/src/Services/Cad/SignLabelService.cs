@@ -275,10 +275,7 @@ namespace AutocadPlugin.Services.Cad
         private static bool TryReadLabel(Transaction tr, DBText text, out LabelRecord label)
         {
             label = null;
-            if (text.ExtensionDictionary.IsNull) return false;
-            var ext = (DBDictionary)tr.GetObject(text.ExtensionDictionary, OpenMode.ForRead);
-            if (!ext.Contains(LabelKey)) return false;
-            TypedValue[] v = ((Xrecord)tr.GetObject(ext.GetAt(LabelKey), OpenMode.ForRead)).Data?.AsArray();
+            TypedValue[] v = XrecordStore.Read(tr, text, LabelKey);
             if (v == null || v.Length < 5) return false;
             label = new LabelRecord
             {
@@ -293,20 +290,10 @@ namespace AutocadPlugin.Services.Cad
 
         private static void WriteLabel(Transaction tr, DBText text, string owner, string kind, Point3d autoPoint, double autoHeight)
         {
-            var data = new ResultBuffer(
+            XrecordStore.Write(tr, text, LabelKey,
                 new TypedValue((int)DxfCode.Text, owner), new TypedValue((int)DxfCode.Text, kind),
                 new TypedValue((int)DxfCode.Real, autoPoint.X), new TypedValue((int)DxfCode.Real, autoPoint.Y),
                 new TypedValue((int)DxfCode.Real, autoHeight));
-            if (text.ExtensionDictionary.IsNull) text.CreateExtensionDictionary();
-            var ext = (DBDictionary)tr.GetObject(text.ExtensionDictionary, OpenMode.ForWrite);
-            if (ext.Contains(LabelKey))
-            {
-                ((Xrecord)tr.GetObject(ext.GetAt(LabelKey), OpenMode.ForWrite)).Data = data;
-                return;
-            }
-            var record = new Xrecord { Data = data };
-            ext.SetAt(LabelKey, record);
-            tr.AddNewlyCreatedDBObject(record, true);
         }
 
         private static ObjectId ResolveHandle(Database db, string handle)

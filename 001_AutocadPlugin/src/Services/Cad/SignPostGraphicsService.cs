@@ -23,10 +23,7 @@ namespace AutocadPlugin.Services.Cad
             order = 0;
             try
             {
-                if (tr == null || entity == null || entity.ExtensionDictionary.IsNull) return false;
-                var ext = (DBDictionary)tr.GetObject(entity.ExtensionDictionary, OpenMode.ForRead);
-                if (!ext.Contains(PostGraphicKey)) return false;
-                TypedValue[] values = ((Xrecord)tr.GetObject(ext.GetAt(PostGraphicKey), OpenMode.ForRead)).Data?.AsArray();
+                TypedValue[] values = XrecordStore.Read(tr, entity, PostGraphicKey);
                 if (values == null || values.Length < 2) return false;
                 postGroupId = Convert.ToString(values[0].Value);
                 order = Convert.ToInt32(values[1].Value);
@@ -97,11 +94,7 @@ namespace AutocadPlugin.Services.Cad
                     line = new Line { Layer = PostGroupService.SignsLayer };
                     space.AppendEntity(line);
                     tr.AddNewlyCreatedDBObject(line, true);
-                    line.CreateExtensionDictionary();
-                    var ext = (DBDictionary)tr.GetObject(line.ExtensionDictionary, OpenMode.ForWrite);
-                    var record = new Xrecord { Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, data.PostGroupId), new TypedValue((int)DxfCode.Int32, post)) };
-                    ext.SetAt(PostGraphicKey, record);
-                    tr.AddNewlyCreatedDBObject(record, true);
+                    XrecordStore.Write(tr, line, PostGraphicKey, new TypedValue((int)DxfCode.Text, data.PostGroupId), new TypedValue((int)DxfCode.Int32, post));
                 }
                 line.StartPoint = PostGroupService.ToWorld(anchor, master.Rotation, x, bottom);
                 line.EndPoint = PostGroupService.ToWorld(anchor, master.Rotation, x, bottom - height);
