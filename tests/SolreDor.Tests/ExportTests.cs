@@ -81,7 +81,9 @@ namespace SolreDor.Tests
             _d.Answer("30,-5", "30,-15");
             SignCommands.PlaceCode("АПП");
 
-            var cells = Cells(Export(), out var merges);
+            string written = Export();
+            var cells = Cells(written, out var merges);
+            File.Delete(written);
             Assert.Equal("ПК0+30", cells["C3"]);
             Assert.Equal("АПП", cells["N3"]);
             Assert.Equal("ПК0+40", cells["C4"]);
