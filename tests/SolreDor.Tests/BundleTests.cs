@@ -104,6 +104,7 @@ namespace SolreDor.Tests
             using (var sha = SHA256.Create())
                 Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(zip))).Replace("-", ""), Get<string>(update, "zip_sha256"));
             Assert.Null(Call(Client("http://127.0.0.1:" + port), "a", "1.0.0.0"));
+            Directory.Delete(folder, true);
         }
 
         [Fact]
