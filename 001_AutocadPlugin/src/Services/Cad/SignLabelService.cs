@@ -57,10 +57,8 @@ namespace AutocadPlugin.Services.Cad
                     ObjectId signId = id;
                     if (id.IsNull || !id.IsValid || id.IsErased) continue;
                     MeasuredRef measured;
-                    LabelRecord label;
                     if (MeasuredStorage.TryReadMeasured(id, tr, out measured)) signId = measured.CalloutBlockId;
-                    else if (tr.GetObject(id, OpenMode.ForRead) is DBText text && TryReadLabel(tr, text, out label))
-                        signId = ResolveHandle(db, label.Owner);
+                    else if (tr.GetObject(id, OpenMode.ForRead) is DBText) signId = GetLabelOwner(tr, db, id);
                     SignData data;
                     if (SignDataService.TryRead(tr, signId, out data) && !string.IsNullOrWhiteSpace(data.PostGroupId))
                         groups.Add(data.PostGroupId.Trim());
@@ -160,36 +158,44 @@ namespace AutocadPlugin.Services.Cad
             double height = ProjectSettingsService.NormalizeSignTextHeight(settings.SignTextHeight);
             var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
 
+            // One pass over model space: the labels by owner and kind, and the sign blocks by group.
             var labels = new Dictionary<string, LabelRecord>(StringComparer.OrdinalIgnoreCase);
-            var masters = new List<KeyValuePair<BlockReference, SignData>>();
+            var groups = new Dictionary<string, List<KeyValuePair<BlockReference, SignData>>>(StringComparer.OrdinalIgnoreCase);
+            var groupOfSign = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (ObjectId id in space)
             {
                 DBObject obj = tr.GetObject(id, OpenMode.ForRead);
                 LabelRecord label;
                 SignData data;
                 if (obj is DBText text && TryReadLabel(tr, text, out label)) labels[label.Owner + "|" + label.Kind] = label;
-                else if (obj is BlockReference br && SignDataService.TryRead(tr, id, out data) && data.IsMaster
-                    && !string.IsNullOrWhiteSpace(data.PostGroupId) && (onlyGroups == null || onlyGroups.Contains(data.PostGroupId.Trim())))
-                    masters.Add(new KeyValuePair<BlockReference, SignData>(br, data));
+                else if (obj is BlockReference br && SignDataService.TryRead(tr, id, out data) && !string.IsNullOrWhiteSpace(data.PostGroupId))
+                {
+                    string group = data.PostGroupId.Trim();
+                    List<KeyValuePair<BlockReference, SignData>> members;
+                    if (!groups.TryGetValue(group, out members)) groups[group] = members = new List<KeyValuePair<BlockReference, SignData>>();
+                    members.Add(new KeyValuePair<BlockReference, SignData>(br, data));
+                    groupOfSign[br.Handle.ToString()] = group;
+                }
             }
 
             var kept = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var pair in masters)
-                LabelGroup(tr, db, space, pair.Key, pair.Value, settings, height, keepManualHeights, labels, kept);
+            foreach (var group in groups.Where(g => onlyGroups == null || onlyGroups.Contains(g.Key)))
+                foreach (var master in group.Value.Where(m => m.Value.IsMaster))
+                    LabelGroup(tr, db, space, master.Key, master.Value, group.Value, settings, height, keepManualHeights, labels, kept);
 
             foreach (LabelRecord label in labels.Values)
             {
                 if (kept.Contains(label.Owner + "|" + label.Kind)) continue;
                 ObjectId owner = ResolveHandle(db, label.Owner);
                 bool ownerLive = !owner.IsNull && !owner.IsErased;
-                SignData data;
-                bool inScope = onlyGroups == null || (ownerLive && SignDataService.TryRead(tr, owner, out data) && data.PostGroupId != null && onlyGroups.Contains(data.PostGroupId.Trim()));
+                string group;
+                bool inScope = onlyGroups == null || (ownerLive && groupOfSign.TryGetValue(label.Owner, out group) && onlyGroups.Contains(group));
                 if (!ownerLive || inScope) ((DBText)tr.GetObject(label.Text.ObjectId, OpenMode.ForWrite)).Erase();
             }
         }
 
         private static void LabelGroup(Transaction tr, Database db, BlockTableRecord space, BlockReference master, SignData data,
-            ProjectSettings settings, double h, bool keepManualHeights, Dictionary<string, LabelRecord> labels, HashSet<string> kept)
+            List<KeyValuePair<BlockReference, SignData>> members, ProjectSettings settings, double h, bool keepManualHeights, Dictionary<string, LabelRecord> labels, HashSet<string> kept)
         {
             double scale = Math.Abs(master.ScaleFactors.X) > Eps ? Math.Abs(master.ScaleFactors.X) : 1.0;
             SignLayoutPlan plan = SignLayoutGeometryService.BuildPlan(tr, db, master.BlockTableRecord, data, scale);
@@ -197,10 +203,10 @@ namespace AutocadPlugin.Services.Cad
             double rotation = master.Rotation;
             double gap = h * 0.5;
 
-            foreach (var block in PostGroupService.FindGroupBlocks(tr, db, data.PostGroupId).Values)
+            foreach (var member in members)
             {
-                SignData signData;
-                if (!SignDataService.TryRead(tr, block.ObjectId, out signData)) continue;
+                BlockReference block = member.Key;
+                SignData signData = member.Value;
                 SignLayoutPlanItem item = plan.Find(signData.IsMaster ? data.LayoutElementId : signData.LayoutElementId);
                 if (item == null) continue;
                 double x = item.X, y = item.Y - gap - h;
