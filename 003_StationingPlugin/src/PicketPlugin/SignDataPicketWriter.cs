@@ -112,15 +112,19 @@ namespace PicketPlugin
             return "";
         }
 
-        static bool TryReadRecord(BlockReference br, Transaction tr, out List<TypedValue> data)
+        /// <summary>
+        /// The whole sign data record of a block (also of one being erased), as AutocadPlugin's SignDataService
+        /// reads it too; false when the block has none.
+        /// </summary>
+        public static bool TryReadRecord(BlockReference br, Transaction tr, out List<TypedValue> data)
         {
             data = null;
             if (br == null || br.ExtensionDictionary.IsNull) return false;
-            var ext = (DBDictionary)tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead);
+            var ext = (DBDictionary)tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead, true);
             if (!ext.Contains(DictionaryKey)) return false;
-            var dict = (DBDictionary)tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForRead);
+            var dict = (DBDictionary)tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForRead, true);
             if (!dict.Contains(RecordKey)) return false;
-            var xr = (Xrecord)tr.GetObject(dict.GetAt(RecordKey), OpenMode.ForRead);
+            var xr = (Xrecord)tr.GetObject(dict.GetAt(RecordKey), OpenMode.ForRead, true);
             data = new List<TypedValue>(xr.Data?.AsArray() ?? new TypedValue[0]);
             return true;
         }
@@ -161,7 +165,8 @@ namespace PicketPlugin
             }
         }
 
-        static void WriteRecord(BlockReference br, Transaction tr, TypedValue[] data)
+        /// <summary>Replaces the whole sign data record of a block, creating the dictionaries it needs.</summary>
+        public static void WriteRecord(BlockReference br, Transaction tr, TypedValue[] data)
         {
             if (!br.IsWriteEnabled) br.UpgradeOpen();
             if (br.ExtensionDictionary.IsNull) br.CreateExtensionDictionary();

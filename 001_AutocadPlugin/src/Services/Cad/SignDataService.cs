@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using AutocadPlugin.Domain;
+using PicketPlugin;
 
 namespace AutocadPlugin.Services.Cad
 {
@@ -12,13 +13,11 @@ namespace AutocadPlugin.Services.Cad
     /// dictionary ODD_SIGN_DATA with the Xrecord DATA, a list of pairs (DxfCode.Text key, typed value). Keys are
     /// the SignData field names; strings are Text (1), doubles Real (40), ints Int32 (90) and bools Int32 0/1;
     /// a null string is left out. Slaves follow the master's pairs: each starts with ("Slave", OrderIndex) and
-    /// goes on with its SlaveSpec fields. PicketPlugin's SignDataPicketWriter rewrites the master's picket, side
-    /// and axis-binding pairs of the same record.
+    /// goes on with its SlaveSpec fields. The record is read and written through PicketPlugin's
+    /// SignDataPicketWriter, which also rewrites the master's picket, side and axis-binding pairs of it.
     /// </summary>
     public static class SignDataService
     {
-        public const string DictionaryKey = "ODD_SIGN_DATA";
-        public const string RecordKey = "DATA";
         private const string SlaveKey = "Slave";
 
         private static readonly FieldInfo[] MasterFields = Array.FindAll(typeof(SignData).GetFields(), f => f.Name != "Slaves");
@@ -46,16 +45,12 @@ namespace AutocadPlugin.Services.Cad
             data = null;
             try
             {
-                if (block == null || block.ExtensionDictionary.IsNull) return false;
-                var ext = (DBDictionary)tr.GetObject(block.ExtensionDictionary, OpenMode.ForRead, true);
-                if (!ext.Contains(DictionaryKey)) return false;
-                var dict = tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForRead, true) as DBDictionary;
-                TypedValue[] values = dict == null ? null : XrecordStore.Read(tr, dict, RecordKey);
-                if (values == null) return false;
+                List<TypedValue> values;
+                if (!SignDataPicketWriter.TryReadRecord(block, tr, out values)) return false;
 
                 var result = new SignData { Slaves = new List<SlaveSpec>() };
                 SlaveSpec slave = null;
-                for (int i = 0; i + 1 < values.Length; i += 2)
+                for (int i = 0; i + 1 < values.Count; i += 2)
                 {
                     string key = values[i].Value as string;
                     object value = values[i + 1].Value;
@@ -92,21 +87,7 @@ namespace AutocadPlugin.Services.Cad
                 }
             }
 
-            if (!block.IsWriteEnabled) block.UpgradeOpen();
-            if (block.ExtensionDictionary.IsNull) block.CreateExtensionDictionary();
-            var ext = (DBDictionary)tr.GetObject(block.ExtensionDictionary, OpenMode.ForWrite);
-            DBDictionary dict;
-            if (ext.Contains(DictionaryKey))
-            {
-                dict = (DBDictionary)tr.GetObject(ext.GetAt(DictionaryKey), OpenMode.ForWrite);
-            }
-            else
-            {
-                dict = new DBDictionary();
-                ext.SetAt(DictionaryKey, dict);
-                tr.AddNewlyCreatedDBObject(dict, true);
-            }
-            XrecordStore.Write(tr, dict, RecordKey, values.ToArray());
+            SignDataPicketWriter.WriteRecord(block, tr, values.ToArray());
         }
 
         private static void AddFields(List<TypedValue> values, FieldInfo[] fields, object owner)
