@@ -68,10 +68,10 @@ namespace AutocadPlugin.Services.Cad
             var master = tr.GetObject(masterId, OpenMode.ForWrite) as BlockReference;
             if (master == null) return;
 
-            SignLayoutRules.Normalize(masterData);
             masterData.IsMaster = true;
             if (string.IsNullOrWhiteSpace(masterData.PostGroupId)) masterData.PostGroupId = Guid.NewGuid().ToString("N");
-            if (string.IsNullOrWhiteSpace(masterData.LayoutElementId)) masterData.LayoutElementId = SignLayoutRules.NewElementId();
+            // Normalizing a master also gives it an element id when it has none.
+            SignLayoutRules.Normalize(masterData);
             if (!masterData.HasLayoutAnchor)
             {
                 masterData.HasLayoutAnchor = true;
