@@ -76,5 +76,22 @@ namespace SolreDor.Tests
             Assert.Equal(1.0, Block.ScaleFactors.X);
             Assert.NotEqual(before, Label("АПП").AlignmentPoint.DistanceTo(Block.Position), 6);
         }
+
+        [Fact]
+        public void A_hand_sized_label_keeps_its_height_when_the_settings_change()
+        {
+            using (var tr = _d.Db.TransactionManager.StartTransaction())
+            {
+                ((DBText)tr.GetObject(Label("АПП").ObjectId, OpenMode.ForWrite)).Height = 9;
+                tr.Commit();
+            }
+            foreach (var height in new[] { "3", "4" })
+            {
+                Drawing.OnDialog = f => { f.Controls.Find("Scale", true)[0].Text = "1.0"; f.Controls.Find("TextHeight", true)[0].Text = height; f.DialogResult = DialogResult.OK; };
+                SignEditCommands.EditProjectSettings();
+                Assert.Equal(9, Label("АПП").Height);
+            }
+            Assert.Equal(4, Label("ПК0+30").Height);
+        }
     }
 }

@@ -78,7 +78,11 @@ namespace SolreDor.Tests
         {
             var master = Signs().Single(b => b.Name == "2.1");
             string group = Data(master.ObjectId).PostGroupId;
-            _d.Run("COPY", master.Handle.ToString(), "0,0", "0,30");
+            ObjectId leader;
+            using (var tr = _d.Db.TransactionManager.StartTransaction())
+                leader = MeasuredStorage.CollectAllMeasuredEntities(_d.Db, tr).Single();
+            _d.Run("COPY", leader.Handle + " " + master.Handle, "0,0", "0,30");
+            Assert.DoesNotContain("Не удалось отделить", _d.Output.ToString());
             var copy = Signs().Single(b => b.Name == "2.1" && b.ObjectId != master.ObjectId);
             Assert.NotEqual(group, Data(copy.ObjectId).PostGroupId);
             Assert.Equal(group, Data(master.ObjectId).PostGroupId);

@@ -60,6 +60,32 @@ namespace SolreDor.Tests
                 Assert.False(texts.Single(t => t.TextString == "2.1").Visible);
                 Assert.True(texts.Single(t => t.TextString == "ПК0+40").Visible);
             }
+
+            Drawing.OnDialog = f => { f.Controls.Find("Scale", true)[0].Text = "abc"; f.Controls.Find("TextHeight", true)[0].Text = "1..5"; f.DialogResult = DialogResult.OK; };
+            SignEditCommands.EditProjectSettings();
+            Assert.Equal(1.0, SignScaleService.GetProjectSettings(_d.Doc).SignScale);
+            Assert.Equal(2.5, SignScaleService.GetProjectSettings(_d.Doc).SignTextHeight);
+            Assert.Equal(1.0, Blocks().Single().ScaleFactors.X);
+        }
+
+        [Fact]
+        public void A_rescale_keeps_plates_on_their_own_blocks_and_markers_follow_it()
+        {
+            double Marker()
+            {
+                using (var tr = _d.Db.TransactionManager.StartTransaction())
+                    return ((BlockTableRecord)tr.GetObject(_d.Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                        .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Name.StartsWith("SOLREDOR_TRAFFIC")).ScaleFactors.X;
+            }
+            Assert.True(SignScaleService.ApplyProjectScale(_d.Doc, 0.8, out _, out _));
+            Assert.Equal(1.6, Marker(), 6);
+
+            Edit(f => f.AddElement("7.1.1", "Ниже"));
+            string plate = Blocks().Single(b => BlockService.GetDefinitionCode(b.Name) == "7.1.1").Name;
+            Assert.StartsWith("7.1.1__", plate);
+            Assert.True(SignScaleService.ApplyProjectScale(_d.Doc, 1.0, out _, out _));
+            Assert.Equal(plate, Blocks().Single(b => BlockService.GetDefinitionCode(b.Name) == "7.1.1").Name);
+            Assert.Equal(2.0, Marker(), 6);
         }
 
         [Fact]

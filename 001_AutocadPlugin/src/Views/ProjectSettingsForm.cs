@@ -10,9 +10,11 @@ namespace AutocadPlugin.Views
     {
         private readonly TextBox _scale, _textHeight;
         private readonly CheckBox _preserve, _codes, _picketage, _axisDistance, _picketDistance, _perpendicular;
+        private readonly ProjectSettings _opened;
 
         public ProjectSettingsForm(ProjectSettings settings)
         {
+            _opened = settings;
             Text = "Настройки знаков";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -37,8 +39,8 @@ namespace AutocadPlugin.Views
 
         public ProjectSettings Settings => new ProjectSettings
         {
-            SignScale = Parse(_scale.Text),
-            SignTextHeight = Parse(_textHeight.Text),
+            SignScale = Parse(_scale.Text, _opened.SignScale),
+            SignTextHeight = Parse(_textHeight.Text, _opened.SignTextHeight),
             ShowSignCodes = _codes.Checked,
             ShowPicketage = _picketage.Checked,
             ShowAxisDistance = _axisDistance.Checked,
@@ -48,10 +50,11 @@ namespace AutocadPlugin.Views
 
         public bool PreserveManualTextHeights => _preserve.Checked;
 
-        private static double Parse(string text)
+        /// <summary>The typed number; a value that does not parse keeps <paramref name="opened"/>.</summary>
+        private static double Parse(string text, double opened)
         {
             double value;
-            return double.TryParse((text ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : 0;
+            return double.TryParse((text ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : opened;
         }
 
         private TextBox AddText(string caption, int top, double value, string name)

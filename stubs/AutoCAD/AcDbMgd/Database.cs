@@ -292,6 +292,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal void Track(DBObject obj, bool write)
         {
+            // As the host: an object cannot be opened for write while it sends its own erase notification.
+            if (write && obj.Notifying) throw new AcRx.Exception(AcRx.ErrorStatus.WasNotifying);
             if (!_snapshots.ContainsKey(obj) && !_created.Contains(obj))
             {
                 _snapshots[obj] = obj.CopyState();

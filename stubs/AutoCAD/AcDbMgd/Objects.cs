@@ -55,6 +55,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId => _db == null || OwnerHandle == 0 ? ObjectId.Null : new ObjectId(_db, OwnerHandle);
         public bool IsErased => _erased;
         public bool IsWriteEnabled { get; internal set; }
+        internal bool Notifying { get; private set; }
         public bool IsReadEnabled => true;
         public bool IsNewObject => false;
         public bool IsDisposed => false;
@@ -70,6 +71,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void UpgradeOpen()
         {
             var top = _db?.TransactionManager.TopTransaction;
+            if (Notifying) throw new AcRx.Exception(AcRx.ErrorStatus.WasNotifying);
             if (top != null) top.Track(this, true); else IsWriteEnabled = true;
         }
 
@@ -81,7 +83,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (_erased == erasing) return;
             _db?.TransactionManager.TopTransaction?.Track(this, true);
             _erased = erasing;
-            _db?.RaiseErased(this, erasing);
+            Notifying = true;
+            try { _db?.RaiseErased(this, erasing); }
+            finally { Notifying = false; }
         }
 
         public ResultBuffer XData

@@ -99,7 +99,7 @@ namespace AutocadPlugin.Services.Cad
         /// Returns the height the label was last given automatically (from its label state, else its current
         /// height); a new label, which has neither, gets <paramref name="height"/> now and returns it.
         /// </summary>
-        private static double ApplyCompositeLabelHeight(Transaction tr, Database db, DBText label, double height, double sizeCoeff)
+        internal static double ApplyCompositeLabelHeight(Transaction tr, Database db, DBText label, double height, double sizeCoeff)
         {
             PlacementGeometry geometry;
             if (TryReadPlacementGeometry(tr, label, out geometry) && geometry.ScaleY > GeometryTolerance) return geometry.ScaleY;
@@ -302,10 +302,14 @@ namespace AutocadPlugin.Services.Cad
             TryGetStoredTextPlacement(tr, text, ownerAnchor, ownerRotation, ownerBase, scaleMul, out newAnchor, out newRotation);
         }
 
-        /// <summary>After a rescale the label's new default and given placement are stored again.</summary>
+        /// <summary>
+        /// After a rescale the label's new default and given placement are stored again; a label that kept a height
+        /// other than the new one keeps the given height it had.
+        /// </summary>
         private static void PositionReadableSignTextAnchorFromOwner(Transaction tr, DBText text, Point3d ownerAnchor, double ownerRotation, Point3d ownerBase, Point3d newAnchor, double newRotation, double newTextHeight)
         {
-            CaptureCompositeLabelTextPosition(tr, text, ownerAnchor, ownerRotation, ownerBase, newAnchor, newRotation, text.Height > GeometryTolerance ? text.Height : newTextHeight);
+            double given = Math.Abs(text.Height - newTextHeight) > GeometryTolerance ? ApplyCompositeLabelHeight(tr, text.Database, text, newTextHeight, 0) : newTextHeight;
+            CaptureCompositeLabelTextPosition(tr, text, ownerAnchor, ownerRotation, ownerBase, newAnchor, newRotation, given);
         }
 
         // ── Rescale ───────────────────────────────────────────────────────

@@ -108,7 +108,9 @@ namespace AutocadPlugin.Services.Cad
                 SignLayoutPlanItem item = plan.Find(slave.ElementId);
                 BlockReference block;
                 byElement.TryGetValue(slave.ElementId ?? "", out block);
-                ObjectId definitionId = item != null && !item.BlockDefinitionId.IsNull ? item.BlockDefinitionId : block?.BlockTableRecord ?? ObjectId.Null;
+                // Without a definition map an existing element keeps the definition its block uses (its own copy).
+                ObjectId definitionId = item != null && !item.BlockDefinitionId.IsNull && (resolvedDefinitions != null || block == null)
+                    ? item.BlockDefinitionId : block?.BlockTableRecord ?? ObjectId.Null;
                 if (item == null || definitionId.IsNull)
                 {
                     if (block != null) ((BlockReference)tr.GetObject(block.ObjectId, OpenMode.ForWrite)).Erase();

@@ -307,6 +307,7 @@ namespace AutocadPlugin.Services.Cad
             foreach (ObjectId id in ids)
             {
                 // Erased objects are not opened.
+                if (id.IsErased) continue;
                 var block = tr.GetObject(id, OpenMode.ForRead, false) as BlockReference;
                 SignData data;
                 if (block != null && SignDataService.TryRead(tr, id, out data) && data != null)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using AutocadPlugin.Domain;
@@ -7,73 +6,62 @@ namespace AutocadPlugin.Services.Cad
 {
     /// <summary>
     /// Keeps post groups whole when signs are erased. While a sign block is being erased, CaptureErased notes
-    /// what its group needs in temporary XData on the block (app SOLREDOR_SIGN_DELETE: group id, master flag,
-    /// element id); after the command ProcessPending erases the rest of a group whose master went, or removes an
-    /// erased slave from its master's SignData and relays the group. DiscardPending drops what a cancelled
+    /// what its group needs (group id, master flag, element id) in the pending list in memory, without writing to
+    /// the erased block; after the command ProcessPending erases the rest of a group whose master went, or removes
+    /// an erased slave from its master's SignData and relays the group. DiscardPending drops what a cancelled
     /// command captured.
     /// </summary>
     public static class SignDeletionReactorService
     {
-        private const string CaptureApp = "SOLREDOR_SIGN_DELETE";
-        private static readonly Dictionary<Database, List<ObjectId>> Pending = new Dictionary<Database, List<ObjectId>>();
+        private sealed class Capture
+        {
+            public ObjectId Id;
+            public string GroupId;
+            public bool WasMaster;
+            public string ElementId;
+        }
+
+        private static readonly Dictionary<Database, List<Capture>> Pending = new Dictionary<Database, List<Capture>>();
 
         public static bool CaptureErased(Database db, ObjectId id)
         {
             if (db == null || id.IsNull || !id.IsValid) return false;
+            SignData data;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 var block = tr.GetObject(id, OpenMode.ForRead, true) as BlockReference;
-                SignData data;
                 if (block == null || !SignDataService.TryReadBlock(tr, block, out data) || string.IsNullOrWhiteSpace(data.PostGroupId))
                     return false;
-
-                var apps = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!apps.Has(CaptureApp))
-                {
-                    apps.UpgradeOpen();
-                    var app = new RegAppTableRecord { Name = CaptureApp };
-                    apps.Add(app);
-                    tr.AddNewlyCreatedDBObject(app, true);
-                }
-                block.UpgradeOpen();
-                block.XData = new ResultBuffer(
-                    new TypedValue((int)DxfCode.ExtendedDataRegAppName, CaptureApp),
-                    new TypedValue((int)DxfCode.ExtendedDataAsciiString, data.PostGroupId),
-                    new TypedValue((int)DxfCode.ExtendedDataInteger16, (short)(data.IsMaster ? 1 : 0)),
-                    new TypedValue((int)DxfCode.ExtendedDataAsciiString, data.LayoutElementId ?? ""));
                 tr.Commit();
             }
 
-            List<ObjectId> ids;
-            if (!Pending.TryGetValue(db, out ids)) Pending[db] = ids = new List<ObjectId>();
-            if (!ids.Contains(id)) ids.Add(id);
+            List<Capture> captures;
+            if (!Pending.TryGetValue(db, out captures)) Pending[db] = captures = new List<Capture>();
+            if (!captures.Exists(c => c.Id == id))
+                captures.Add(new Capture { Id = id, GroupId = data.PostGroupId, WasMaster = data.IsMaster, ElementId = data.LayoutElementId ?? "" });
             return true;
         }
 
         /// <summary>True when a group changed.</summary>
         public static bool ProcessPending(Database db)
         {
-            List<ObjectId> ids;
-            if (db == null || !Pending.TryGetValue(db, out ids)) return false;
+            List<Capture> captures;
+            if (db == null || !Pending.TryGetValue(db, out captures)) return false;
             Pending.Remove(db);
 
             bool changed = false;
             var touched = new List<ObjectId>();
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                foreach (ObjectId id in ids)
+                foreach (Capture capture in captures)
                 {
-                    var block = tr.GetObject(id, OpenMode.ForRead, true) as BlockReference;
-                    TypedValue[] capture = block?.GetXDataForApplication(CaptureApp)?.AsArray();
-                    if (block == null || !block.IsErased || capture == null || capture.Length < 4) continue;
-                    string groupId = Convert.ToString(capture[1].Value);
-                    bool wasMaster = Convert.ToInt32(capture[2].Value) == 1;
-                    string elementId = Convert.ToString(capture[3].Value);
-                    touched.Add(id);
+                    var block = tr.GetObject(capture.Id, OpenMode.ForRead, true) as BlockReference;
+                    if (block == null || !block.IsErased) continue;
+                    touched.Add(capture.Id);
 
-                    if (wasMaster)
+                    if (capture.WasMaster)
                     {
-                        PostGroupService.EraseGroupInTransaction(tr, db, block, groupId);
+                        PostGroupService.EraseGroupInTransaction(tr, db, block, capture.GroupId);
                         changed = true;
                         continue;
                     }
@@ -81,9 +69,9 @@ namespace AutocadPlugin.Services.Cad
                     BlockReference master;
                     SignData data;
                     bool wholeGroup;
-                    if (!PostGroupService.FindGroupBlocks(tr, db, groupId).TryGetValue(1, out master)
+                    if (!PostGroupService.FindGroupBlocks(tr, db, capture.GroupId).TryGetValue(1, out master)
                         || !SignDataService.TryRead(tr, master.ObjectId, out data)
-                        || !SignHierarchyService.DeleteElement(data, elementId, out wholeGroup)) continue;
+                        || !SignHierarchyService.DeleteElement(data, capture.ElementId, out wholeGroup)) continue;
                     double scale = ProjectSettingsService.NormalizeSignScale(ProjectSettingsService.Load(db, tr).SignScale);
                     PostGroupService.ApplyGroupInTransaction(tr, db, master.ObjectId, data, scale);
                     touched.Add(master.ObjectId);
@@ -98,18 +86,7 @@ namespace AutocadPlugin.Services.Cad
 
         public static void DiscardPending(Database db)
         {
-            List<ObjectId> ids;
-            if (db == null || !Pending.TryGetValue(db, out ids)) return;
-            Pending.Remove(db);
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                foreach (ObjectId id in ids)
-                {
-                    if (id.IsNull || !id.IsValid) continue;
-                    tr.GetObject(id, OpenMode.ForWrite, true).XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, CaptureApp));
-                }
-                tr.Commit();
-            }
+            if (db != null) Pending.Remove(db);
         }
     }
 }

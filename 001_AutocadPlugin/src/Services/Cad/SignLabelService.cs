@@ -145,11 +145,16 @@ namespace AutocadPlugin.Services.Cad
             label.Height = C(height);
         }
 
-        /// <summary>Applies the new text height to a rescaled label, as EnsureTextStyleRecord does.</summary>
+        /// <summary>
+        /// Applies the new text height to a rescaled composite label; one whose height differs from the height its
+        /// label state records it was given was sized by hand.
+        /// </summary>
         public static void ApplyHeightAndScale(DBText text, double newTextHeight, double itemSignScale, bool isNew,
             bool updateExistingTextHeights, bool preserveManualTextHeights)
         {
-            EnsureTextStyleRecord(text, newTextHeight, text == null ? 0 : text.Height, isNew, updateExistingTextHeights, preserveManualTextHeights);
+            if (text == null) return;
+            double givenHeight = CompositeBlockPlacementService.ApplyCompositeLabelHeight(text.Database.TransactionManager.TopTransaction, text.Database, text, newTextHeight, itemSignScale);
+            EnsureTextStyleRecord(text, newTextHeight, givenHeight, isNew, updateExistingTextHeights, preserveManualTextHeights);
         }
 
         private static void Rebuild(Transaction tr, Database db, HashSet<string> onlyGroups, bool keepManualHeights)

@@ -35,7 +35,7 @@ namespace AutocadPlugin.Services.Cad
             }
         }
 
-        /// <summary>Redraws the posts of the given masters at their blocks' current scale.</summary>
+        /// <summary>Redraws the posts and traffic markers of the given masters at their blocks' current scale.</summary>
         public static void RefreshSinglePostsForScaleInTransaction(Transaction tr, Database db, List<ObjectId> masterIds, SignScaleDrawingIndex index)
         {
             if (tr == null || db == null || masterIds == null) return;
@@ -47,6 +47,7 @@ namespace AutocadPlugin.Services.Cad
                 double scale = Math.Abs(master.ScaleFactors.X) > 1e-9 ? Math.Abs(master.ScaleFactors.X) : 1.0;
                 SignLayoutPlan plan = SignLayoutGeometryService.BuildPlan(tr, db, master.BlockTableRecord, data, scale);
                 DrawPosts(tr, db, master, data, plan);
+                SignTrafficMarkerService.UpdateForSign(db, id);
             }
         }
 
