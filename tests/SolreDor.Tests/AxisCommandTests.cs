@@ -63,6 +63,13 @@ namespace SolreDor.Tests
             AxisCommands.SetAxis(AxisStorage.KindMain);
             Assert.Equal("MAIN", Info(second).Kind);
             Assert.Equal("SECONDARY", Info(_main).Kind);
+
+            foreach (var category in new[] { "1R", "" })
+            {
+                _d.Answer(second.Handle.ToString(), "0,30", "Б-2", category, "");
+                AxisCommands.SetAxis(AxisStorage.KindMain);
+                Assert.Equal("1R", Info(second).RoadCategory);
+            }
         }
 
         [Fact]
@@ -78,6 +85,14 @@ namespace SolreDor.Tests
             _d.Answer(other.Handle.ToString(), "0,60", "В-3", "", "");
             AxisCommands.SetAxis(AxisStorage.KindAdditional);
             Assert.Equal(new[] { "ADDITIONAL", "a" }, new[] { Info(other).Kind, Info(other).Letter });
+
+            foreach (var parent in new[] { other, branch })
+            {
+                _d.Answer(other.Handle.ToString(), "0,60", "", "", parent.Handle.ToString());
+                AxisCommands.SetAxis(AxisStorage.KindSecondary);
+                Assert.Equal("ADDITIONAL", Info(other).Kind);
+            }
+            Assert.Equal(2, _d.Output.ToString().Split(new[] { "Родительская ось не найдена." }, System.StringSplitOptions.None).Length - 1);
 
             _d.Answer(branch.Handle.ToString(), "Текущая");
             AxisCommands.ManageAxis();

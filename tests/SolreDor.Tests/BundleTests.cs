@@ -108,6 +108,31 @@ namespace SolreDor.Tests
         }
 
         [Fact]
+        public void The_start_reports_a_newer_bundle_and_goes_on_when_the_update_dialog_fails()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "solredor-updates-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "SolreDor.bundle-9.9.9.zip"), "bundle");
+            int port = FreePort();
+            Environment.SetEnvironmentVariable("SOLREDOR_TEST_UPDATE_SERVER", "http://127.0.0.1:" + port);
+            EventHandler failing = (s, e) => throw new InvalidOperationException("no window");
+            System.Windows.Forms.Application.Idle += failing;
+            try
+            {
+                using (new UpdateServer.Server(port, folder))
+                    typeof(BundleApplication).GetMethod("CheckLicenseAndUpdates", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            }
+            finally
+            {
+                System.Windows.Forms.Application.Idle -= failing;
+                Environment.SetEnvironmentVariable("SOLREDOR_TEST_UPDATE_SERVER", null);
+                Directory.Delete(folder, true);
+            }
+            Assert.Contains("[ROADHOST] Доступна новая версия SolreDor 9.9.9.", _d.Output.ToString());
+            Assert.Contains("[ROADHOST] Update download failed: no window", _d.Output.ToString());
+        }
+
+        [Fact]
         public void A_refused_command_offers_activation_whose_trial_button_shows_the_outcome()
         {
             AcadHost.Host.Load(Plugin.Location);

@@ -16,7 +16,7 @@ namespace AutocadPlugin.Commands
     /// <summary>The ribbon's axis panel: the main, independent and dependent axes, and choosing or removing one.</summary>
     public class AxisCommands
     {
-        private static readonly string[] Categories = { "I", "II", "III", "IV", "V" };
+        private static readonly string[] Categories = { "I", "1R", "II", "III", "IV", "V" };
 
         [CommandMethod("RS_AXIS_MAIN")]
         public void AxisMain()
@@ -99,7 +99,7 @@ namespace AutocadPlugin.Commands
 
             var categoryOptions = new PromptKeywordOptions("\nКатегория дороги");
             foreach (string category in Categories) categoryOptions.Keywords.Add(category);
-            categoryOptions.Keywords.Default = Categories[int.Parse(AxisStorage.NormalizeRoadCategory(historyCategory).Substring(0, 1)) - 1];
+            categoryOptions.Keywords.Default = Categories.First(c => AxisStorage.NormalizeRoadCategory(c) == AxisStorage.NormalizeRoadCategory(historyCategory));
             categoryOptions.AllowNone = true;
             PromptResult categoryPick = ed.GetKeywords(categoryOptions);
             if (categoryPick.Status != PromptStatus.OK && categoryPick.Status != PromptStatus.None) return;
@@ -140,7 +140,9 @@ namespace AutocadPlugin.Commands
                 {
                     if (parentId.IsNull) AxisStorage.TryGetMainAxis(db, tr, out parentId);
                     AxisStorage.AxisInfo parent;
-                    if (parentId.IsNull || !AxisStorage.TryReadAxisInfo(parentId, tr, out parent))
+                    // Only a main or independent axis other than the picked one can be the parent.
+                    if (parentId.IsNull || parentId == picked.ObjectId || !AxisStorage.TryReadAxisInfo(parentId, tr, out parent)
+                        || !(parent.IsMain || parent.IsAdditional))
                     {
                         ed.WriteMessage("\n[RS] Родительская ось не найдена.");
                         return;

@@ -1213,10 +1213,6 @@ namespace StationingPlugin
         }
 
         /// <summary>
-        /// Keeps the highest-scoring polyline. On equal scores, the longer one wins, with a 1e-6
-        /// margin so that float noise cannot flip the choice.
-        /// </summary>
-        /// <summary>
         /// The polyline a JOIN or PEDIT left: among the modified ids, the one on which most ends of the
         /// erased axes lie (the longest on a tie), else ObjectId.Null.
         /// </summary>
@@ -1254,6 +1250,10 @@ namespace StationingPlugin
             }
         }
 
+        /// <summary>
+        /// Keeps the highest-scoring polyline. On equal scores, the longer one wins, with a 1e-6
+        /// margin so that float noise cannot flip the choice.
+        /// </summary>
         static void ConsiderJoinedAxisCandidate(
             ObjectId candidate,
             Transaction tr,

@@ -45,7 +45,14 @@ namespace RoadHost
                 editor?.WriteMessage("\n[ROADHOST] " + result);
             if (!string.IsNullOrWhiteSpace(LicenseManager.UpdateMessage))
                 editor?.WriteMessage("\n[ROADHOST] " + LicenseManager.UpdateMessage);
-            LicenseManager.PromptUpdateDownloadIfNeeded();
+            try
+            {
+                LicenseManager.PromptUpdateDownloadIfNeeded();
+            }
+            catch (System.Exception ex)
+            {
+                editor?.WriteMessage("\n[ROADHOST] Update download failed: " + ex.Message);
+            }
         }
     }
 }
