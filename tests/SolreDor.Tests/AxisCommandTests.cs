@@ -99,7 +99,7 @@ namespace SolreDor.Tests
             _d.Answer("55,-20", "60,-20");
             SignCommands.PlaceCode("2.1");
             var sign = Blocks().Single();
-            Assert.NotEqual(0.0, Data(sign).PicketValue);
+            Assert.Equal(50.0, Data(sign).PicketValue);
 
             _d.Answer(branch.Handle.ToString(), "Удалить");
             AxisCommands.ManageAxis();
@@ -122,14 +122,6 @@ namespace SolreDor.Tests
                 SignDataService.TryRead(tr, id, out var data);
                 return data;
             }
-        }
-
-        [Fact]
-        public void Axis_commands_from_the_host_are_refused_by_the_licence()
-        {
-            foreach (var command in new[] { "RS_AXIS_MAIN", "RS_AXIS_ADDITIONAL", "RS_AXIS_SECONDARY", "RS_AXIS_MANAGE" })
-                _d.Run(command);
-            Assert.Equal(4, _d.Output.ToString().Split(new[] { "[RS] Лицензия не активна" }, System.StringSplitOptions.None).Length - 1);
         }
     }
 }

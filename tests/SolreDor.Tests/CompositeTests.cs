@@ -66,15 +66,16 @@ namespace SolreDor.Tests
         [Fact]
         public void A_new_scale_rescales_the_block_and_keeps_label_offsets_in_proportion()
         {
-            var label = Label("АПП");
-            double before = label.AlignmentPoint.DistanceTo(Block.Position);
+            _d.Run("MOVE", Label("АПП").Handle.ToString(), "0,0", "0,3");
             using (var tr = _d.Db.TransactionManager.StartTransaction())
             {
                 Assert.Equal(1, CompositeBlockPlacementService.ApplyScaleInTransaction(tr, _d.Db, 0.5, 1.0, 2.5, 2.5, true, true, true));
                 tr.Commit();
             }
             Assert.Equal(1.0, Block.ScaleFactors.X);
-            Assert.NotEqual(before, Label("АПП").AlignmentPoint.DistanceTo(Block.Position), 6);
+            // Half a text height beside the block's doubled edge (30 - 0.02 - 1.25), and the hand offset doubled.
+            Assert.Equal(28.73, Label("АПП").AlignmentPoint.X, 6);
+            Assert.Equal(-15 + 2 * 3, Label("АПП").AlignmentPoint.Y, 6);
         }
 
         [Fact]

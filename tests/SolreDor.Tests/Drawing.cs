@@ -46,7 +46,7 @@ namespace SolreDor.Tests
             return Output.ToString();
         }
 
-        /// <summary>What PK_AXIS_SET does after its licence check: the polyline becomes the current axis, stationed from its first vertex.</summary>
+        /// <summary>Marks the polyline as a main axis stationed from its first vertex, makes it the current axis and recalculates all pickets.</summary>
         public ObjectId SetAxis(ObjectId axis, string roadName = "")
         {
             using (var tr = Db.TransactionManager.StartTransaction())

@@ -25,14 +25,6 @@ namespace SolreDor.Tests
             AcadHost.Host.Load(typeof(ExportCommands).Assembly.Location);
         }
 
-        [Fact]
-        public void RS_EXPORT_from_the_host_is_refused_by_the_licence()
-        {
-            string output = _d.Run("RS_EXPORT");
-            Assert.Contains("[RS] Лицензия не активна: ", output);
-            Assert.DoesNotContain("[RS_EXPORT]", output);
-        }
-
         /// <summary>RS_EXPORT after its licence check, up to the file name its dialog asks for.</summary>
         string Export()
         {

@@ -56,14 +56,6 @@ namespace SolreDor.Tests
         }
 
         [Fact]
-        public void RS_LABELS_REFRESH_from_the_host_is_refused_by_the_licence()
-        {
-            string output = _d.Run("RS_LABELS_REFRESH");
-            Assert.Contains("[RS] Лицензия не активна: ", output);
-            Assert.DoesNotContain("Подписи обновлены", output);
-        }
-
-        [Fact]
         public void Label_toggles_hide_code_labels_and_each_kind_of_note()
         {
             using (var tr = _d.Db.TransactionManager.StartTransaction())

@@ -35,17 +35,6 @@ namespace SolreDor.Tests
         }
 
         [Fact]
-        public void RS_DEBUG_BLOCKS_from_the_host_is_refused_by_the_licence_and_offers_activation()
-        {
-            string shown = null;
-            Drawing.OnDialog = f => { shown = f.GetType().Name; f.DialogResult = System.Windows.Forms.DialogResult.Cancel; };
-            string output = _d.Run("RS_DEBUG_BLOCKS");
-            Assert.Equal("ActivationForm", shown);
-            Assert.Contains("[RS] Лицензия не активна: ", output);
-            Assert.DoesNotContain("[RS_DEBUG]", output);
-        }
-
-        [Fact]
         public void Sign_data_round_trips_and_the_picket_writer_reads_and_keeps_it()
         {
             var sign = _d.AddSignBlock("2.1", 10, 10);
@@ -80,22 +69,6 @@ namespace SolreDor.Tests
                 Assert.False(SignDataService.TryRead(tr, _d.AddPolyline(0, 0, 1, 1), out _));
                 Assert.False(SignDataService.TryRead(tr, ObjectId.Null, out _));
             }
-        }
-
-        [Fact]
-        public void Project_settings_default_then_round_trip()
-        {
-            var defaults = ProjectSettingsService.Load(_d.Doc);
-            Assert.Equal(0.5, defaults.SignScale);
-            Assert.True(defaults.ShowSignCodes && defaults.ShowPicketage && defaults.ShowAxisDistance && defaults.ShowPicketDistance);
-            using (var tr = _d.Db.TransactionManager.StartTransaction())
-            {
-                ProjectSettingsService.Save(_d.Db, tr, new ProjectSettings { SignScale = 1.0, SignTextHeight = 3.5, ShowSignCodes = false, PerpendicularLeader = true });
-                tr.Commit();
-            }
-            var read = ProjectSettingsService.Load(_d.Doc);
-            Assert.Equal(JsonConvert.SerializeObject(new ProjectSettings { SignScale = 1.0, SignTextHeight = 3.5, ShowSignCodes = false, PerpendicularLeader = true }), JsonConvert.SerializeObject(read));
-            Assert.Equal(0.5, ProjectSettingsService.NormalizeSignScale(-1));
         }
     }
 }

@@ -91,7 +91,7 @@ namespace SolreDor.Tests
         [Fact]
         public void Editing_adds_reorders_and_deletes_group_elements()
         {
-            Edit(f => { f.AddElement("7.1.1", "Ниже"); f.SetPostCount(2); });
+            Edit(f => { f.AddElement("7.1.1", "Ниже"); f.Controls.OfType<NumericUpDown>().Single().Value = 2; });
             var master = Blocks().Single(b => Data(b.ObjectId).IsMaster);
             Assert.Equal(new[] { "2.1", "7.1.1" }, Blocks().Select(b => BlockService.GetDefinitionCode(b.Name)).OrderBy(n => n));
             Assert.Equal(2, Data(master.ObjectId).PostCount);
@@ -134,14 +134,6 @@ namespace SolreDor.Tests
             Assert.False(whole);
             Assert.Equal("RIGHT", data.Slaves.Single().Placement);
             Assert.False(SignHierarchyService.MoveFace(data, "b", 1));
-        }
-
-        [Fact]
-        public void Both_commands_from_the_host_are_refused_by_the_licence()
-        {
-            _d.Run("RS_SIGN_SCALE");
-            _d.Run("RS_SIGN_EDIT");
-            Assert.Equal(2, _d.Output.ToString().Split(new[] { "[RS] Лицензия не активна" }, System.StringSplitOptions.None).Length - 1);
         }
     }
 }

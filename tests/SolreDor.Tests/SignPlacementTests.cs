@@ -72,15 +72,11 @@ namespace SolreDor.Tests
         }
 
         [Fact]
-        public void An_empty_pending_code_places_nothing_and_gated_commands_refuse()
+        public void An_empty_pending_code_places_nothing()
         {
             SignCommands.PlaceCode("");
             Assert.Contains("[RS] Знак не выбран.", _d.Output.ToString());
             Assert.Empty(InSpace<BlockReference>());
-
-            foreach (var command in new[] { "RS_SIGN_BROWSER", "RS_SIGN_PLACE_CODE" })
-                _d.Run(command);
-            Assert.Equal(2, _d.Output.ToString().Split(new[] { "[RS] Лицензия не активна" }, System.StringSplitOptions.None).Length - 1);
         }
 
         [Fact]

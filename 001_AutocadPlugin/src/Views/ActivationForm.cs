@@ -6,8 +6,8 @@ using AutocadPlugin.Services.Licensing;
 namespace AutocadPlugin.Views
 {
     /// <summary>
-    /// Shown when a command is refused by the licence: the reason, the install id, the support contact, and a
-    /// trial start. It closes with OK once the trial is active.
+    /// Shown when a command is refused by the licence: the reason (with the support contact where it needs one),
+    /// the install id and a trial start. It closes with OK once the trial is active.
     /// </summary>
     public class ActivationForm : Form
     {
@@ -23,12 +23,11 @@ namespace AutocadPlugin.Views
 
             _message = new Label { Left = 12, Top = 12, Width = 436, Height = 90, Text = message ?? "" };
             var installId = new Label { Left = 12, Top = 108, Width = 436, Height = 20, Text = "ID установки: " + LicenseManager.CurrentInstallId };
-            var contact = new Label { Left = 12, Top = 132, Width = 436, Height = 20, Text = "Для связи: WA/Tg +7 700 555 01 01." };
             var trial = new Button { Left = 12, Top = 176, Width = 200, Height = 30, Text = "Попробовать бесплатно" };
             var cancel = new Button { Left = 348, Top = 176, Width = 100, Height = 30, Text = "Отмена", DialogResult = DialogResult.Cancel };
             trial.Click += OnTrialClick;
 
-            Controls.AddRange(new Control[] { _message, installId, contact, trial, cancel });
+            Controls.AddRange(new Control[] { _message, installId, trial, cancel });
             CancelButton = cancel;
         }
 

@@ -128,8 +128,6 @@ namespace AutocadPlugin.Views
             Data.WithoutSchedule = _withoutSchedule.Checked;
         }
 
-        public void SetPostCount(int count) => _postCount.Value = count;
-
         private void ShowRows()
         {
             _rows.Items.Clear();

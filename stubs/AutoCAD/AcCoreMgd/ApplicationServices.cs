@@ -26,9 +26,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
@@ -80,7 +78,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
-        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
 
         /// <summary>Opens a new drawing (a new in-memory database) and makes it the active document.</summary>
         public Document Add(string templateFileName)
@@ -93,13 +90,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return doc;
         }
 
-        public void CloseAll()
-        {
-            foreach (var doc in _documents) DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
-            _documents.Clear();
-            MdiActiveDocument = null;
-        }
-
         public IEnumerator GetEnumerator() => _documents.GetEnumerator();
     }
 }
@@ -110,18 +100,13 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     {
         static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
-            ["RIBBONSTATE"] = (short)1, ["WSCURRENT"] = "Drafting & Annotation", ["INSUNITS"] = (short)6, ["DWGNAME"] = "Drawing1.dwg"
+            ["RIBBONSTATE"] = (short)1
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
-        public static event SystemVariableChangedEventHandler SystemVariableChanged;
+        /// <summary>The host example changes no system variable, so this is never raised.</summary>
+        public static event SystemVariableChangedEventHandler SystemVariableChanged { add { } remove { } }
 
         public static object GetSystemVariable(string name) => Variables.TryGetValue(name, out var v) ? v : null;
-
-        public static void SetSystemVariable(string name, object value)
-        {
-            Variables[name] = value;
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
-        }
     }
 }

@@ -179,7 +179,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string message) { Out.Write(message); Out.Flush(); }
         public void WriteMessage(string message, params object[] parameter) => WriteMessage(string.Format(message, parameter));
         public void Regen() { }
-        public void UpdateScreen() { }
 
         /// <summary>Shows the prompt and reads the answer: null for end of input or "*cancel*", "" for Enter.</summary>
         string Ask(PromptOptions options, string fallback)

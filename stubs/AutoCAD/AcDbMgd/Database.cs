@@ -12,7 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
     public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6 }
-    public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2, MangleName = 4 }
     public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3 }
 
     public struct Handle
@@ -171,9 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation) =>
             CloneInto(identifiers, id, mapping);
 
-        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation) =>
-            CloneInto(identifiers, id, mapping);
-
         static void CloneInto(ObjectIdCollection identifiers, ObjectId ownerId, IdMapping mapping)
         {
             var target = ownerId.Database;
@@ -204,19 +200,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static DBObject Detached(DBObject o) { o.Detach(); return o; }
 
-        public void SaveAs(string fileName, DwgVersion version) => File.WriteAllBytes(fileName, new byte[0]);
-
         public void Dispose() { }
     }
-
-    public enum DwgVersion { Current = 0 }
 
     public sealed class IdPair
     {
         internal IdPair(ObjectId key, ObjectId value) { Key = key; Value = value; }
         public ObjectId Key { get; }
         public ObjectId Value { get; }
-        public bool IsCloned => true;
     }
 
     public sealed class IdMapping : IEnumerable<IdPair>, IDisposable
@@ -237,12 +228,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var bt = (BlockTable)db.Find(db.BlockTableId.Handle.Value);
             return bt[BlockTableRecord.ModelSpace];
         }
-
-        public static ObjectId GetBlockPaperSpaceId(Database db)
-        {
-            var bt = (BlockTable)db.Find(db.BlockTableId.Handle.Value);
-            return bt[BlockTableRecord.PaperSpace];
-        }
     }
 
     public sealed class TransactionManager
@@ -251,11 +236,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Transaction> Stack = new List<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction TopTransaction => Stack.Count == 0 ? null : Stack[Stack.Count - 1];
-        public int NumberOfActiveTransactions => Stack.Count;
         public Transaction StartTransaction() { var t = new Transaction(this, _db); Stack.Add(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
     }
 
     /// <summary>

@@ -21,8 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
         }
 
-        public void AddExtents(Extents3d e) { AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
-
         internal static Extents3d Of(IEnumerable<Point3d> points)
         {
             var list = points.ToList();
@@ -50,7 +48,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetDatabaseDefaults() { }
         public void SetDatabaseDefaults(Database db) { }
         public void Draw() { }
-        public Entity GetTransformedCopy(Matrix3d transform) { var c = (Entity)CopyState(); c.Detach(); c.TransformBy(transform); return c; }
     }
 
     /// <summary>A curve made of straight segments through its points; parameters count segments.</summary>
@@ -67,10 +64,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual bool Closed { get; set; }
         public Point3d StartPoint => PathPoints.Count == 0 ? Point3d.Origin : PathPoints[0];
         public Point3d EndPoint => PathPoints.Count == 0 ? Point3d.Origin : PathPoints[PathPoints.Count - 1];
-        public double StartParam => 0;
         public double EndParam => Math.Max(0, PathPoints.Count - 1);
         public double Length => Segments.Sum(s => s.a.DistanceTo(s.b));
-        public double Area => 0;
 
         static double Project(Point3d a, Point3d b, Point3d p, bool clamp)
         {
@@ -167,15 +162,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Polyline : Curve
     {
-        sealed class Vertex { public Point2d Point; public double Bulge, StartWidth, EndWidth; }
+        sealed class Vertex { public Point2d Point; public double Bulge; }
         List<Vertex> _vertices = new List<Vertex>();
-        protected override void CopyCollections() => _vertices = _vertices.Select(v => new Vertex { Point = v.Point, Bulge = v.Bulge, StartWidth = v.StartWidth, EndWidth = v.EndWidth }).ToList();
+        protected override void CopyCollections() => _vertices = _vertices.Select(v => new Vertex { Point = v.Point, Bulge = v.Bulge }).ToList();
 
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public int NumberOfVertices => _vertices.Count;
-        public double ConstantWidth { get; set; }
-        public bool HasBulges => _vertices.Any(v => v.Bulge != 0);
 
         internal override List<Point3d> PathPoints
         {
@@ -188,17 +181,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
-            _vertices.Insert(index, new Vertex { Point = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
+            _vertices.Insert(index, new Vertex { Point = pt, Bulge = bulge });
         public void RemoveVertexAt(int index) => _vertices.RemoveAt(index);
         public Point2d GetPoint2dAt(int index) => _vertices[index].Point;
         public Point3d GetPoint3dAt(int index) => new Point3d(_vertices[index].Point.X, _vertices[index].Point.Y, Elevation);
         public void SetPointAt(int index, Point2d pt) => _vertices[index].Point = pt;
-        public double GetBulgeAt(int index) => _vertices[index].Bulge;
         public void SetBulgeAt(int index, double bulge) => _vertices[index].Bulge = bulge;
-        public double GetStartWidthAt(int index) => _vertices[index].StartWidth;
-        public double GetEndWidthAt(int index) => _vertices[index].EndWidth;
-        public void SetStartWidthAt(int index, double w) => _vertices[index].StartWidth = w;
-        public void SetEndWidthAt(int index, double w) => _vertices[index].EndWidth = w;
 
         public override void TransformBy(Matrix3d m)
         {
@@ -285,19 +273,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
         public bool IsConstant => false;
-
-        public void SetAttributeFromBlock(AttributeDefinition definition, Matrix3d blockTransform)
-        {
-            Tag = definition.Tag;
-            TextString = definition.TextString;
-            Height = definition.Height;
-            Layer = definition.Layer;
-            Invisible = definition.Invisible;
-            HorizontalMode = definition.HorizontalMode;
-            VerticalMode = definition.VerticalMode;
-            Position = definition.Position.TransformBy(blockTransform);
-            AlignmentPoint = definition.AlignmentPoint.TransformBy(blockTransform);
-        }
     }
 
     public sealed class AttributeCollection : IEnumerable

@@ -76,10 +76,8 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-        public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
         public Vector3d GetPerpendicularVector() => new Vector3d(-Y, X, 0);
-        public double GetAngleTo(Vector3d v) { double d = Length * v.Length; return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(v) / d))); }
         public Vector3d TransformBy(Matrix3d m) => m.Apply(new Point3d(X, Y, Z)) - m.Apply(Point3d.Origin);
         public Vector2d Convert2d() => new Vector2d(X, Y);
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;

@@ -56,9 +56,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => _erased;
         public bool IsWriteEnabled { get; internal set; }
         internal bool Notifying { get; private set; }
-        public bool IsReadEnabled => true;
-        public bool IsNewObject => false;
-        public bool IsDisposed => false;
         public ObjectId ExtensionDictionary => _extensionDictionary == 0 ? ObjectId.Null : new ObjectId(_db, _extensionDictionary);
 
         public void CreateExtensionDictionary()
@@ -75,7 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (top != null) top.Track(this, true); else IsWriteEnabled = true;
         }
 
-        public void DowngradeOpen() { }
         public void Erase() => Erase(true);
 
         public void Erase(bool erasing)
@@ -332,7 +328,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var ids = new ObjectIdCollection();
             foreach (var br in Database.AllObjects.OfType<BlockReference>())
-                if (br.BlockTableRecord == ObjectId && (includeErased || !br.IsErased) && !br.OwnerId.IsNull && !(br is AttributeReference)) ids.Add(br.ObjectId);
+                if (br.BlockTableRecord == ObjectId && (includeErased || !br.IsErased) && !br.OwnerId.IsNull) ids.Add(br.ObjectId);
             return ids;
         }
 
@@ -345,11 +341,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        internal void Reorder(ObjectIdCollection ids, bool toBottom)
+        internal void MoveToBottom(ObjectIdCollection ids)
         {
             var moved = _entities.Where(h => ids.Contains(new ObjectId(Database, h))).ToList();
             _entities.RemoveAll(moved.Contains);
-            if (toBottom) _entities.InsertRange(0, moved); else _entities.AddRange(moved);
+            _entities.InsertRange(0, moved);
         }
 
         public IEnumerator<ObjectId> GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
@@ -359,7 +355,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class DrawOrderTable : DBObject
     {
         BlockTableRecord Owner => (BlockTableRecord)OwnerId.Target;
-        public void MoveToBottom(ObjectIdCollection ids) => Owner.Reorder(ids, true);
-        public void MoveToTop(ObjectIdCollection ids) => Owner.Reorder(ids, false);
+        public void MoveToBottom(ObjectIdCollection ids) => Owner.MoveToBottom(ids);
     }
 }

@@ -12,7 +12,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
 
         public static DialogResult ShowModalDialog(Form formToShow) => ShowModalDialog(null, formToShow, true);
 
@@ -24,7 +23,5 @@ namespace Autodesk.AutoCAD.ApplicationServices
             try { return owner == null ? formToShow.ShowDialog() : formToShow.ShowDialog(owner); }
             finally { formToShow.Shown -= shown; }
         }
-
-        public static void ShowAlertDialog(string message) => DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + message);
     }
 }

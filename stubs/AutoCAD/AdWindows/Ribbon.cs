@@ -59,15 +59,13 @@ namespace Autodesk.Windows
 
     public class RibbonItemEventArgs : EventArgs
     {
-        public RibbonItemEventArgs(RibbonItem item) { Item = item; }
-        public RibbonItem Item { get; }
     }
 
     public static class ComponentManager
     {
         /// <summary>The host example has no ribbon window; a host that shows one sets it.</summary>
         public static RibbonControl Ribbon { get; set; }
-        public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
-        public static void RaiseItemInitialized(RibbonItem item) => ItemInitialized?.Invoke(null, new RibbonItemEventArgs(item));
+        /// <summary>No ribbon window is created here, so this is never raised.</summary>
+        public static event EventHandler<RibbonItemEventArgs> ItemInitialized { add { } remove { } }
     }
 }

@@ -16,7 +16,6 @@ namespace AutocadPlugin.Services.Cad
     public static class PostGroupService
     {
         private const string OrderKey = "SOLREDOR_POST_ORDER";
-        internal const string SignsLayer = "Знаки";
 
         public static int? GetSlaveOrderForBlock(Transaction tr, BlockReference br)
         {
@@ -119,7 +118,7 @@ namespace AutocadPlugin.Services.Cad
 
                 if (block == null)
                 {
-                    block = new BlockReference(anchor, definitionId) { Layer = SignsLayer };
+                    block = new BlockReference(anchor, definitionId) { Layer = LayerService.LAYER_SIGNS };
                     space.AppendEntity(block);
                     tr.AddNewlyCreatedDBObject(block, true);
                 }

@@ -249,7 +249,7 @@ namespace AutocadPlugin.Services.Cad
             if (isNew)
             {
                 space.UpgradeOpen();
-                text = new DBText { Layer = PostGroupService.SignsLayer };
+                text = new DBText { Layer = LayerService.LAYER_SIGNS };
                 space.AppendEntity(text);
                 tr.AddNewlyCreatedDBObject(text, true);
             }

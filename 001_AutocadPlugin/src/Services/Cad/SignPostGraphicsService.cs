@@ -92,7 +92,7 @@ namespace AutocadPlugin.Services.Cad
                 }
                 else
                 {
-                    line = new Line { Layer = PostGroupService.SignsLayer };
+                    line = new Line { Layer = LayerService.LAYER_SIGNS };
                     space.AppendEntity(line);
                     tr.AddNewlyCreatedDBObject(line, true);
                     XrecordStore.Write(tr, line, PostGraphicKey, new TypedValue((int)DxfCode.Text, data.PostGroupId), new TypedValue((int)DxfCode.Int32, post));
