@@ -57,6 +57,9 @@ namespace SolreDor.Tests
             _d.Answer("40,5", "40,15");
             SignCommands.PlaceCode("2.1");
             Assert.Contains("[RS] Знак 2.1 установлен: ПК0+40", _d.Output.ToString());
+            // A point left of the axis heading +X: the same side as the stationing gave the sign.
+            Assert.Equal("L", AxisService.ComputeSide(_d.Db, _main, new Point3d(40, 15, 0)));
+            Assert.Equal("L", Data(Blocks().Single()).Side);
 
             var second = _d.AddPolyline(0, 30, 50, 30);
             _d.Answer(second.Handle.ToString(), "0,30", "Б-2", "", "");

@@ -105,6 +105,13 @@ namespace SolreDor.Tests
                 Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(zip))).Replace("-", ""), Get<string>(update, "zip_sha256"));
             Assert.Null(Call(Client("http://127.0.0.1:" + port), "a", "1.0.0.0"));
             Directory.Delete(folder, true);
+
+            // The download link is held to the update server, also when it is not well-formed.
+            var resolve = Plugin.GetType("AutocadPlugin.Support.UpdateInstaller").GetMethod("ResolveUrl", BindingFlags.Static | BindingFlags.NonPublic);
+            string root = "http://127.0.0.1:" + port;
+            Assert.Equal(root + "/files/new%20bundle.zip", ((Uri)resolve.Invoke(null, new object[] { root, "/files/new bundle.zip" })).AbsoluteUri);
+            var refused = Assert.Throws<TargetInvocationException>(() => resolve.Invoke(null, new object[] { root, "http://other.example/new bundle.zip" }));
+            Assert.IsType<InvalidOperationException>(refused.InnerException);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using AutocadPlugin.Commands;
 using AutocadPlugin.Services.Cad;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Xunit;
 
 namespace SolreDor.Tests
@@ -40,7 +41,7 @@ namespace SolreDor.Tests
             string before = Block.Name;
             _d.Run("MOVE", _leader.Handle.ToString(), "0,0", "10,20");
             Assert.Contains("[RS] АПП обновлено: 1.", _d.Output.ToString());
-            Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(40, 5, 0), Block.Position);
+            Assert.Equal(new Point3d(40, 5, 0), Block.Position);
             Assert.NotEqual(before, Block.Name);
             Assert.Contains(Space<DBText>(), t => t.TextString == "ПК0+40");
 
@@ -48,6 +49,33 @@ namespace SolreDor.Tests
             Assert.True(CompositeBlockPlacementService.TryEdit(_d.Db, Label("АПП").ObjectId, out string error));
             Assert.Null(error);
             Assert.Contains("(1 LABEL) (1 " + Block.Handle + ")", _d.Run("LIST", Label("АПП").Handle.ToString()));
+        }
+
+        [Fact]
+        public void A_block_whose_mark_names_no_rule_is_still_moved_by_its_block_name()
+        {
+            using (var tr = _d.Db.TransactionManager.StartTransaction())
+            {
+                var ext = (DBDictionary)tr.GetObject(Block.ExtensionDictionary, OpenMode.ForRead);
+                var mark = (Xrecord)tr.GetObject(ext.GetAt("SOLREDOR_COMPOSITE_BLOCK"), OpenMode.ForWrite);
+                var values = mark.Data.AsArray();
+                values[1] = new TypedValue((int)DxfCode.Text, "?");
+                mark.Data = new ResultBuffer(values);
+                tr.Commit();
+            }
+            _d.Run("MOVE", _leader.Handle.ToString(), "0,0", "10,20");
+            Assert.Contains("[RS] АПП обновлено: 1.", _d.Output.ToString());
+            Assert.Equal(new Point3d(40, 5, 0), Block.Position);
+        }
+
+        [Fact]
+        public void Points_picked_in_a_moved_UCS_place_the_block_at_their_world_position()
+        {
+            _d.Doc.Editor.CurrentUserCoordinateSystem = Matrix3d.Displacement(new Vector3d(10, 0, 0));
+            Drawing.OnDialog = f => f.DialogResult = DialogResult.OK;
+            _d.Answer("50,-5", "50,-15");
+            CompositeBlockPlacementService.Place("АПП", out _);
+            Assert.Contains(Space<BlockReference>(), b => b.Name.StartsWith("АПП") && b.Position.Equals(new Point3d(60, -15, 0)));
         }
 
         [Fact]

@@ -88,5 +88,17 @@ namespace SolreDor.Tests
             Assert.Equal("1", cells["G7"]);
             Assert.Equal("3", cells["C8"]);
         }
+
+        [Fact]
+        public void A_code_outside_the_seven_categories_counts_in_none_and_a_new_merge_keeps_the_schema_order()
+        {
+            var totals = TotalsCalculator.ComputeTotals(new List<SignRowDto> { new SignRowDto { Code = "8.2.1", IsMaster = true } });
+            Assert.Equal(1, totals.TotalShields);
+            Assert.Equal(0, totals.Cat2);
+
+            var sheet = new Worksheet(new SheetData(), new SheetProtection(), new PageMargins());
+            typeof(ExportCommands).Assembly.GetType("AutocadPlugin.Support.SpreadsheetUtil").GetMethod("AddMergeCell").Invoke(null, new object[] { sheet, "A1:B1" });
+            Assert.Equal(new[] { "SheetData", "SheetProtection", "MergeCells", "PageMargins" }, sheet.ChildElements.Select(e => e.GetType().Name));
+        }
     }
 }

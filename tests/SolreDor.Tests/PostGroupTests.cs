@@ -72,6 +72,42 @@ namespace SolreDor.Tests
             Assert.Contains("PLATE|m|plate", listed);
         }
 
+        /// <summary>The connector polylines (those carrying the connector record), erased first when asked.</summary>
+        List<ObjectId> Connectors(bool erase = false)
+        {
+            using (var tr = _d.Db.TransactionManager.StartTransaction())
+            {
+                var found = new List<ObjectId>();
+                foreach (ObjectId id in (BlockTableRecord)tr.GetObject(_d.Db.CurrentSpaceId, OpenMode.ForRead))
+                {
+                    var line = tr.GetObject(id, OpenMode.ForRead) as Polyline;
+                    if (line == null || line.ExtensionDictionary.IsNull || !((DBDictionary)tr.GetObject(line.ExtensionDictionary, OpenMode.ForRead)).Contains("SOLREDOR_SIGN_CONNECTOR")) continue;
+                    found.Add(id);
+                    if (erase) tr.GetObject(id, OpenMode.ForWrite).Erase();
+                }
+                tr.Commit();
+                return found;
+            }
+        }
+
+        [Fact]
+        public void A_connector_the_user_erased_is_drawn_again_or_dropped_when_no_longer_needed()
+        {
+            var erased = Connectors(true);
+            Assert.Equal(2, erased.Count);
+            Apply(Master(), 0.5);
+            var redrawn = Connectors();
+            Assert.Equal(2, redrawn.Count);
+            Assert.Empty(redrawn.Intersect(erased));
+
+            Connectors(true);
+            var data = Master();
+            data.Slaves.RemoveAll(s => s.ElementId == "right");
+            Apply(data, 0.5);
+            Assert.Equal(new[] { "2.1", "7.1.1" }, Group(out _).OrderBy(p => p.Key).Select(p => p.Value.Name));
+            Assert.DoesNotContain("ROW|m|right", _d.Run("LIST", _master.Handle.ToString()));
+        }
+
         [Fact]
         public void Removing_a_slave_erases_its_block_and_a_new_scale_moves_and_rescales()
         {

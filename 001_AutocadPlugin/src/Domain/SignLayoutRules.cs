@@ -109,7 +109,7 @@ namespace AutocadPlugin.Domain
             var next = 2;
             foreach (var slave in slaves.Where(x => x != null).OrderBy(x => x.OrderIndex))
                 slave.OrderIndex = next++;
-            slaves.Sort((a, b) => a.OrderIndex.CompareTo(b.OrderIndex));
+            slaves.Sort((a, b) => (a == null ? 0 : a.OrderIndex).CompareTo(b == null ? 0 : b.OrderIndex));
         }
 
         /// <summary>
@@ -134,7 +134,8 @@ namespace AutocadPlugin.Domain
         }
 
         /// <summary>
-        /// Walks slaves in order and stops at the first one at or past beforeOrder, or at a null.
+        /// Walks slaves in order and stops at the first one at or past beforeOrder, or at a null
+        /// (nulls sort first, at index 0).
         /// Returns the id of the last full sign on the front, falling back to the master's id;
         /// plates and reverse-side elements are skipped.
         /// </summary>
@@ -142,7 +143,7 @@ namespace AutocadPlugin.Domain
         {
             if (master == null) return "";
             var result = master.LayoutElementId;
-            foreach (var slave in (master.Slaves ?? new List<SlaveSpec>()).OrderBy(x => x.OrderIndex))
+            foreach (var slave in (master.Slaves ?? new List<SlaveSpec>()).OrderBy(x => x == null ? 0 : x.OrderIndex))
             {
                 if (slave == null || slave.OrderIndex >= beforeOrder) break;
                 if (!IsPlateCode(slave.Code) && SignLayoutPlacement.Normalize(slave.Placement) != SignLayoutPlacement.Reverse)

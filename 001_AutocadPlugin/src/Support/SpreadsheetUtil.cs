@@ -162,18 +162,17 @@ namespace AutocadPlugin.Support
         }
 
         /// <summary>
-        /// The MergeCells element must directly follow SheetData in the worksheet schema order, so
-        /// it is inserted there rather than appended when SheetData exists.
+        /// The MergeCells element has its own place in the worksheet schema order (after SheetData
+        /// and any sheet protection, auto filter or sort state), so it is added there rather than
+        /// appended.
         /// </summary>
         public static MergeCells GetOrCreateMergeCells(Worksheet worksheet)
         {
             MergeCells mergeCells = worksheet.Elements<MergeCells>().FirstOrDefault();
             if (mergeCells is not null) return mergeCells;
 
-            var sheetData = worksheet.GetFirstChild<SheetData>();
             mergeCells = new MergeCells();
-            if (sheetData is not null) worksheet.InsertAfter(mergeCells, sheetData);
-            else worksheet.Append(mergeCells);
+            worksheet.AddChild(mergeCells, true);
             return mergeCells;
         }
 

@@ -222,7 +222,12 @@ namespace AutocadPlugin.Support
                 return absolute;
             }
 
-            return new Uri(root, (candidate ?? "").TrimStart('/'));
+            // A link that is absolute but not well-formed comes out of the combine as itself, so the
+            // result is held to the same origin.
+            var resolved = new Uri(root, (candidate ?? "").TrimStart('/'));
+            if (!IsSameOrigin(root, resolved))
+                throw new InvalidOperationException("Ссылка обновления должна вести на сервер SolreDor.");
+            return resolved;
         }
 
         private static string Download(Uri source, string destination, string expectedSha)

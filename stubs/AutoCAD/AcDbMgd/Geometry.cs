@@ -119,17 +119,6 @@ namespace Autodesk.AutoCAD.Geometry
             var m = M;
             return new Point3d(m[0] * p.X + m[1] * p.Y + m[2] * p.Z + m[3], m[4] * p.X + m[5] * p.Y + m[6] * p.Z + m[7], m[8] * p.X + m[9] * p.Y + m[10] * p.Z + m[11]);
         }
-        public Matrix3d Inverse()
-        {
-            var m = M;
-            double a = m[0], b = m[1], c = m[2], d = m[4], e = m[5], f = m[6], g = m[8], h = m[9], i = m[10];
-            double det = a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
-            var r = new[] { (e * i - f * h) / det, (c * h - b * i) / det, (b * f - c * e) / det, 0, (f * g - d * i) / det, (a * i - c * g) / det, (c * d - a * f) / det, 0, (d * h - e * g) / det, (b * g - a * h) / det, (a * e - b * d) / det, 0 };
-            var inv = new Matrix3d(r);
-            var t = inv.Apply(new Point3d(m[3], m[7], m[11]));
-            r[3] = -t.X; r[7] = -t.Y; r[11] = -t.Z;
-            return new Matrix3d(r);
-        }
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {
             var x = a.M; var y = b.M; var r = new double[12];

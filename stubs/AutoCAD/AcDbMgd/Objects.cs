@@ -63,12 +63,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (_extensionDictionary != 0 && ExtensionDictionary.IsValid) return;
             var dict = new DBDictionary();
             _extensionDictionary = _db.Add(dict, ObjectId).Handle.Value;
+            dict.IsWriteEnabled = false; // as the host: the new dictionary is closed, not left open for write
         }
 
         public void UpgradeOpen()
         {
             var top = _db?.TransactionManager.TopTransaction;
             if (Notifying) throw new AcRx.Exception(AcRx.ErrorStatus.WasNotifying);
+            if (IsWriteEnabled) throw new AcRx.Exception(AcRx.ErrorStatus.WasOpenForWrite); // as the host: already open for write
             if (top != null) top.Track(this, true); else IsWriteEnabled = true;
         }
 

@@ -37,7 +37,7 @@ namespace Autodesk.AutoCAD.Runtime
         public CommandFlags Flags { get; }
     }
 
-    public enum ErrorStatus { OK = 0, InvalidInput, WasErased, NullObjectId, KeyNotFound, NotOpenForWrite, InvalidExtents, DuplicateKey, FileNotFound, NotApplicable, WasNotifying }
+    public enum ErrorStatus { OK = 0, InvalidInput, WasErased, NullObjectId, KeyNotFound, NotOpenForWrite, InvalidExtents, DuplicateKey, FileNotFound, NotApplicable, WasNotifying, WasOpenForWrite }
 
     public class Exception : System.Exception
     {

@@ -98,7 +98,9 @@ namespace AutocadPlugin.Export.Vedomost
             for (int i = 0; i < code.Length; i++)
             {
                 char ch = code[i];
-                if (ch >= '1' && ch <= '7') return ch - '0';
+                // The first character after leading spaces decides, as in CategoryMapping.
+                if (char.IsWhiteSpace(ch)) continue;
+                return ch >= '1' && ch <= '7' ? ch - '0' : 0;
             }
             return 0;
         }

@@ -137,9 +137,9 @@ namespace AutocadPlugin.Services.Cad
                 tr.Commit();
 
                 // Example: tangent (1,0), point offset (0,-2) gives cross = 1*(-2) - 0*0 = -2, so
-                // the point is on the left; offset (0,2) gives +2, so it is on the right.
-                if (cross > 1e-9) return "R";  // справа
-                if (cross < -1e-9) return "L";  // слева
+                // the point is on the right; offset (0,2) gives +2, so it is on the left.
+                if (cross > 1e-9) return "L";  // слева
+                if (cross < -1e-9) return "R";  // справа
                 // Points within 1e-9 of the curve, including those that project onto it, have no
                 // side.
                 return "?";                 // почти на кривой

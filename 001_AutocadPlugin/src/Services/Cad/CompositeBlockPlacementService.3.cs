@@ -459,6 +459,8 @@ namespace AutocadPlugin.Services.Cad
 
             double rotation;
             Point3d position = GetPolylineLabelPositionWcs(db, axis, sizeCoeff, height, isNote, out rotation);
+            label.Height = SignLabelService.C(height);
+            ApplyTextPlacement(db, label, position, rotation);
             CaptureCompositeLabelTextPosition(
                 tr, label, position, rotation, axis.GetPoint3dAt(0),
                 position, rotation, height);

@@ -517,8 +517,8 @@ namespace AutocadPlugin.Services.Cad
             if (startPrompt.Status != PromptStatus.OK)
                 return true;
 
-            Matrix3d inverseWcs = editor.CurrentUserCoordinateSystem.Inverse();
-            Point3d attachPoint = startPrompt.Value.TransformBy(inverseWcs);
+            Matrix3d ucs = editor.CurrentUserCoordinateSystem;
+            Point3d attachPoint = startPrompt.Value.TransformBy(ucs);
 
             string flightSide = "R";
             string blockName = SelectSideText(description, flightSide);
@@ -537,7 +537,7 @@ namespace AutocadPlugin.Services.Cad
             if (endPrompt.Status != PromptStatus.OK)
                 return true;
 
-            Point3d basePoint = endPrompt.Value.TransformBy(inverseWcs);
+            Point3d basePoint = endPrompt.Value.TransformBy(ucs);
 
             Vector3d flightVector = basePoint - attachPoint;
             if (flightVector.Length <= Tolerance.Global.EqualPoint)

@@ -131,7 +131,8 @@ namespace AutocadPlugin.Services.Cad
             catch
             {
                 // Удаление основного объекта не должно падать из-за автообработки шлагбаума.
-                return removed;
+                // The transaction was not committed, so nothing was removed.
+                return 0;
             }
 
             return removed;
@@ -353,10 +354,13 @@ namespace AutocadPlugin.Services.Cad
                 }
 
                 // The placement is read before the marker so that a marker rebuilt from the block
-                // name can be filled from it.
+                // name can be filled from it. As in TryResolveBlockMarker, a marker whose kind is
+                // not BLOCK, or whose code has no rule, falls through to the block-name lookup.
                 TryReadPlacement(block, out snapshot);
 
-                if (!TryReadCompositeMarker(block, out actualMarker) || actualMarker == null)
+                if (!TryReadCompositeMarker(block, out actualMarker) || actualMarker == null
+                    || !string.Equals(actualMarker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase)
+                    || !TryGetRule(actualMarker.PublicCode, out actualConfig))
                 {
                     string blockCode = GetBlockName(tr, block);
                     if (!TryFindRuleByBlockName(blockCode, out actualConfig))
@@ -379,11 +383,6 @@ namespace AutocadPlugin.Services.Cad
                     {
                         actualMarker = ToCompositeMarker(snapshot, "BLOCK", snapshot.OwnerHandle2 ?? "");
                     }
-                }
-                else if (!TryGetRule(actualMarker.PublicCode, out actualConfig))
-                {
-                    tr.Commit();
-                    return false;
                 }
 
                 var polyInfo = BuildMarkerParts(tr, db, block, actualMarker);

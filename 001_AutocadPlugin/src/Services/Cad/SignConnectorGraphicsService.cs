@@ -49,7 +49,7 @@ namespace AutocadPlugin.Services.Cad
                 // A stale, unparsable or unknown handle resolves to ObjectId.Null, which falls
                 // through to creating a fresh polyline.
                 ObjectId edgeId = ResolveObjectId(db, existingEdges.TryGetValue(item.Key, out string handle) ? handle : null);
-                Polyline edge = edgeId.IsNull ? null : tr.GetObject(edgeId, OpenMode.ForWrite, false) as Polyline;
+                Polyline edge = edgeId.IsNull ? null : tr.GetObject(edgeId, OpenMode.ForWrite, true) as Polyline;
                 // Only newly created edges are queued for the draw-order change, so the stacking
                 // of reused edges stays as it was.
                 if (edge == null || edge.IsErased)
@@ -85,7 +85,7 @@ namespace AutocadPlugin.Services.Cad
                     continue;
                 }
 
-                Entity edge = tr.GetObject(edgeId, OpenMode.ForWrite, false) as Entity;
+                Entity edge = tr.GetObject(edgeId, OpenMode.ForWrite, true) as Entity;
                 if (edge != null && !edge.IsErased)
                 {
                     edge.Erase(true);

@@ -171,7 +171,7 @@ namespace AutocadPlugin.Services.Cad
                     AddItem(data, item.Key, variant.Key, 1, variant.Value);
             }
 
-            target.UpgradeOpen();
+            if (!target.IsWriteEnabled) target.UpgradeOpen();
             if (target.ExtensionDictionary.IsNull) target.CreateExtensionDictionary();
             var dictionary = (DBDictionary)tr.GetObject(target.ExtensionDictionary, OpenMode.ForRead);
             Xrecord record;
@@ -195,7 +195,7 @@ namespace AutocadPlugin.Services.Cad
         /// new element's active definition.
         /// </summary>
         internal Dictionary<string, ObjectId> RemapElements(
-            BlockReference target, IDictionary<string, string> elementIdMap, IDictionary<string, ObjectId> selectedByNewId)
+            BlockReference target, IDictionary<string, string> elementIdMap, IDictionary<string, ObjectId> selectedByOldId)
         {
             if (target == null || elementIdMap == null) throw new ArgumentNullException(target == null ? "target" : "elementIdMap");
             var transferred = new SignContentHistoryService(tr, target);
@@ -205,7 +205,7 @@ namespace AutocadPlugin.Services.Cad
                 ElementHistory source;
                 ObjectId selectedId = ObjectId.Null;
                 bool hasSource = items.TryGetValue(mapping.Key, out source);
-                bool hasSelected = selectedByNewId != null && selectedByNewId.TryGetValue(mapping.Key, out selectedId);
+                bool hasSelected = selectedByOldId != null && selectedByOldId.TryGetValue(mapping.Key, out selectedId);
                 // Elements with neither history nor a chosen definition are left out of the new
                 // holder.
                 if (!hasSource && !hasSelected) continue;

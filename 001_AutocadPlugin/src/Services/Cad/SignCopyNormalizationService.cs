@@ -144,7 +144,7 @@ namespace AutocadPlugin.Services.Cad
             // Connector and marker owner records are emptied on the copy so it no longer claims
             // the source group's fixtures.
             HideInheritedFixtures(tr, source.Block);
-            source.Block.UpgradeOpen();
+            if (!source.Block.IsWriteEnabled) source.Block.UpgradeOpen();
             SignData target = source.Data;
             target.PostGroupId = newPostGroup;
             target.IsMaster = true;

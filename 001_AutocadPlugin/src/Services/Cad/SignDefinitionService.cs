@@ -98,7 +98,8 @@ namespace AutocadPlugin.Services.Cad
             var objectIds = new ObjectIdCollection(source.Cast<ObjectId>().ToArray());
             // An empty source yields an empty clone; deep cloning only runs when there are
             // entities to copy.
-            if (objectIds.Count > 0) db.DeepCloneObjects(objectIds, newId, new IdMapping(), false);
+            if (objectIds.Count > 0)
+                using (var mapping = new IdMapping()) db.DeepCloneObjects(objectIds, newId, mapping, false);
             return newId;
         }
     }

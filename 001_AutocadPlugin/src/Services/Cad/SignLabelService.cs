@@ -248,7 +248,7 @@ namespace AutocadPlugin.Services.Cad
             bool isNew = !labels.TryGetValue(ownerHandle + "|" + kind, out record);
             if (isNew)
             {
-                space.UpgradeOpen();
+                if (!space.IsWriteEnabled) space.UpgradeOpen();
                 text = new DBText { Layer = LayerService.LAYER_SIGNS };
                 space.AppendEntity(text);
                 tr.AddNewlyCreatedDBObject(text, true);

@@ -283,7 +283,8 @@ namespace AutocadPlugin.Services.Cad
             }
             catch
             {
-                return result;
+                // The transaction was not committed, so nothing was removed.
+                return 0;
             }
 
             return result;
@@ -449,7 +450,7 @@ namespace AutocadPlugin.Services.Cad
             }
             else
             {
-                ((DBObject)marker).UpgradeOpen();
+                if (!marker.IsWriteEnabled) ((DBObject)marker).UpgradeOpen();
                 marker.BlockTableRecord = defId;
                 marker.Position = markerPoint;
                 ((Entity)marker).Layer = "Знаки";
@@ -804,6 +805,8 @@ namespace AutocadPlugin.Services.Cad
                 }
                 catch
                 {
+                    // The marker stays, so its link is kept to find it again.
+                    return;
                 }
             }
 
