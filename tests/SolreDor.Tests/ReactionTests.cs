@@ -66,10 +66,12 @@ namespace SolreDor.Tests
             Assert.DoesNotContain(All().OfType<DBText>(), t => t.TextString == "3.24");
         }
 
-        [Fact]
-        public void Erasing_a_master_takes_its_whole_group_with_it()
+        [Theory]
+        [InlineData("ERASE")]
+        [InlineData("CUTCLIP")]
+        public void Erasing_a_master_takes_its_whole_group_with_it(string command)
         {
-            _d.Run("ERASE", Signs().Single(b => b.Name == "2.1").Handle.ToString());
+            _d.Run(command, Signs().Single(b => b.Name == "2.1").Handle.ToString());
             Assert.Equal(new[] { _axis }, All().Select(e => e.ObjectId));
         }
 

@@ -163,10 +163,11 @@ namespace StationingPlugin
                 _copyPending = true;
                 return;
             }
-            if (cmd == "COPY" || cmd == "COPYCLIP" || cmd == "PASTECLIP" || cmd == "PASTEORIG" || cmd == "COPYBASE" || cmd == "CUTCLIP")
+            if (cmd == "COPY" || cmd == "COPYCLIP" || cmd == "PASTECLIP" || cmd == "PASTEORIG" || cmd == "COPYBASE")
             {
-                // Only these three commands create new objects in this drawing. COPYCLIP, COPYBASE
-                // and CUTCLIP are suppressed but schedule no identity normalization.
+                // Only these three commands create new objects in this drawing. COPYCLIP and
+                // COPYBASE are suppressed but schedule no identity normalization. CUTCLIP is not
+                // here: it erases what it cuts, and that erase is handled as any other.
                 if (cmd == "COPY" || cmd == "PASTECLIP" || cmd == "PASTEORIG")
                 {
                     _normalizeScheduled = true;
