@@ -193,7 +193,15 @@ namespace SolreDorUpdater
                 // The plan file is removed only after a verified replacement, so a failed run
                 // leaves the plan in place for another attempt.
                 TryDelete(pendingPath);
-                DeleteDirectoryWithRetry(stagingRoot);
+                // A staging folder left behind is cleared by the next run, so failing to remove it
+                // does not undo the verified replacement.
+                try
+                {
+                    DeleteDirectoryWithRetry(stagingRoot);
+                }
+                catch
+                {
+                }
 
                 Log("Replacement completed.");
             }
