@@ -353,36 +353,14 @@ namespace AutocadPlugin.Services.Cad
                     return false;
                 }
 
-                // The placement is read before the marker so that a marker rebuilt from the block
-                // name can be filled from it. As in TryResolveBlockMarker, a marker whose kind is
-                // not BLOCK, or whose code has no rule, falls through to the block-name lookup.
                 TryReadPlacement(block, out snapshot);
 
-                if (!TryReadCompositeMarker(block, out actualMarker) || actualMarker == null
-                    || !string.Equals(actualMarker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase)
-                    || !TryGetRule(actualMarker.PublicCode, out actualConfig))
+                // A marker whose kind is not BLOCK, or whose code has no rule, falls through to the
+                // block-name lookup, as when blocks are collected by axis.
+                if (!TryResolveBlockMarker(tr, block, out actualMarker, out actualConfig))
                 {
-                    string blockCode = GetBlockName(tr, block);
-                    if (!TryFindRuleByBlockName(blockCode, out actualConfig))
-                    {
-                        tr.Commit();
-                        return false;
-                    }
-
-                    if (snapshot == null)
-                    {
-                        actualMarker = new CompositeMarker
-                        {
-                            PublicCode = actualConfig.Code,
-                            BlockCode = blockCode,
-                            Kind = "BLOCK",
-                            OwnerHandle = "",
-                        };
-                    }
-                    else
-                    {
-                        actualMarker = ToCompositeMarker(snapshot, "BLOCK", snapshot.OwnerHandle2 ?? "");
-                    }
+                    tr.Commit();
+                    return false;
                 }
 
                 var polyInfo = BuildMarkerParts(tr, db, block, actualMarker);
