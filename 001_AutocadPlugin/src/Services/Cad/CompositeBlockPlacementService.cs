@@ -29,7 +29,7 @@ namespace AutocadPlugin.Services.Cad
         private const double UnitOffset = 1d;
         private const double UnitScale = 1d;
         private const double DoubleScale = 2d;
-        private const string SignsCategory = "Знаки";
+        private const string DefaultLayer = "Знаки";
 
         /// <summary>
         /// Null inputs become empty strings, so the stored record never holds a null field. The
@@ -39,18 +39,18 @@ namespace AutocadPlugin.Services.Cad
         {
             return new CompositeLayout
             {
-                Kind2 = publicCode ?? "",
-                KindCode = blockCode ?? "",
-                Label = blockHandle ?? "",
-                OwnerHandle2 = leaderHandle ?? "",
-                AxisUid2 = axis != null ? StationingPlugin.AxisStorage.NormalizeAxisUid(axis.AxisUid4) : "",
-                AxisName2 = axis != null ? (axis.AxisKind2 ?? "") : "",
-                Direction = axis != null ? (axis.AxisName4 ?? "") : "",
-                AxisHandle2 = axis != null ? (axis.AxisHandle3 ?? "") : "",
-                Stationing = axis != null ? (axis.SideCode ?? "") : "",
-                PicketText2 = axis != null ? (axis.PicketText3 ?? "") : "",
-                Side = axis != null ? (axis.PicketNote2 ?? "") : "",
-                SideNote = axis != null ? (axis.Note3 ?? "") : ""
+                PublicCode = publicCode ?? "",
+                BlockCode = blockCode ?? "",
+                BlockHandle = blockHandle ?? "",
+                LeaderHandle = leaderHandle ?? "",
+                AxisUid = axis != null ? StationingPlugin.AxisStorage.NormalizeAxisUid(axis.AxisUid) : "",
+                AxisKind = axis != null ? (axis.AxisKind ?? "") : "",
+                AxisName = axis != null ? (axis.AxisName ?? "") : "",
+                AxisHandle = axis != null ? (axis.AxisHandle ?? "") : "",
+                SideCode = axis != null ? (axis.SideCode ?? "") : "",
+                PicketText = axis != null ? (axis.PicketText ?? "") : "",
+                PicketNote = axis != null ? (axis.PicketNote ?? "") : "",
+                Note = axis != null ? (axis.Note ?? "") : ""
             };
         }
 
@@ -66,37 +66,37 @@ namespace AutocadPlugin.Services.Cad
 
             // The block code from the layout wins; the marker's code is used only when the layout
             // has none.
-            string blockCode = !string.IsNullOrWhiteSpace(layout.KindCode) ? layout.KindCode : (marker != null ? marker.BlockCode : "");
+            string blockCode = !string.IsNullOrWhiteSpace(layout.BlockCode) ? layout.BlockCode : (marker != null ? marker.BlockCode : "");
             AxisContext context = new AxisContext
             {
-                SideCode = IsValidSide(layout.Stationing) ? layout.Stationing : GetSideCode(rule, blockCode),
-                AxisUid4 = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid2),
-                AxisKind2 = layout.AxisName2 ?? "",
-                AxisName4 = layout.Direction ?? "",
-                AxisHandle3 = layout.AxisHandle2 ?? "",
-                PicketText3 = layout.PicketText2 ?? "",
-                PicketNote2 = layout.Side ?? "",
-                Note3 = layout.SideNote ?? ""
+                SideCode = IsValidSide(layout.SideCode) ? layout.SideCode : GetSideCode(rule, blockCode),
+                AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid),
+                AxisKind = layout.AxisKind ?? "",
+                AxisName = layout.AxisName ?? "",
+                AxisHandle = layout.AxisHandle ?? "",
+                PicketText = layout.PicketText ?? "",
+                PicketNote = layout.PicketNote ?? "",
+                Note = layout.Note ?? ""
             };
 
             // Marker values only fill fields that the layout left blank. Layout data always takes
             // precedence.
             if (marker != null)
             {
-                if (string.IsNullOrWhiteSpace(context.AxisUid4)) context.AxisUid4 = StationingPlugin.AxisStorage.NormalizeAxisUid(marker.AxisUid);
-                if (string.IsNullOrWhiteSpace(context.AxisKind2)) context.AxisKind2 = marker.AxisKind ?? "";
-                if (string.IsNullOrWhiteSpace(context.AxisName4)) context.AxisName4 = marker.AxisName ?? "";
-                if (string.IsNullOrWhiteSpace(context.AxisHandle3)) context.AxisHandle3 = marker.AxisHandle ?? "";
-                if (string.IsNullOrWhiteSpace(context.PicketText3)) context.PicketText3 = marker.PicketText ?? "";
-                if (string.IsNullOrWhiteSpace(context.PicketNote2)) context.PicketNote2 = marker.PicketNote ?? "";
-                if (string.IsNullOrWhiteSpace(context.Note3)) context.Note3 = marker.Note ?? "";
+                if (string.IsNullOrWhiteSpace(context.AxisUid)) context.AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(marker.AxisUid);
+                if (string.IsNullOrWhiteSpace(context.AxisKind)) context.AxisKind = marker.AxisKind ?? "";
+                if (string.IsNullOrWhiteSpace(context.AxisName)) context.AxisName = marker.AxisName ?? "";
+                if (string.IsNullOrWhiteSpace(context.AxisHandle)) context.AxisHandle = marker.AxisHandle ?? "";
+                if (string.IsNullOrWhiteSpace(context.PicketText)) context.PicketText = marker.PicketText ?? "";
+                if (string.IsNullOrWhiteSpace(context.PicketNote)) context.PicketNote = marker.PicketNote ?? "";
+                if (string.IsNullOrWhiteSpace(context.Note)) context.Note = marker.Note ?? "";
             }
 
             // A missing picket becomes the fixed text "ось не задана". The export uses the same
             // text, so both paths show it the same way.
-            if (string.IsNullOrWhiteSpace(context.PicketText3))
+            if (string.IsNullOrWhiteSpace(context.PicketText))
             {
-                context.PicketText3 = "ось не задана";
+                context.PicketText = "ось не задана";
             }
             return context;
         }
@@ -110,18 +110,18 @@ namespace AutocadPlugin.Services.Cad
 
             return new CompositeLayout
             {
-                Kind2 = marker.PublicCode ?? "",
-                KindCode = marker.BlockCode ?? "",
-                Label = blockHandle ?? "",
-                OwnerHandle2 = string.IsNullOrWhiteSpace(ownerHandle) ? (marker.OwnerHandle ?? "") : ownerHandle,
-                AxisUid2 = StationingPlugin.AxisStorage.NormalizeAxisUid(marker.AxisUid),
-                AxisName2 = marker.AxisKind ?? "",
-                Direction = marker.AxisName ?? "",
-                AxisHandle2 = marker.AxisHandle ?? "",
-                Stationing = "",
-                PicketText2 = marker.PicketText ?? "",
-                Side = marker.PicketNote ?? "",
-                SideNote = marker.Note ?? ""
+                PublicCode = marker.PublicCode ?? "",
+                BlockCode = marker.BlockCode ?? "",
+                BlockHandle = blockHandle ?? "",
+                LeaderHandle = string.IsNullOrWhiteSpace(ownerHandle) ? (marker.OwnerHandle ?? "") : ownerHandle,
+                AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(marker.AxisUid),
+                AxisKind = marker.AxisKind ?? "",
+                AxisName = marker.AxisName ?? "",
+                AxisHandle = marker.AxisHandle ?? "",
+                SideCode = "",
+                PicketText = marker.PicketText ?? "",
+                PicketNote = marker.PicketNote ?? "",
+                Note = marker.Note ?? ""
             };
         }
 
@@ -138,17 +138,17 @@ namespace AutocadPlugin.Services.Cad
 
             return new CompositeMarker
             {
-                PublicCode = layout.Kind2 ?? "",
-                BlockCode = layout.KindCode ?? "",
+                PublicCode = layout.PublicCode ?? "",
+                BlockCode = layout.BlockCode ?? "",
                 Kind = kind ?? "",
                 OwnerHandle = ownerHandle ?? "",
-                AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid2),
-                AxisKind = layout.AxisName2 ?? "",
-                AxisName = layout.Direction ?? "",
-                AxisHandle = layout.AxisHandle2 ?? "",
-                Note = layout.SideNote ?? "",
-                PicketText = layout.PicketText2 ?? "",
-                PicketNote = layout.Side ?? ""
+                AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid),
+                AxisKind = layout.AxisKind ?? "",
+                AxisName = layout.AxisName ?? "",
+                AxisHandle = layout.AxisHandle ?? "",
+                Note = layout.Note ?? "",
+                PicketText = layout.PicketText ?? "",
+                PicketNote = layout.PicketNote ?? ""
             };
         }
 
@@ -163,14 +163,14 @@ namespace AutocadPlugin.Services.Cad
             string blockHandle = block != null ? block.Handle.ToString() : "";
             string leaderHandle = leader != null ? leader.Handle.ToString() : "";
             CompositeLayout layout = BuildPlacementData(publicCode, blockCode, blockHandle, leaderHandle, axis);
-            // Creator, creation time and comment are taken from the block's record first, then
-            // from the leader's, so a re-store keeps them instead of blanking them.
+            // The label, picket and picket-note handles are taken from the block's record first,
+            // then from the leader's, so a re-store keeps them instead of blanking them.
             CompositeLayout existing = FindPlacement(block, leader);
             if (existing != null)
             {
-                layout.Creator = existing.Creator ?? "";
-                layout.CreatedAt = existing.CreatedAt ?? "";
-                layout.Comment = existing.Comment ?? "";
+                layout.LabelHandle = existing.LabelHandle ?? "";
+                layout.PicketHandle = existing.PicketHandle ?? "";
+                layout.PicketNoteHandle = existing.PicketNoteHandle ?? "";
             }
 
             // Block and leader each get a marker pointing at the other's handle and an identical
@@ -247,27 +247,27 @@ namespace AutocadPlugin.Services.Cad
 
             layout = new CompositeLayout
             {
-                Kind2 = GetTypedValueString(values, index++),
-                KindCode = GetTypedValueString(values, index++),
-                Label = GetTypedValueString(values, index++),
-                OwnerHandle2 = GetTypedValueString(values, index++),
-                AxisUid2 = StationingPlugin.AxisStorage.NormalizeAxisUid(GetTypedValueString(values, index++)),
-                AxisName2 = GetTypedValueString(values, index++),
-                Direction = GetTypedValueString(values, index++),
-                AxisHandle2 = GetTypedValueString(values, index++),
-                Stationing = GetTypedValueString(values, index++),
-                PicketText2 = GetTypedValueString(values, index++),
-                Side = GetTypedValueString(values, index++),
-                SideNote = GetTypedValueString(values, index++)
+                PublicCode = GetTypedValueString(values, index++),
+                BlockCode = GetTypedValueString(values, index++),
+                BlockHandle = GetTypedValueString(values, index++),
+                LeaderHandle = GetTypedValueString(values, index++),
+                AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(GetTypedValueString(values, index++)),
+                AxisKind = GetTypedValueString(values, index++),
+                AxisName = GetTypedValueString(values, index++),
+                AxisHandle = GetTypedValueString(values, index++),
+                SideCode = GetTypedValueString(values, index++),
+                PicketText = GetTypedValueString(values, index++),
+                PicketNote = GetTypedValueString(values, index++),
+                Note = GetTypedValueString(values, index++)
             };
             if (isCurrent && values.Length >= index + 3)
             {
-                layout.Creator = GetTypedValueString(values, index++);
-                layout.CreatedAt = GetTypedValueString(values, index++);
-                layout.Comment = GetTypedValueString(values, index++);
+                layout.LabelHandle = GetTypedValueString(values, index++);
+                layout.PicketHandle = GetTypedValueString(values, index++);
+                layout.PicketNoteHandle = GetTypedValueString(values, index++);
             }
             // A record with an empty public code counts as not found, even though it parsed.
-            return !string.IsNullOrWhiteSpace(layout.Kind2);
+            return !string.IsNullOrWhiteSpace(layout.PublicCode);
         }
 
         private static void WritePlacement(Transaction tr, Entity entity, CompositeLayout layout)
@@ -290,21 +290,21 @@ namespace AutocadPlugin.Services.Cad
                 // stop at 13 values still work.
                 ResultBuffer data = new ResultBuffer(
                     new TypedValue((int)DxfCode.Text, CurrentFormatVersion),
-                    new TypedValue((int)DxfCode.Text, layout.Kind2 ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.KindCode ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.Label ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.OwnerHandle2 ?? ""),
-                    new TypedValue((int)DxfCode.Text, StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid2)),
-                    new TypedValue((int)DxfCode.Text, layout.AxisName2 ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.Direction ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.AxisHandle2 ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.Stationing ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.PicketText2 ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.Side ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.SideNote ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.Creator ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.CreatedAt ?? ""),
-                    new TypedValue((int)DxfCode.Text, layout.Comment ?? ""));
+                    new TypedValue((int)DxfCode.Text, layout.PublicCode ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.BlockCode ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.BlockHandle ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.LeaderHandle ?? ""),
+                    new TypedValue((int)DxfCode.Text, StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid)),
+                    new TypedValue((int)DxfCode.Text, layout.AxisKind ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.AxisName ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.AxisHandle ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.SideCode ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.PicketText ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.PicketNote ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.Note ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.LabelHandle ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.PicketHandle ?? ""),
+                    new TypedValue((int)DxfCode.Text, layout.PicketNoteHandle ?? ""));
 
                 // An existing record is overwritten in place, so an entity never holds more than
                 // one placement record under AppDataKey.
@@ -340,16 +340,16 @@ namespace AutocadPlugin.Services.Cad
                 layout = BuildPlacementData(publicCode, blockCode, block.Handle.ToString(), leader.Handle.ToString(), axis);
             }
 
-            layout.Kind2 = !string.IsNullOrWhiteSpace(layout.Kind2) ? layout.Kind2 : (publicCode ?? "");
-            layout.KindCode = !string.IsNullOrWhiteSpace(layout.KindCode) ? layout.KindCode : (blockCode ?? "");
-            layout.Label = block.Handle.ToString();
-            layout.OwnerHandle2 = leader.Handle.ToString();
-            // In this path the three trailing slots hold the handles of the label, picket and
-            // picket-note objects. An id that is null, invalid or erased is stored as an empty
+            layout.PublicCode = !string.IsNullOrWhiteSpace(layout.PublicCode) ? layout.PublicCode : (publicCode ?? "");
+            layout.BlockCode = !string.IsNullOrWhiteSpace(layout.BlockCode) ? layout.BlockCode : (blockCode ?? "");
+            layout.BlockHandle = block.Handle.ToString();
+            layout.LeaderHandle = leader.Handle.ToString();
+            // The three trailing slots hold the handles of the label, picket and picket-note
+            // objects. An id that is null, invalid or erased is stored as an empty
             // string.
-            layout.Creator = GetHandleText(labelId);
-            layout.CreatedAt = GetHandleText(picketId);
-            layout.Comment = GetHandleText(picketNoteId);
+            layout.LabelHandle = GetHandleText(labelId);
+            layout.PicketHandle = GetHandleText(picketId);
+            layout.PicketNoteHandle = GetHandleText(picketNoteId);
             WritePlacement(tr, block, layout);
             WritePlacement(tr, leader, layout);
         }
@@ -401,7 +401,7 @@ namespace AutocadPlugin.Services.Cad
                         BlockReference block = tr.GetObject(id, OpenMode.ForRead, false) as BlockReference;
                         CompositeLayout layout;
                         SignDefinition rule;
-                        if (block == null || block.IsErased || !TryReadPlacement(block, out layout) || layout == null || !TryGetRule(layout.Kind2, out rule) || rule == null)
+                        if (block == null || block.IsErased || !TryReadPlacement(block, out layout) || layout == null || !TryGetRule(layout.PublicCode, out rule) || rule == null)
                         {
                             continue;
                         }
@@ -416,7 +416,7 @@ namespace AutocadPlugin.Services.Cad
 
                         // Any side value other than "L" (case-insensitive), including an empty or
                         // invalid one, is exported as Right.
-                        string side = IsValidSide(layout.Stationing) ? layout.Stationing : GetSideCode(rule, layout.KindCode);
+                        string side = IsValidSide(layout.SideCode) ? layout.SideCode : GetSideCode(rule, layout.BlockCode);
                         rows.Add(new SignRowDto
                         {
                             IsMaster = true,
@@ -424,21 +424,21 @@ namespace AutocadPlugin.Services.Cad
                             PostGroupId = "APP|" + block.Handle.ToString(),
                             Code = code,
                             Size = "",
-                            ShieldSize = rule.Kind3 ?? "",
+                            ShieldSize = rule.Title ?? "",
                             Side = string.Equals(side, "L", StringComparison.OrdinalIgnoreCase) ? SignSide.Left : SignSide.Right,
                             PostType = "",
                             PostCount = 0,
                             FoundationType = "",
                             OtherSupport = "",
-                            PicketText = string.IsNullOrWhiteSpace(layout.PicketText2) ? "ось не задана" : layout.PicketText2,
-                            PicketNote = layout.Side ?? "",
-                            Note = layout.SideNote ?? "",
-                            AxisHandle = layout.AxisHandle2 ?? "",
-                            AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid2),
-                            AxisKind = layout.AxisName2 ?? "",
+                            PicketText = string.IsNullOrWhiteSpace(layout.PicketText) ? "ось не задана" : layout.PicketText,
+                            PicketNote = layout.PicketNote ?? "",
+                            Note = layout.Note ?? "",
+                            AxisHandle = layout.AxisHandle ?? "",
+                            AxisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid),
+                            AxisKind = layout.AxisKind ?? "",
                             RoadName = ResolveRoadName(database, tr, layout),
                             WithoutSchedule = false,
-                            PicketValue = ParseChainageMeters(layout.PicketText2)
+                            PicketValue = ParseChainageMeters(layout.PicketText)
                         });
                     }
                     // The transaction only reads. Commit simply closes it without an abort.
@@ -459,7 +459,7 @@ namespace AutocadPlugin.Services.Cad
             }
 
             ObjectId axisId = ObjectId.Null;
-            string axisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid2);
+            string axisUid = StationingPlugin.AxisStorage.NormalizeAxisUid(layout.AxisUid);
             if (!string.IsNullOrWhiteSpace(axisUid))
             {
                 axisId = StationingPlugin.AxisStorage.TryGetAxisIdByUid(database, tr, axisUid);
@@ -467,13 +467,13 @@ namespace AutocadPlugin.Services.Cad
 
             // The axis is looked up by UID first. The stored hex handle is the fallback for when
             // the UID is empty or does not resolve.
-            if (axisId.IsNull && !string.IsNullOrWhiteSpace(layout.AxisHandle2))
+            if (axisId.IsNull && !string.IsNullOrWhiteSpace(layout.AxisHandle))
             {
                 try
                 {
                     // Handles are stored as hex text, so "1A3" becomes 419. Text that is not hex
                     // falls through to the catch and gives no axis.
-                    long handleValue = Convert.ToInt64(layout.AxisHandle2, 16);
+                    long handleValue = Convert.ToInt64(layout.AxisHandle, 16);
                     axisId = database.GetObjectId(false, new Handle(handleValue), 0);
                 }
                 catch
@@ -687,7 +687,7 @@ namespace AutocadPlugin.Services.Cad
             double height = 20d * ProjectSettingsService.NormalizeSignScale(block.ScaleFactors.Y);
             if (!scaleToUnits)
             {
-                return SignLabelService.C(height);
+                return SignLabelService.ResolveTextHeight(height);
             }
             return ScaleForUnits(database, height);
         }

@@ -98,7 +98,7 @@ namespace AutocadPlugin.Services.Cad
         }
 
         /// <summary>A usable text height: the given one, or the default for none.</summary>
-        public static double C(double height)
+        public static double ResolveTextHeight(double height)
         {
             return height > Eps ? height : ProjectSettingsService.DefaultSignTextHeight;
         }
@@ -142,7 +142,7 @@ namespace AutocadPlugin.Services.Cad
             if (label == null) return;
             if (!isNew && !updateExistingTextHeights) return;
             if (!isNew && preserveManualTextHeights && oldHeight > Eps && Math.Abs(label.Height - oldHeight) > Eps) return;
-            label.Height = C(height);
+            label.Height = ResolveTextHeight(height);
         }
 
         /// <summary>

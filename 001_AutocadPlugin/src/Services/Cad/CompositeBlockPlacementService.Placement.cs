@@ -44,13 +44,13 @@ namespace AutocadPlugin.Services.Cad
                 return new AxisContext
                 {
                     SideCode = form.SideCode,
-                    PicketText3 = string.IsNullOrWhiteSpace(form.PicketText) ? "ось не задана" : form.PicketText,
-                    PicketNote2 = form.PicketNote,
-                    Note3 = form.Note,
-                    AxisUid4 = chosen != null ? chosen.Uid : "",
-                    AxisKind2 = chosen != null ? chosen.Kind : "",
-                    AxisName4 = chosen != null ? chosen.Name : "",
-                    AxisHandle3 = chosen != null ? chosen.Handle : ""
+                    PicketText = string.IsNullOrWhiteSpace(form.PicketText) ? "ось не задана" : form.PicketText,
+                    PicketNote = form.PicketNote,
+                    Note = form.Note,
+                    AxisUid = chosen != null ? chosen.Uid : "",
+                    AxisKind = chosen != null ? chosen.Kind : "",
+                    AxisName = chosen != null ? chosen.Name : "",
+                    AxisHandle = chosen != null ? chosen.Handle : ""
                 };
             }
         }
@@ -216,39 +216,38 @@ namespace AutocadPlugin.Services.Cad
                 return data;
 
             int dirSign = axisInfo.DirSign == -1 ? -1 : 1;
-            var ap = new Point2d(attachPoint.X, attachPoint.Y);
-            double s;
+            var attachPoint2d = new Point2d(attachPoint.X, attachPoint.Y);
+            double station;
             string side;
             string error;
-            if (!StationingCalculator.ComputeOne(axisPolyline, ap, dirSign, out s, out side, out error))
+            if (!StationingCalculator.ComputeOne(axisPolyline, attachPoint2d, dirSign, out station, out side, out error))
                 return data;
 
-            string detectedSide = side;
-            detectedSide = ResolveSide(axisPolyline, axisInfo, tailPoint, side);
+            string detectedSide = ResolveSide(axisPolyline, axisInfo, tailPoint, side);
             string suffix = axisInfo.IsAdditional
                 ? AxisStorage.NormalizeAxisLetter(axisInfo.Letter)
                 : "";
             double len = axisPolyline.Length;
-            double sFormatted = s;
+            double sFormatted = station;
             string note = "";
-            if (s < 0.0)
+            if (station < 0.0)
             {
                 sFormatted = 0.0;
                 int n = axisPolyline.NumberOfVertices;
                 Point2d endpoint = (dirSign == 1)
                     ? axisPolyline.GetPoint2dAt(0)
                     : axisPolyline.GetPoint2dAt(n - 1);
-                note = FormatOffsetNote(Math.Round(ap.GetDistanceTo(endpoint), 1),
+                note = FormatOffsetNote(Math.Round(attachPoint2d.GetDistanceTo(endpoint), 1),
                     StationingPlugin.StationFormat.FormatOne(sFormatted, suffix, 1));
             }
-            else if (s > len)
+            else if (station > len)
             {
                 sFormatted = len;
                 int n = axisPolyline.NumberOfVertices;
                 Point2d endpoint = (dirSign == 1)
                     ? axisPolyline.GetPoint2dAt(n - 1)
                     : axisPolyline.GetPoint2dAt(0);
-                note = FormatOffsetNote(Math.Round(ap.GetDistanceTo(endpoint), 1),
+                note = FormatOffsetNote(Math.Round(attachPoint2d.GetDistanceTo(endpoint), 1),
                     StationingPlugin.StationFormat.FormatOne(sFormatted, suffix, 1));
             }
 
@@ -312,9 +311,7 @@ namespace AutocadPlugin.Services.Cad
             string suffix = mainInfo.IsAdditional
                 ? AxisStorage.NormalizeAxisLetter(mainInfo.Letter)
                 : "";
-            string totalSide = detectedSide;
-
-            data.SideCode = IsValidSide(totalSide) ? totalSide : "R";
+            data.SideCode = IsValidSide(detectedSide) ? detectedSide : "R";
             data.PicketText = StationingPlugin.StationFormat.FormatOne(totalS, suffix, 1);
             data.PicketNote = FormatDistanceFromAxis(distanceMeters);
             return data;
@@ -520,8 +517,8 @@ namespace AutocadPlugin.Services.Cad
             Matrix3d ucs = editor.CurrentUserCoordinateSystem;
             Point3d attachPoint = startPrompt.Value.TransformBy(ucs);
 
-            string flightSide = "R";
-            string blockName = SelectSideText(description, flightSide);
+            string side = "R";
+            string blockName = SelectSideBlockName(description, side);
             string blockPath = Path.Combine(BlockService.GetBlocksDirectory(), blockName + ".dwg");
             if (!File.Exists(blockPath))
             {
@@ -539,23 +536,23 @@ namespace AutocadPlugin.Services.Cad
 
             Point3d basePoint = endPrompt.Value.TransformBy(ucs);
 
-            Vector3d flightVector = basePoint - attachPoint;
-            if (flightVector.Length <= Tolerance.Global.EqualPoint)
+            Vector3d leaderVector = basePoint - attachPoint;
+            if (leaderVector.Length <= Tolerance.Global.EqualPoint)
             {
                 error = "Выноска слишком короткая.";
                 return true;
             }
 
-            string layerName = string.IsNullOrWhiteSpace(description.AxisName3) ? SignsCategory : description.AxisName3;
+            string layerName = string.IsNullOrWhiteSpace(description.Layer) ? DefaultLayer : description.Layer;
 
             AxisContext parameters = ShowPlacementDialog(
                 db, attachPoint, basePoint, "", "");
             if (parameters == null)
                 return true;
 
-            flightSide = IsValidSide(parameters.SideCode) ? parameters.SideCode : "R";
-            blockName = SelectSideText(description, flightSide);
-            double blockRotation = GetDirectionAngle(description, flightSide, flightVector);
+            side = IsValidSide(parameters.SideCode) ? parameters.SideCode : "R";
+            blockName = SelectSideBlockName(description, side);
+            double blockRotation = GetDirectionAngle(description, side, leaderVector);
             blockPath = Path.Combine(BlockService.GetBlocksDirectory(), blockName + ".dwg");
             if (!File.Exists(blockPath))
             {
@@ -599,7 +596,7 @@ namespace AutocadPlugin.Services.Cad
                     guideline.AddVertexAt(1, new Point2d(basePoint.X, basePoint.Y), 0, 0, 0);
                     space.AppendEntity(guideline);
                     tr.AddNewlyCreatedDBObject(guideline, true);
-                    WriteCompositeAxisMetadata(tr, guideline, description.Code, blockName, "LEADER", "", null);
+                    WriteCompositeAxisMetadata(tr, guideline, description.Code, blockName, LeaderOwnerKind, "", null);
 
                     ProjectSettings settings = ProjectSettingsService.Load(db, tr);
                     double blockScale = ProjectSettingsService.NormalizeSignScale(settings.SignScale);
@@ -629,14 +626,14 @@ namespace AutocadPlugin.Services.Cad
                         textHeight,
                         false);
 
-                    SignTrafficMarkerService.ApplyFaceFlowByUid(tr, db, blockRef.ObjectId, guideline.ObjectId, parameters.AxisUid4);
+                    SignTrafficMarkerService.ApplyFaceFlowByUid(tr, db, blockRef.ObjectId, guideline.ObjectId, parameters.AxisUid);
 
                     tr.Commit();
                 }
 
                 doc.Editor.Regen();
-                TelemetryService.Track("Поставлен блок " + description.Kind3);
-                doc.Editor.WriteMessage("\n[RS] Составной блок '" + description.Kind3 + "' добавлен.");
+                TelemetryService.Track("Поставлен блок " + description.Title);
+                doc.Editor.WriteMessage("\n[RS] Составной блок '" + description.Title + "' добавлен.");
                 return true;
             }
             catch (Exception ex)
@@ -680,12 +677,12 @@ namespace AutocadPlugin.Services.Cad
             description = new SignDefinition
             {
                 Code = key,
-                Label = ((string)block["displayCode"] ?? key).Trim(),
-                Kind3 = ((string)block["title"] ?? key).Trim(),
-                Note2 = ((string)block["block"] ?? key).Trim(),
-                AxisUid3 = ((string)block["blockLeft"] ?? "").Trim(),
-                Picket = ((string)block["blockRight"] ?? "").Trim(),
-                AxisName3 = ((string)block["layer"] ?? SignsCategory).Trim()
+                DisplayCode = ((string)block["displayCode"] ?? key).Trim(),
+                Title = ((string)block["title"] ?? key).Trim(),
+                BlockName = ((string)block["block"] ?? key).Trim(),
+                LeftBlockName = ((string)block["blockLeft"] ?? "").Trim(),
+                RightBlockName = ((string)block["blockRight"] ?? "").Trim(),
+                Layer = ((string)block["layer"] ?? DefaultLayer).Trim()
             };
             return true;
         }
@@ -722,12 +719,12 @@ namespace AutocadPlugin.Services.Cad
                     description = new SignDefinition
                     {
                         Code = code,
-                        Label = ((string)block["displayCode"] ?? code).Trim(),
-                        Kind3 = ((string)block["title"] ?? code).Trim(),
-                        Note2 = mainName,
-                        AxisUid3 = leftName,
-                        Picket = rightName,
-                        AxisName3 = ((string)block["layer"] ?? SignsCategory).Trim()
+                        DisplayCode = ((string)block["displayCode"] ?? code).Trim(),
+                        Title = ((string)block["title"] ?? code).Trim(),
+                        BlockName = mainName,
+                        LeftBlockName = leftName,
+                        RightBlockName = rightName,
+                        Layer = ((string)block["layer"] ?? DefaultLayer).Trim()
                     };
                     return true;
                 }

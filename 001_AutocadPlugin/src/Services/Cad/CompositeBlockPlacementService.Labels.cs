@@ -15,22 +15,21 @@ namespace AutocadPlugin.Services.Cad
             {
                 return;
             }
-            var _ = Math.Max(1e-6, SignLabelService.GetSignTextHeight(Math.Max(3.0, 8.0 * sizeCoeff)));
             foreach (ObjectId id in space)
             {
                 if (id.IsNull || !id.IsValid || id.IsErased || id == keepObjectId)
                 {
                     continue;
                 }
-                var t = tr.GetObject(id, OpenMode.ForRead, false) as DBText;
-                if (t == null || t.IsErased)
+                var text = tr.GetObject(id, OpenMode.ForRead, false) as DBText;
+                if (text == null || text.IsErased)
                 {
                     continue;
                 }
                 CompositeMarker marker;
                 // Only texts carrying a composite marker are candidates; ordinary DBText in the
                 // space is never touched.
-                if (!TryReadCompositeMarker(t, out marker) || marker == null)
+                if (!TryReadCompositeMarker(text, out marker) || marker == null)
                 {
                     continue;
                 }
@@ -48,13 +47,13 @@ namespace AutocadPlugin.Services.Cad
                 // still processed.
                 try
                 {
-                    if (!t.IsWriteEnabled)
+                    if (!text.IsWriteEnabled)
                     {
-                        t.UpgradeOpen();
+                        text.UpgradeOpen();
                     }
-                    if (!t.IsErased)
+                    if (!text.IsErased)
                     {
-                        t.Erase();
+                        text.Erase();
                     }
                 }
                 catch
@@ -127,7 +126,7 @@ namespace AutocadPlugin.Services.Cad
 
             // The actual text height is used for positioning, falling back to the requested height
             // when the text reports none.
-            double textHeight = label.Height > 1e-6 ? label.Height : height;
+            double textHeight = label.Height > GeometryTolerance ? label.Height : height;
             Point3d placementPos = GetSignLabelPositionWcs(
                 db, signRef, sizeCoeff, textHeight);
             double placementRot = NormalizeAngle(signRef.Rotation);
@@ -174,8 +173,8 @@ namespace AutocadPlugin.Services.Cad
             WriteCompositeMarker(tr, label, sign.Code, blockName, LabelKind,
                 signRef.Handle.ToString(), axisContext);
 
-            string picketText = axisContext == null ? "" : axisContext.PicketText3 ?? "";
-            string picketNote = axisContext == null ? "" : axisContext.PicketNote2 ?? "";
+            string picketText = axisContext == null ? "" : axisContext.PicketText ?? "";
+            string picketNote = axisContext == null ? "" : axisContext.PicketNote ?? "";
 
             // The chainage label is shown only when there is no distance note. With a note
             // present, an empty text is passed, which erases any old picket label and yields
@@ -206,9 +205,9 @@ namespace AutocadPlugin.Services.Cad
             // With no readable layout, all three ids stay ObjectId.Null.
             if (tr == null || db == null || blockRef == null || !TryReadPlacement(blockRef, out layout) || layout == null)
                 return false;
-            labelId = GetObjectIdByHandle(tr, db, layout.Creator, typeof(DBText));
-            picketId = GetObjectIdByHandle(tr, db, layout.CreatedAt, typeof(DBText));
-            noteId = GetObjectIdByHandle(tr, db, layout.Comment, typeof(DBText));
+            labelId = GetObjectIdByHandle(tr, db, layout.LabelHandle, typeof(DBText));
+            picketId = GetObjectIdByHandle(tr, db, layout.PicketHandle, typeof(DBText));
+            noteId = GetObjectIdByHandle(tr, db, layout.PicketNoteHandle, typeof(DBText));
             return !labelId.IsNull;
         }
 
@@ -278,9 +277,9 @@ namespace AutocadPlugin.Services.Cad
             // only if they are DBText.
             CompositeLayout layout = FindPlacement(blockRef, axis);
             if (layout == null) return;
-            EraseTextByHandle(tr, db, layout.Creator);
-            EraseTextByHandle(tr, db, layout.CreatedAt);
-            EraseTextByHandle(tr, db, layout.Comment);
+            EraseTextByHandle(tr, db, layout.LabelHandle);
+            EraseTextByHandle(tr, db, layout.PicketHandle);
+            EraseTextByHandle(tr, db, layout.PicketNoteHandle);
         }
 
         private static void EraseTextByHandle(Transaction tr, Database db, string handleStr)
@@ -288,16 +287,16 @@ namespace AutocadPlugin.Services.Cad
             if (tr == null || db == null || string.IsNullOrWhiteSpace(handleStr)) return;
             try
             {
-                long v;
+                long handleValue;
                 // Handles are stored as hex strings. Unparsable text is ignored, and an invalid or
                 // non-text handle lands in the catch.
                 if (!long.TryParse(handleStr,
                         System.Globalization.NumberStyles.HexNumber,
-                        System.Globalization.CultureInfo.InvariantCulture, out v))
+                        System.Globalization.CultureInfo.InvariantCulture, out handleValue))
                     return;
-                var id = db.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(v), 0);
-                if (tr.GetObject(id, OpenMode.ForWrite, false) is DBText t && !t.IsErased)
-                    t.Erase();
+                var id = db.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(handleValue), 0);
+                if (tr.GetObject(id, OpenMode.ForWrite, false) is DBText text && !text.IsErased)
+                    text.Erase();
             }
             catch { }
         }
@@ -365,13 +364,13 @@ namespace AutocadPlugin.Services.Cad
             }
 
             bool hasLabel = !labelId.IsNull && labelId.IsValid && !labelId.IsErased;
-            var label = GetOrCreateLabelText(tr, db, space, labelId, axis != null ? axis.Layer : SignsCategory);
+            var label = GetOrCreateLabelText(tr, db, space, labelId, axis != null ? axis.Layer : DefaultLayer);
             double oldHeight = ApplyCompositeLabelHeight(tr, db, label, height, sizeCoeff);
             label.TextString = text;
             SignLabelService.AssignToLabelsStyle(tr, db, label);
             SignLabelService.EnsureTextStyleRecord(label, height, oldHeight, !hasLabel, true, true);
 
-            double textHeight = label.Height > 1e-6 ? label.Height : height;
+            double textHeight = label.Height > GeometryTolerance ? label.Height : height;
             // The position is recomputed with the real text height, since the first call used the
             // requested height only to search for reusable labels.
             placementPos = GetPolylineLabelPositionWcs(db, axis, sizeCoeff, textHeight, isNote, out placementRot);
@@ -459,7 +458,7 @@ namespace AutocadPlugin.Services.Cad
 
             double rotation;
             Point3d position = GetPolylineLabelPositionWcs(db, axis, sizeCoeff, height, isNote, out rotation);
-            label.Height = SignLabelService.C(height);
+            label.Height = SignLabelService.ResolveTextHeight(height);
             ApplyTextPlacement(db, label, position, rotation);
             CaptureCompositeLabelTextPosition(
                 tr, label, position, rotation, axis.GetPoint3dAt(0),
@@ -540,9 +539,9 @@ namespace AutocadPlugin.Services.Cad
                 string blockHandle = br.Handle.ToString();
                 // Layout handles that no longer resolve to DBText are skipped, and each text is
                 // handled at most once per space.
-                changed += ApplyVisibilityToText(tr, db, layout.Creator, LabelKind, blockHandle, layout.Kind2, layout.KindCode, settings, handled);
-                changed += ApplyVisibilityToText(tr, db, layout.CreatedAt, PicketKind, layout.OwnerHandle2, layout.PicketText2, "", settings, handled);
-                changed += ApplyVisibilityToText(tr, db, layout.Comment, PicketNoteKind, layout.OwnerHandle2, layout.Side, "", settings, handled);
+                changed += ApplyVisibilityToText(tr, db, layout.LabelHandle, LabelKind, blockHandle, layout.PublicCode, layout.BlockCode, settings, handled);
+                changed += ApplyVisibilityToText(tr, db, layout.PicketHandle, PicketKind, layout.LeaderHandle, layout.PicketText, "", settings, handled);
+                changed += ApplyVisibilityToText(tr, db, layout.PicketNoteHandle, PicketNoteKind, layout.LeaderHandle, layout.PicketNote, "", settings, handled);
             }
             return changed;
         }
@@ -553,8 +552,8 @@ namespace AutocadPlugin.Services.Cad
             string handle,
             string kind,
             string ownerHandle,
-            string code,
-            string label,
+            string publicCode,
+            string blockCode,
             ProjectSettings settings,
             HashSet<ObjectId> handled)
         {
@@ -577,7 +576,7 @@ namespace AutocadPlugin.Services.Cad
             // marker-based scans find them.
             if (!TryReadCompositeMarker(text, out marker) || marker == null)
             {
-                WriteCompositeMarker(tr, text, code, label, kind, ownerHandle, null);
+                WriteCompositeMarker(tr, text, publicCode, blockCode, kind, ownerHandle, null);
             }
 
             bool visible = IsLabelVisible(settings, kind, text.TextString);

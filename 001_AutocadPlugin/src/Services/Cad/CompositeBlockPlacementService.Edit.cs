@@ -48,7 +48,7 @@ namespace AutocadPlugin.Services.Cad
         /// The sign rotation follows only the leader's first segment as an axis; the definition and
         /// placement side do not change the angle here.
         /// </summary>
-        private static double GetDirectionAngle(SignDefinition p, string placement, Vector3d faceAxis)
+        private static double GetDirectionAngle(SignDefinition definition, string placement, Vector3d faceAxis)
         {
             // A zero-length segment has no direction, so the sign stays unrotated rather than
             // taking Atan2(0,0).
@@ -101,12 +101,12 @@ namespace AutocadPlugin.Services.Cad
                         marker = new CompositeMarker();
                         marker.PublicCode = legacyRule.Code;
                         marker.BlockCode = legacyBlockCode;
-                        marker.Kind = "BLOCK";
+                        marker.Kind = BlockOwnerKind;
                         marker.OwnerHandle = "";
                     }
                     else
                     {
-                        marker = ToCompositeMarker(legacyLayout, "BLOCK", legacyLayout.OwnerHandle2 ?? "");
+                        marker = ToCompositeMarker(legacyLayout, BlockOwnerKind, legacyLayout.LeaderHandle ?? "");
                     }
                     return true;
                 }
@@ -116,7 +116,7 @@ namespace AutocadPlugin.Services.Cad
 
             // Picking the block itself needs no lookup, but the pick must really be a block
             // reference.
-            if (string.Equals(marker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(marker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase))
             {
                 root = picked as BlockReference;
                 return root != null;
@@ -127,7 +127,7 @@ namespace AutocadPlugin.Services.Cad
             {
                 ownerHandle = marker.OwnerHandle ?? "";
             }
-            else if (string.Equals(marker.Kind, "LEADER", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(marker.Kind, LeaderOwnerKind, StringComparison.OrdinalIgnoreCase))
             {
                 ownerHandle = marker.OwnerHandle ?? "";
                 // A leader marker without an owner is resolved through the block whose marker
@@ -163,36 +163,36 @@ namespace AutocadPlugin.Services.Cad
 
             foreach (ObjectId id in ms)
             {
-                Entity na = null;
-                try { na = tr.GetObject(id, OpenMode.ForRead, false) as Entity; }
+                Entity entity = null;
+                try { entity = tr.GetObject(id, OpenMode.ForRead, false) as Entity; }
                 catch { }
-                if (na == null)
+                if (entity == null)
                     continue;
-                if (!string.Equals(na.Handle.ToString(), leaderHandle, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(entity.Handle.ToString(), leaderHandle, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                CompositeMarker nm;
-                if (TryReadCompositeMarker(na, out nm) && nm != null
-                    && string.Equals(nm.Kind, "LEADER", StringComparison.OrdinalIgnoreCase)
-                    && !string.IsNullOrWhiteSpace(nm.OwnerHandle))
+                CompositeMarker leaderMarker;
+                if (TryReadCompositeMarker(entity, out leaderMarker) && leaderMarker != null
+                    && string.Equals(leaderMarker.Kind, LeaderOwnerKind, StringComparison.OrdinalIgnoreCase)
+                    && !string.IsNullOrWhiteSpace(leaderMarker.OwnerHandle))
                 {
-                    return nm.OwnerHandle;
+                    return leaderMarker.OwnerHandle;
                 }
             }
 
             // The second pass covers leaders without an owner in their marker, where the link is
             // kept only on the block side.
-            foreach (ObjectId id2 in ms)
+            foreach (ObjectId blockId in ms)
             {
-                BlockReference br = tr.GetObject(id2, OpenMode.ForRead, false) as BlockReference;
+                BlockReference br = tr.GetObject(blockId, OpenMode.ForRead, false) as BlockReference;
                 if (br == null)
                     continue;
 
-                CompositeMarker bm;
-                if (!TryReadCompositeMarker(br, out bm) || bm == null || !string.Equals(bm.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase))
+                CompositeMarker blockMarker;
+                if (!TryReadCompositeMarker(br, out blockMarker) || blockMarker == null || !string.Equals(blockMarker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                if (string.Equals(bm.OwnerHandle ?? "", leaderHandle, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(blockMarker.OwnerHandle ?? "", leaderHandle, StringComparison.OrdinalIgnoreCase))
                     return br.Handle.ToString();
             }
 
@@ -220,11 +220,11 @@ namespace AutocadPlugin.Services.Cad
                 if (!string.Equals(br.Handle.ToString(), handleText, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                CompositeMarker bm;
-                if (TryReadCompositeMarker(br, out bm) && bm != null && string.Equals(bm.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase))
+                CompositeMarker blockMarker;
+                if (TryReadCompositeMarker(br, out blockMarker) && blockMarker != null && string.Equals(blockMarker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase))
                 {
                     root = br;
-                    marker = bm;
+                    marker = blockMarker;
                     return true;
                 }
 
@@ -232,7 +232,7 @@ namespace AutocadPlugin.Services.Cad
                 if (TryReadPlacement(br, out layout) && layout != null)
                 {
                     root = br;
-                    marker = ToCompositeMarker(layout, "BLOCK", layout.OwnerHandle2 ?? "");
+                    marker = ToCompositeMarker(layout, BlockOwnerKind, layout.LeaderHandle ?? "");
                     return true;
                 }
             }
@@ -245,19 +245,19 @@ namespace AutocadPlugin.Services.Cad
         /// </summary>
         private static LeaderResult BuildMarkerParts(Transaction tr, Database db, BlockReference root, CompositeMarker marker)
         {
-            LeaderResult out0 = new LeaderResult();
+            LeaderResult parts = new LeaderResult();
             if (tr == null || db == null || root == null)
-                return out0;
+                return parts;
 
             CompositeLayout legacyLayoutRoot;
             if (TryReadPlacement(root, out legacyLayoutRoot) && legacyLayoutRoot != null)
             {
-                out0.AxisId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.OwnerHandle2, typeof(Polyline));
-                out0.SourceId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.Creator, typeof(DBText));
-                out0.BlockId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.CreatedAt, typeof(DBText));
-                out0.MarkerId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.Comment, typeof(DBText));
-                if (!out0.AxisId.IsNull)
-                    return out0;
+                parts.LeaderId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.LeaderHandle, typeof(Polyline));
+                parts.LabelId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.LabelHandle, typeof(DBText));
+                parts.PicketId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.PicketHandle, typeof(DBText));
+                parts.PicketNoteId = GetObjectIdByHandle(tr, db, legacyLayoutRoot.PicketNoteHandle, typeof(DBText));
+                if (!parts.LeaderId.IsNull)
+                    return parts;
             }
 
             string rootHandle = root.Handle.ToString();
@@ -281,7 +281,7 @@ namespace AutocadPlugin.Services.Cad
                 // With no public code on the root, every part counts as matching, so the leader
                 // choice then relies on distance alone.
                 bool ownerMatches = string.IsNullOrWhiteSpace(publicCode) || string.Equals(m.PublicCode ?? "", publicCode, StringComparison.OrdinalIgnoreCase);
-                if (string.Equals(m.Kind, "LEADER", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(m.Kind, LeaderOwnerKind, StringComparison.OrdinalIgnoreCase))
                 {
                     Polyline pl = ent as Polyline;
                     if (pl == null || pl.NumberOfVertices < 2)
@@ -291,12 +291,12 @@ namespace AutocadPlugin.Services.Cad
                     // the leader names the root.
                     if (!string.IsNullOrWhiteSpace(ownerHandle) && string.Equals(pl.Handle.ToString(), ownerHandle, StringComparison.OrdinalIgnoreCase))
                     {
-                        out0.AxisId = id;
+                        parts.LeaderId = id;
                         continue;
                     }
                     if (string.Equals(m.OwnerHandle ?? "", rootHandle, StringComparison.OrdinalIgnoreCase))
                     {
-                        out0.AxisId = id;
+                        parts.LeaderId = id;
                         continue;
                     }
 
@@ -311,21 +311,21 @@ namespace AutocadPlugin.Services.Cad
                     if (!ownerMatches)
                         continue;
                     if (string.Equals(m.OwnerHandle ?? "", rootHandle, StringComparison.OrdinalIgnoreCase))
-                        out0.SourceId = id;
+                        parts.LabelId = id;
                 }
             }
 
             // The nearest candidate is used only when no leader was linked explicitly; after that,
             // any polyline near the block is tried.
-            if (out0.AxisId.IsNull && candidates.Count > 0)
-                out0.AxisId = candidates.OrderBy(t => t.Item2).First().Item1;
-            if (out0.AxisId.IsNull)
-                out0.AxisId = FindNearestLeader(tr, db, root);
+            if (parts.LeaderId.IsNull && candidates.Count > 0)
+                parts.LeaderId = candidates.OrderBy(t => t.Item2).First().Item1;
+            if (parts.LeaderId.IsNull)
+                parts.LeaderId = FindNearestLeader(tr, db, root);
 
-            if (!out0.AxisId.IsNull)
+            if (!parts.LeaderId.IsNull)
             {
-                Polyline leaderForTemplate = tr.GetObject(out0.AxisId, OpenMode.ForRead, false) as Polyline;
-                string rHandle = leaderForTemplate == null ? "" : leaderForTemplate.Handle.ToString();
+                Polyline leader = tr.GetObject(parts.LeaderId, OpenMode.ForRead, false) as Polyline;
+                string leaderHandle = leader == null ? "" : leader.Handle.ToString();
                 // Chainage marker and note are linked to the leader, not to the block, so they are
                 // found by the chosen leader's handle.
                 foreach (ObjectId id in ms)
@@ -340,17 +340,17 @@ namespace AutocadPlugin.Services.Cad
                     if (!TryReadCompositeMarker(ent, out m))
                         continue;
 
-                    if (!string.Equals(m.OwnerHandle ?? "", rHandle, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(m.OwnerHandle ?? "", leaderHandle, StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     if (string.Equals(m.Kind, PicketKind, StringComparison.OrdinalIgnoreCase))
-                        out0.BlockId = id;
+                        parts.PicketId = id;
                     else if (string.Equals(m.Kind, PicketNoteKind, StringComparison.OrdinalIgnoreCase))
-                        out0.MarkerId = id;
+                        parts.PicketNoteId = id;
                 }
             }
 
-            return out0;
+            return parts;
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace AutocadPlugin.Services.Cad
                 CompositeMarker m;
                 bool leaderKind = TryReadCompositeMarker(pl, out m)
                     && m != null
-                    && string.Equals(m.Kind, "LEADER", StringComparison.OrdinalIgnoreCase);
+                    && string.Equals(m.Kind, LeaderOwnerKind, StringComparison.OrdinalIgnoreCase);
 
                 double tailDist = pl.GetPoint3dAt(pl.NumberOfVertices - 1).DistanceTo(root.Position);
                 if (tailDist <= radius)
@@ -437,7 +437,7 @@ namespace AutocadPlugin.Services.Cad
         /// </summary>
         private static double GetSearchRadius(Database db, BlockReference root)
         {
-            double scalePad = Math.Max(1e-6, ScaleForUnits(db, 10.0));
+            double scalePad = Math.Max(GeometryTolerance, ScaleForUnits(db, 10.0));
             if (root == null)
                 return scalePad;
 
@@ -484,15 +484,15 @@ namespace AutocadPlugin.Services.Cad
                     return false;
                 }
 
-                LeaderResult comps = BuildMarkerParts(tr, db, root, marker);
-                if (comps.AxisId.IsNull)
+                LeaderResult parts = BuildMarkerParts(tr, db, root, marker);
+                if (parts.LeaderId.IsNull)
                 {
                     error = "Не найдена выноска АПП.";
                     tr.Commit();
                     return true;
                 }
 
-                Polyline leader = tr.GetObject(comps.AxisId, OpenMode.ForRead, false) as Polyline;
+                Polyline leader = tr.GetObject(parts.LeaderId, OpenMode.ForRead, false) as Polyline;
                 if (leader == null || leader.NumberOfVertices < 2)
                 {
                     error = "Выноска АПП повреждена.";
@@ -502,14 +502,14 @@ namespace AutocadPlugin.Services.Cad
 
                 p1 = leader.GetPoint3dAt(0);
                 p2 = leader.GetPoint3dAt(1);
-                CompositeLayout src = null;
-                TryReadPlacement(root, out src);
-                if (src == null)
-                    TryReadPlacement(leader, out src);
+                CompositeLayout placement = null;
+                TryReadPlacement(root, out placement);
+                if (placement == null)
+                    TryReadPlacement(leader, out placement);
                 // The stored layout takes priority over the marker for the axis and note that
                 // prefill the dialog.
-                axisUid = src == null ? (marker.AxisUid ?? "") : (src.AxisUid2 ?? "");
-                note = src == null ? (marker.Note ?? "") : (src.SideNote ?? "");
+                axisUid = placement == null ? (marker.AxisUid ?? "") : (placement.AxisUid ?? "");
+                note = placement == null ? (marker.Note ?? "") : (placement.Note ?? "");
 
                 tr.Commit();
             }
@@ -523,7 +523,7 @@ namespace AutocadPlugin.Services.Cad
 
             // An unknown side code falls back to the right side.
             string side = IsValidSide(context.SideCode) ? context.SideCode : "R";
-            string newBlockCode = SelectSideText(spec, side);
+            string newBlockCode = SelectSideBlockName(spec, side);
             string newBlockPath = Path.Combine(BlockService.GetBlocksDirectory(), newBlockCode + ".dwg");
             if (!File.Exists(newBlockPath))
             {
@@ -561,23 +561,23 @@ namespace AutocadPlugin.Services.Cad
                 CompositeMarker freshMarker;
                 // If the fresh read does not give a BLOCK marker, the one resolved through the
                 // pick is used, which covers signs known only through a stored layout.
-                if (!TryReadCompositeMarker(freshRoot, out freshMarker) || !string.Equals(freshMarker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase))
+                if (!TryReadCompositeMarker(freshRoot, out freshMarker) || !string.Equals(freshMarker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase))
                     freshMarker = srcMarker;
-                if (freshMarker == null || !string.Equals(freshMarker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase))
+                if (freshMarker == null || !string.Equals(freshMarker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase))
                 {
                     tr.Commit();
                     return false;
                 }
 
-                LeaderResult comps2 = BuildMarkerParts(tr, db, freshRoot, freshMarker);
-                if (comps2.AxisId.IsNull)
+                LeaderResult freshParts = BuildMarkerParts(tr, db, freshRoot, freshMarker);
+                if (freshParts.LeaderId.IsNull)
                 {
                     error = "Не найдена выноска АПП.";
                     tr.Commit();
                     return true;
                 }
 
-                Polyline leader = tr.GetObject(comps2.AxisId, OpenMode.ForWrite, false) as Polyline;
+                Polyline leader = tr.GetObject(freshParts.LeaderId, OpenMode.ForWrite, false) as Polyline;
                 if (leader == null || leader.NumberOfVertices < 2)
                 {
                     error = "Выноска АПП повреждена.";
@@ -614,7 +614,7 @@ namespace AutocadPlugin.Services.Cad
 
                 BlockTableRecord ms = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 PlaceSignLabels(tr, db, ms, spec, newBlockCode, freshRoot, leader, context, sc, th, false);
-                SignTrafficMarkerService.ApplyFaceFlowByUid(tr, db, freshRoot.ObjectId, leader.ObjectId, context.AxisUid4);
+                SignTrafficMarkerService.ApplyFaceFlowByUid(tr, db, freshRoot.ObjectId, leader.ObjectId, context.AxisUid);
                 tr.Commit();
             }
 

@@ -58,13 +58,13 @@ namespace AutocadPlugin.Services.Cad
                 new TypedValue((int)DxfCode.Text, blockCode ?? ""),
                 new TypedValue((int)DxfCode.Text, kind ?? ""),
                 new TypedValue((int)DxfCode.Text, ownerHandle ?? ""),
-                new TypedValue((int)DxfCode.Text, axis == null ? "" : StationingPlugin.AxisStorage.NormalizeAxisUid(axis.AxisUid4)),
-                new TypedValue((int)DxfCode.Text, axis?.AxisKind2 ?? ""),
-                new TypedValue((int)DxfCode.Text, axis?.AxisName4 ?? ""),
-                new TypedValue((int)DxfCode.Text, axis?.AxisHandle3 ?? ""),
-                new TypedValue((int)DxfCode.Text, axis?.Note3 ?? ""),
-                new TypedValue((int)DxfCode.Text, axis?.PicketText3 ?? ""),
-                new TypedValue((int)DxfCode.Text, axis?.PicketNote2 ?? ""));
+                new TypedValue((int)DxfCode.Text, axis == null ? "" : StationingPlugin.AxisStorage.NormalizeAxisUid(axis.AxisUid)),
+                new TypedValue((int)DxfCode.Text, axis?.AxisKind ?? ""),
+                new TypedValue((int)DxfCode.Text, axis?.AxisName ?? ""),
+                new TypedValue((int)DxfCode.Text, axis?.AxisHandle ?? ""),
+                new TypedValue((int)DxfCode.Text, axis?.Note ?? ""),
+                new TypedValue((int)DxfCode.Text, axis?.PicketText ?? ""),
+                new TypedValue((int)DxfCode.Text, axis?.PicketNote ?? ""));
         }
 
         private static void WriteCompositeAxisMetadata(Transaction tr, Polyline entity, string publicCode, string blockCode, string kind, string ownerHandle, AxisContext axis)
@@ -88,7 +88,7 @@ namespace AutocadPlugin.Services.Cad
                 return existing;
             }
 
-            var label = new DBText { Layer = string.IsNullOrWhiteSpace(layer) ? SignsCategory : layer };
+            var label = new DBText { Layer = string.IsNullOrWhiteSpace(layer) ? DefaultLayer : layer };
             if (!space.IsWriteEnabled) space.UpgradeOpen();
             space.AppendEntity(label);
             tr.AddNewlyCreatedDBObject(label, true);
@@ -102,9 +102,9 @@ namespace AutocadPlugin.Services.Cad
         internal static double ApplyCompositeLabelHeight(Transaction tr, Database db, DBText label, double height, double sizeCoeff)
         {
             PlacementGeometry geometry;
-            if (TryReadPlacementGeometry(tr, label, out geometry) && geometry.ScaleY > GeometryTolerance) return geometry.ScaleY;
+            if (TryReadPlacementGeometry(tr, label, out geometry) && geometry.TextHeight > GeometryTolerance) return geometry.TextHeight;
             if (!label.ExtensionDictionary.IsNull) return label.Height;
-            label.Height = SignLabelService.C(height);
+            label.Height = SignLabelService.ResolveTextHeight(height);
             return label.Height;
         }
 
@@ -196,7 +196,7 @@ namespace AutocadPlugin.Services.Cad
         {
             if (!labelId.IsNull && labelId.IsValid && !labelId.IsErased) return labelId;
 
-            double radius = Math.Max(1e-6, SignLabelService.GetSignTextHeight(Math.Max(3.0, 8.0 * sizeCoeff)));
+            double radius = Math.Max(GeometryTolerance, SignLabelService.GetSignTextHeight(Math.Max(3.0, 8.0 * sizeCoeff)));
             foreach (ObjectId id in space)
             {
                 if (id.IsErased) continue;
@@ -241,10 +241,7 @@ namespace AutocadPlugin.Services.Cad
                 new TypedValue((int)DxfCode.Real, height));
         }
 
-        /// <summary>
-        /// StartPoint/Angle: the default anchor and rotation; CenterPoint: the owner's base; EndPoint/ScaleX: the
-        /// anchor and rotation given; ScaleY: the text height; IsClosed: a legacy record.
-        /// </summary>
+        /// <summary>Reads the label state; a version-1 record reads as legacy.</summary>
         private static bool TryReadPlacementGeometry(Transaction tr, DBText text, out PlacementGeometry geometry)
         {
             geometry = null;
@@ -257,13 +254,13 @@ namespace AutocadPlugin.Services.Cad
                 Func<int, double> d = i => Convert.ToDouble(v[i].Value, System.Globalization.CultureInfo.InvariantCulture);
                 geometry = new PlacementGeometry
                 {
-                    StartPoint = new Point3d(d(1), d(2), d(3)),
-                    Angle = d(4),
-                    CenterPoint = new Point3d(d(5), d(6), d(7)),
-                    EndPoint = new Point3d(d(8), d(9), d(10)),
-                    ScaleX = d(11),
-                    ScaleY = d(12),
-                    IsClosed = legacy
+                    DefaultAnchor = new Point3d(d(1), d(2), d(3)),
+                    DefaultRotation = d(4),
+                    OwnerBase = new Point3d(d(5), d(6), d(7)),
+                    GivenAnchor = new Point3d(d(8), d(9), d(10)),
+                    GivenRotation = d(11),
+                    TextHeight = d(12),
+                    IsLegacy = legacy
                 };
                 return true;
             }
@@ -286,14 +283,14 @@ namespace AutocadPlugin.Services.Cad
             PlacementGeometry geometry;
             if (!TryReadPlacementGeometry(tr, label, out geometry)) return false;
 
-            double turn = NormalizeAngleDelta(defaultRot - geometry.Angle);
-            Vector3d offset = GetTextAnchor(label) - geometry.StartPoint;
+            double turn = NormalizeAngleDelta(defaultRot - geometry.DefaultRotation);
+            Vector3d offset = GetTextAnchor(label) - geometry.DefaultAnchor;
             var turned = new Vector3d(
                 offset.X * Math.Cos(turn) - offset.Y * Math.Sin(turn),
                 offset.X * Math.Sin(turn) + offset.Y * Math.Cos(turn),
                 offset.Z);
             restorePos = defaultPos + turned * scaleMul;
-            restoreRot = defaultRot + NormalizeAngleDelta(label.Rotation - geometry.Angle);
+            restoreRot = defaultRot + NormalizeAngleDelta(label.Rotation - geometry.DefaultRotation);
             return true;
         }
 

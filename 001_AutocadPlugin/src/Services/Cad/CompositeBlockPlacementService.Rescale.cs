@@ -60,7 +60,7 @@ namespace AutocadPlugin.Services.Cad
         {
             if (definition == null) return "";
 
-            string label = NormalizeBlockName(definition.Label);
+            string label = NormalizeBlockName(definition.DisplayCode);
             if (!string.IsNullOrWhiteSpace(label))
                 return label;
 
@@ -122,7 +122,7 @@ namespace AutocadPlugin.Services.Cad
             // Ratio applied to every stored offset. For example, 50 to 100 gives 2.0, so a label 3
             // units from its owner ends up 6 units away. A zero or near-zero old scale gives 1.0,
             // which keeps offsets unchanged instead of dividing by zero.
-            double scaleMul = oldSignScale <= 1e-6 ? 1.0 : newSignScale / oldSignScale;
+            double scaleMul = oldSignScale <= GeometryTolerance ? 1.0 : newSignScale / oldSignScale;
 
             var blocksByHandle = new Dictionary<string, BlockReference>(StringComparer.OrdinalIgnoreCase);
             var linesByHandle = new Dictionary<string, Polyline>(StringComparer.OrdinalIgnoreCase);
@@ -163,12 +163,12 @@ namespace AutocadPlugin.Services.Cad
                     // by handle. Labels and picket texts look them up by OwnerHandle, compared
                     // case-insensitively.
                     if (!TryReadCompositeMarker(ent, out marker)) continue;
-                    if (string.Equals(marker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(marker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase))
                     {
                         BlockReference refEnt = ent as BlockReference;
                         if (refEnt != null) blocksByHandle[refEnt.Handle.ToString()] = refEnt;
                     }
-                    else if (string.Equals(marker.Kind, "LEADER", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(marker.Kind, LeaderOwnerKind, StringComparison.OrdinalIgnoreCase))
                     {
                         Polyline line = ent as Polyline;
                         if (line != null) linesByHandle[line.Handle.ToString()] = line;
@@ -212,12 +212,12 @@ namespace AutocadPlugin.Services.Cad
                 bool readableText = UsesReadableSignScale(db, text, oldSignScale);
                 Point3d ownerAnchor = CalculateCompositeLabelAnchor(db, owner, oldSignScale, oldTextHeight, readableText);
                 double ownerRotation = NormalizeAngle(owner.Rotation);
-                // The Distance field holds the text's rotation relative to the owner's rotation,
-                // not a length. The write pass adds it back to the new owner rotation.
+                // The Rotation field holds the text's rotation relative to the owner's rotation.
+                // The write pass adds it back to the new owner rotation.
                 labelOffsets[item.Item1] = new OffsetVector
                 {
                     Direction = GetTextAnchor(text) - ownerAnchor,
-                    Distance = NormalizeRotation(text.Rotation - ownerRotation)
+                    Rotation = NormalizeRotation(text.Rotation - ownerRotation)
                 };
             }
 
@@ -242,15 +242,15 @@ namespace AutocadPlugin.Services.Cad
 
                 bool isPicketNote = string.Equals(marker.Kind, PicketNoteKind, StringComparison.OrdinalIgnoreCase);
                 bool readableText = UsesReadableSignScale(db, text, oldSignScale);
-                double difDirSign;
-                // difDirSign is returned as an angle here. The text's rotation is stored relative
+                double leaderRotation;
+                // leaderRotation is the label's default rotation along the leader. The text's rotation is stored relative
                 // to it, so it is restored against the leader direction rather than the block
                 // rotation.
-                Point3d ownerAnchor = CalculatePicketOwnerAnchor(db, owner, oldSignScale, oldTextHeight, isPicketNote, readableText, out difDirSign);
+                Point3d ownerAnchor = CalculatePicketOwnerAnchor(db, owner, oldSignScale, oldTextHeight, isPicketNote, readableText, out leaderRotation);
                 lineOffsets[item.Item1] = new OffsetVector
                 {
                     Direction = GetTextAnchor(text) - ownerAnchor,
-                    Distance = NormalizeRotation(text.Rotation - difDirSign)
+                    Rotation = NormalizeRotation(text.Rotation - leaderRotation)
                 };
             }
 
@@ -294,7 +294,7 @@ namespace AutocadPlugin.Services.Cad
                 SignLabelService.ApplyHeightAndScale(text, newTextHeight, itemSignScale, false, updateExistingTextHeights, preserveManualTextHeights);
                 // The anchor is computed from the height the text actually has now. Zero or
                 // near-zero falls back to the project text height.
-                double newItemHeight = text.Height > 1e-6 ? text.Height : newTextHeight;
+                double newItemHeight = text.Height > GeometryTolerance ? text.Height : newTextHeight;
 
                 Point3d ownerAnchor = CalculateCompositeLabelAnchor(db, owner, newSignScale, newItemHeight);
                 double ownerRotation = NormalizeAngle(owner.Rotation);
@@ -307,7 +307,7 @@ namespace AutocadPlugin.Services.Cad
                     // Stored offsets grow or shrink with the sign scale. The relative rotation is
                     // kept as it was.
                     newAnchor = ownerAnchor + offsetInfo.Direction * scaleMul;
-                    newRotation = ownerRotation + offsetInfo.Distance;
+                    newRotation = ownerRotation + offsetInfo.Rotation;
                 }
                 else
                 {
@@ -341,12 +341,12 @@ namespace AutocadPlugin.Services.Cad
                 SignLabelService.NormalizePickerText(tr, db, text);
 
                 var isPicketNote = string.Equals(marker.Kind, PicketNoteKind, StringComparison.OrdinalIgnoreCase);
-                double difDirSign;
+                double leaderRotation;
                 double itemSignScale = GetReadableSignScale(tr, db, text, oldTextHeight, oldSignScale);
                 SignLabelService.ApplyHeightAndScale(text, newTextHeight, itemSignScale, false, updateExistingTextHeights, preserveManualTextHeights);
-                double newItemHeight = text.Height > 1e-6 ? text.Height : newTextHeight;
+                double newItemHeight = text.Height > GeometryTolerance ? text.Height : newTextHeight;
                 // Unlike the capture pass, this overload takes no readableText flag.
-                Point3d ownerAnchor = CalculatePicketOwnerAnchor(db, owner, newSignScale, newItemHeight, isPicketNote, out difDirSign);
+                Point3d ownerAnchor = CalculatePicketOwnerAnchor(db, owner, newSignScale, newItemHeight, isPicketNote, out leaderRotation);
                 Point3d newAnchor;
                 double newRotation;
 
@@ -354,18 +354,18 @@ namespace AutocadPlugin.Services.Cad
                 if (lineOffsets.TryGetValue(item.Item1, out offsetInfo))
                 {
                     newAnchor = ownerAnchor + offsetInfo.Direction * scaleMul;
-                    newRotation = difDirSign + offsetInfo.Distance;
+                    newRotation = leaderRotation + offsetInfo.Rotation;
                 }
                 else
                 {
                     // Leaders use their first vertex as the base point, where labels use the block
                     // position.
-                    CalculateRelativeAnchor(tr, text, ownerAnchor, difDirSign, owner.GetPoint3dAt(0), scaleMul, out newAnchor, out newRotation);
+                    CalculateRelativeAnchor(tr, text, ownerAnchor, leaderRotation, owner.GetPoint3dAt(0), scaleMul, out newAnchor, out newRotation);
                 }
 
                 ApplyPicketLabelLayout(db, text, owner, newSignScale, newTextHeight, isPicketNote, itemSignScale, updateExistingTextHeights, preserveManualTextHeights);
                 ApplyCompositeLabelAnchor(db, text, newAnchor, newRotation);
-                PositionReadableSignTextAnchorFromOwner(tr, text, ownerAnchor, difDirSign, owner.GetPoint3dAt(0), newAnchor, newRotation, newTextHeight);
+                PositionReadableSignTextAnchorFromOwner(tr, text, ownerAnchor, leaderRotation, owner.GetPoint3dAt(0), newAnchor, newRotation, newTextHeight);
                 text.RecordGraphicsModified(true);
             }
 
@@ -374,14 +374,14 @@ namespace AutocadPlugin.Services.Cad
 
         /// <summary>
         /// L and R each have their own text. Any other side value, or an empty side text, falls
-        /// back to Note2 and then to Code.
+        /// back to BlockName and then to Code.
         /// </summary>
-        private static string SelectSideText(SignDefinition rule, string side)
+        private static string SelectSideBlockName(SignDefinition rule, string side)
         {
             string normalized = (side ?? "").Trim().ToUpperInvariant();
-            if (normalized == "L" && !string.IsNullOrWhiteSpace(rule.AxisUid3)) return rule.AxisUid3;
-            if (normalized == "R" && !string.IsNullOrWhiteSpace(rule.Picket)) return rule.Picket;
-            if (!string.IsNullOrWhiteSpace(rule.Note2)) return rule.Note2;
+            if (normalized == "L" && !string.IsNullOrWhiteSpace(rule.LeftBlockName)) return rule.LeftBlockName;
+            if (normalized == "R" && !string.IsNullOrWhiteSpace(rule.RightBlockName)) return rule.RightBlockName;
+            if (!string.IsNullOrWhiteSpace(rule.BlockName)) return rule.BlockName;
             return rule.Code;
         }
 
@@ -502,9 +502,9 @@ namespace AutocadPlugin.Services.Cad
                     if (br == null || br.IsErased || !TryResolveBlockMarker(tr, br, out marker, out rule)) continue;
 
                     LeaderResult info = BuildMarkerParts(tr, db, br, marker);
-                    if (info.AxisId.IsNull) continue;
+                    if (info.LeaderId.IsNull) continue;
 
-                    var line = tr.GetObject(info.AxisId, OpenMode.ForRead, false) as Polyline;
+                    var line = tr.GetObject(info.LeaderId, OpenMode.ForRead, false) as Polyline;
                     // A leader needs at least two vertices to give a direction.
                     if (line == null || line.IsErased || line.NumberOfVertices < 2) continue;
 
@@ -521,13 +521,13 @@ namespace AutocadPlugin.Services.Cad
                         context = new AxisContext
                         {
                             SideCode = GetSideCode(rule, marker != null ? marker.BlockCode : ""),
-                            AxisUid4 = marker != null ? AxisStorage.NormalizeAxisUid(marker.AxisUid) : "",
-                            AxisKind2 = marker != null ? marker.AxisKind ?? "" : "",
-                            AxisName4 = marker != null ? marker.AxisName ?? "" : "",
-                            AxisHandle3 = marker != null ? marker.AxisHandle ?? "" : "",
-                            PicketText3 = marker != null ? marker.PicketText ?? "" : "",
-                            PicketNote2 = marker != null ? marker.PicketNote ?? "" : "",
-                            Note3 = marker != null ? marker.Note ?? "" : "",
+                            AxisUid = marker != null ? AxisStorage.NormalizeAxisUid(marker.AxisUid) : "",
+                            AxisKind = marker != null ? marker.AxisKind ?? "" : "",
+                            AxisName = marker != null ? marker.AxisName ?? "" : "",
+                            AxisHandle = marker != null ? marker.AxisHandle ?? "" : "",
+                            PicketText = marker != null ? marker.PicketText ?? "" : "",
+                            PicketNote = marker != null ? marker.PicketNote ?? "" : "",
+                            Note = marker != null ? marker.Note ?? "" : "",
                         };
                     }
 

@@ -107,20 +107,20 @@ namespace AutocadPlugin.Services.Cad
                             if (!TryResolveBlockMarker(tr, owner, out var ownerMarker, out _))
                                 continue;
 
-                            TryReadPlacement(owner, out var ownerRead);
+                            TryReadPlacement(owner, out var placement);
                             // The stored placement wins over the composite marker, which matches
                             // the lookup order used when collecting blocks by axis.
-                            string wallUid = AxisStorage.NormalizeAxisUid(ownerRead != null ? ownerRead.AxisUid2 : ownerMarker != null ? ownerMarker.AxisUid : "");
-                            if (!uidSet.Contains(wallUid))
+                            string axisUid = AxisStorage.NormalizeAxisUid(placement != null ? placement.AxisUid : ownerMarker != null ? ownerMarker.AxisUid : "");
+                            if (!uidSet.Contains(axisUid))
                                 continue;
 
-                            var polyInfo = BuildMarkerParts(tr, db, owner, ownerMarker);
-                            if (polyInfo.AxisId.IsNull)
+                            var parts = BuildMarkerParts(tr, db, owner, ownerMarker);
+                            if (parts.LeaderId.IsNull)
                                 continue;
 
                             // Only the traffic marker tied to the resolved axis is cleared. The
                             // block itself stays in the drawing.
-                            SignTrafficMarkerService.ClearMarkerById(tr, polyInfo.AxisId);
+                            SignTrafficMarkerService.ClearMarkerById(tr, parts.LeaderId);
                             removed++;
                         }
                     }
@@ -186,11 +186,11 @@ namespace AutocadPlugin.Services.Cad
                 if (!TryResolveBlockMarker(tr, block, out marker, out config))
                     continue;
 
-                TryReadPlacement(block, out var sm);
-                string blockUid = AxisStorage.NormalizeAxisUid(sm != null ? sm.AxisUid2 : marker != null ? marker.AxisUid : "");
+                TryReadPlacement(block, out var placement);
+                string blockUid = AxisStorage.NormalizeAxisUid(placement != null ? placement.AxisUid : marker != null ? marker.AxisUid : "");
                 // Handles are only trimmed and compared case-insensitively, while uids also go
                 // through NormalizeAxisUid.
-                string blockHandle = ((sm != null ? sm.AxisHandle2 : marker != null ? marker.AxisHandle : "") ?? "").Trim();
+                string blockHandle = ((placement != null ? placement.AxisHandle : marker != null ? marker.AxisHandle : "") ?? "").Trim();
 
                 // A block counts as related when either its uid or its handle matches, so a block
                 // with a stale handle is still found by uid.
@@ -255,7 +255,7 @@ namespace AutocadPlugin.Services.Cad
             // A marker whose kind is not BLOCK, or whose code has no rule, falls through to the
             // block-name lookup instead of failing.
             if (TryReadCompositeMarker(block, out marker) && marker != null
-                && string.Equals(marker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(marker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase)
                 && TryGetRule(marker.PublicCode, out config))
             {
                 return true;
@@ -265,19 +265,19 @@ namespace AutocadPlugin.Services.Cad
             if (!TryFindRuleByBlockName(blockCode, out config))
                 return false;
 
-            if (!TryReadPlacement(block, out var info) || info == null)
+            if (!TryReadPlacement(block, out var placement) || placement == null)
             {
                 marker = new CompositeMarker
                 {
                     PublicCode = config.Code,
                     BlockCode = blockCode,
-                    Kind = "BLOCK",
+                    Kind = BlockOwnerKind,
                     OwnerHandle = "",
                 };
             }
             else
             {
-                marker = ToCompositeMarker(info, "BLOCK", info.OwnerHandle2 ?? "");
+                marker = ToCompositeMarker(placement, BlockOwnerKind, placement.LeaderHandle ?? "");
             }
 
             return true;
@@ -298,7 +298,7 @@ namespace AutocadPlugin.Services.Cad
                 // This repeats the resolution in TryResolveBlockMarker, because the marker must be
                 // built before the axis id can be compared.
                 bool isComposite = TryReadCompositeMarker(block, out var marker) && marker != null
-                    && string.Equals(marker.Kind, "BLOCK", StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(marker.Kind, BlockOwnerKind, StringComparison.OrdinalIgnoreCase)
                     && TryGetRule(marker.PublicCode, out _);
                 if (!isComposite)
                 {
@@ -306,24 +306,24 @@ namespace AutocadPlugin.Services.Cad
                     if (!TryFindRuleByBlockName(blockCode, out var config))
                         continue;
 
-                    if (!TryReadPlacement(block, out var info) || info == null)
+                    if (!TryReadPlacement(block, out var placement) || placement == null)
                     {
                         marker = new CompositeMarker
                         {
                             PublicCode = config.Code,
                             BlockCode = blockCode,
-                            Kind = "BLOCK",
+                            Kind = BlockOwnerKind,
                             OwnerHandle = "",
                         };
                     }
                     else
                     {
-                        marker = ToCompositeMarker(info, "BLOCK", info.OwnerHandle2 ?? "");
+                        marker = ToCompositeMarker(placement, BlockOwnerKind, placement.LeaderHandle ?? "");
                     }
                 }
 
-                var info2 = BuildMarkerParts(tr, db, block, marker);
-                if (info2.AxisId != polyId)
+                var parts = BuildMarkerParts(tr, db, block, marker);
+                if (parts.LeaderId != polyId)
                     continue;
 
                 AddUniqueObjectId(target, id);
@@ -363,17 +363,17 @@ namespace AutocadPlugin.Services.Cad
                     return false;
                 }
 
-                var polyInfo = BuildMarkerParts(tr, db, block, actualMarker);
-                if (polyInfo.AxisId.IsNull)
+                var parts = BuildMarkerParts(tr, db, block, actualMarker);
+                if (parts.LeaderId.IsNull)
                 {
                     tr.Commit();
                     return false;
                 }
 
-                var canonicalPoly = tr.GetObject(polyInfo.AxisId, OpenMode.ForRead, false) as Polyline;
+                var leader = tr.GetObject(parts.LeaderId, OpenMode.ForRead, false) as Polyline;
                 // An axis with fewer than two vertices has no start and end to place against, so
                 // the block is left as it is.
-                if (canonicalPoly == null || canonicalPoly.NumberOfVertices < 2)
+                if (leader == null || leader.NumberOfVertices < 2)
                 {
                     tr.Commit();
                     return false;
@@ -382,10 +382,10 @@ namespace AutocadPlugin.Services.Cad
                 // When the block has no stored placement, the placement stored on the axis
                 // polyline is used instead.
                 if (snapshot == null)
-                    TryReadPlacement(canonicalPoly, out snapshot);
+                    TryReadPlacement(leader, out snapshot);
 
-                axisStart = canonicalPoly.GetPoint3dAt(0);
-                axisEnd = canonicalPoly.GetPoint3dAt(canonicalPoly.NumberOfVertices - 1);
+                axisStart = leader.GetPoint3dAt(0);
+                axisEnd = leader.GetPoint3dAt(leader.NumberOfVertices - 1);
 
                 tr.Commit();
             }
@@ -412,14 +412,14 @@ namespace AutocadPlugin.Services.Cad
             decision = new AxisContext
             {
                 SideCode = GetSideCode(config, marker != null ? marker.BlockCode : ""),
-                PicketText3 = "ось не задана",
-                PicketNote2 = "",
+                PicketText = "ось не задана",
+                PicketNote = "",
             };
-            decision.Note3 = marker != null ? (marker.Note ?? "") : "";
-            decision.AxisUid4 = marker != null ? AxisStorage.NormalizeAxisUid(marker.AxisUid) : "";
-            decision.AxisKind2 = marker != null ? (marker.AxisKind ?? "") : "";
-            decision.AxisName4 = marker != null ? (marker.AxisName ?? "") : "";
-            decision.AxisHandle3 = marker != null ? (marker.AxisHandle ?? "") : "";
+            decision.Note = marker != null ? (marker.Note ?? "") : "";
+            decision.AxisUid = marker != null ? AxisStorage.NormalizeAxisUid(marker.AxisUid) : "";
+            decision.AxisKind = marker != null ? (marker.AxisKind ?? "") : "";
+            decision.AxisName = marker != null ? (marker.AxisName ?? "") : "";
+            decision.AxisHandle = marker != null ? (marker.AxisHandle ?? "") : "";
             // Chainage text stored on the marker is used first. A live axis preview can still
             // overwrite it in the next step.
             ApplyMarkerPicket(decision, marker);
@@ -432,18 +432,18 @@ namespace AutocadPlugin.Services.Cad
             if (db == null || decision == null)
                 return;
 
-            string wallUid = AxisStorage.NormalizeAxisUid(decision.AxisUid4);
-            string wallHandle = (decision.AxisHandle3 ?? "").Trim();
+            string axisUid = AxisStorage.NormalizeAxisUid(decision.AxisUid);
+            string axisHandle = (decision.AxisHandle ?? "").Trim();
             // Without both a uid and a handle no live axis can be found, so the decision stays as
             // ResolveAxisInfo or the marker set it.
-            if (string.IsNullOrWhiteSpace(wallUid) && string.IsNullOrWhiteSpace(wallHandle))
+            if (string.IsNullOrWhiteSpace(axisUid) && string.IsNullOrWhiteSpace(axisHandle))
                 return;
 
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 AxisStorage.AxisInfo currentInfo;
                 Polyline liveAxis;
-                if (!ResolveAxisAndPolyline(tr, db, wallUid, wallHandle, out currentInfo, out liveAxis))
+                if (!ResolveAxisAndPolyline(tr, db, axisUid, axisHandle, out currentInfo, out liveAxis))
                 {
                     tr.Commit();
                     return;
@@ -460,12 +460,12 @@ namespace AutocadPlugin.Services.Cad
                 {
                     if (IsValidSide(preview.SideCode))
                         decision.SideCode = preview.SideCode;
-                    decision.PicketText3 = preview.PicketText;
-                    decision.PicketNote2 = preview.PicketNote ?? "";
-                    decision.AxisUid4 = AxisStorage.NormalizeAxisUid(currentInfo.Uid);
-                    decision.AxisKind2 = currentInfo.Kind ?? "";
-                    decision.AxisName4 = currentInfo.Name ?? "";
-                    decision.AxisHandle3 = currentInfo.HandleString ?? "";
+                    decision.PicketText = preview.PicketText;
+                    decision.PicketNote = preview.PicketNote ?? "";
+                    decision.AxisUid = AxisStorage.NormalizeAxisUid(currentInfo.Uid);
+                    decision.AxisKind = currentInfo.Kind ?? "";
+                    decision.AxisName = currentInfo.Name ?? "";
+                    decision.AxisHandle = currentInfo.HandleString ?? "";
                 }
 
                 tr.Commit();
@@ -533,9 +533,9 @@ namespace AutocadPlugin.Services.Cad
                 return;
 
             if (HasPicketText(marker.PicketText))
-                decision.PicketText3 = marker.PicketText;
+                decision.PicketText = marker.PicketText;
             if (!string.IsNullOrWhiteSpace(marker.PicketNote))
-                decision.PicketNote2 = marker.PicketNote;
+                decision.PicketNote = marker.PicketNote;
         }
 
         private static bool HasPicketText(string picketText)
@@ -548,7 +548,7 @@ namespace AutocadPlugin.Services.Cad
         }
 
         /// <summary>
-        /// The side is "L" only when the block name matches the rule's AxisUid3 name. Every other
+        /// The side is "L" only when the block name matches the rule's LeftBlockName. Every other
         /// case, including no rule, gives "R".
         /// </summary>
         private static string GetSideCode(SignDefinition config, string blockCode)
@@ -556,12 +556,12 @@ namespace AutocadPlugin.Services.Cad
             string normalized = NormalizeBlockName(blockCode);
             if (config != null)
             {
-                if (!string.IsNullOrWhiteSpace(config.AxisUid3)
-                    && string.Equals(normalized, NormalizeBlockName(config.AxisUid3), StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(config.LeftBlockName)
+                    && string.Equals(normalized, NormalizeBlockName(config.LeftBlockName), StringComparison.OrdinalIgnoreCase))
                     return "L";
 
-                if (!string.IsNullOrWhiteSpace(config.Picket)
-                    && string.Equals(normalized, NormalizeBlockName(config.Picket), StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(config.RightBlockName)
+                    && string.Equals(normalized, NormalizeBlockName(config.RightBlockName), StringComparison.OrdinalIgnoreCase))
                     return "R";
             }
 
@@ -576,7 +576,7 @@ namespace AutocadPlugin.Services.Cad
             // Any side code that is not valid is treated as "R" before the block name for that
             // side is chosen.
             string sideCode = IsValidSide(decision.SideCode) ? decision.SideCode : "R";
-            string blockName = SelectSideText(config, sideCode);
+            string blockName = SelectSideBlockName(config, sideCode);
             string blockPath = Path.Combine(BlockService.GetBlocksDirectory(), blockName + ".dwg");
             // The block file must exist and its definition must load before any write, so a
             // missing file leaves the block untouched.
@@ -594,10 +594,10 @@ namespace AutocadPlugin.Services.Cad
 
                 CompositeMarker actualMarker;
                 if (!TryReadCompositeMarker(block, out actualMarker) || actualMarker == null)
-                    actualMarker = new CompositeMarker { PublicCode = config.Code, BlockCode = blockName, Kind = "BLOCK" };
+                    actualMarker = new CompositeMarker { PublicCode = config.Code, BlockCode = blockName, Kind = BlockOwnerKind };
 
-                var polyInfo = BuildMarkerParts(tr, db, block, actualMarker);
-                if (polyInfo.AxisId.IsNull)
+                var parts = BuildMarkerParts(tr, db, block, actualMarker);
+                if (parts.LeaderId.IsNull)
                 {
                     tr.Commit();
                     return false;
@@ -605,7 +605,7 @@ namespace AutocadPlugin.Services.Cad
 
                 // The axis is opened for writing because StoreCompositeEntities and the traffic
                 // marker step may update it.
-                var axis = tr.GetObject(polyInfo.AxisId, OpenMode.ForWrite, false) as Polyline;
+                var axis = tr.GetObject(parts.LeaderId, OpenMode.ForWrite, false) as Polyline;
                 if (axis == null || axis.NumberOfVertices < 2)
                 {
                     tr.Commit();
@@ -645,7 +645,7 @@ namespace AutocadPlugin.Services.Cad
 
                 // The face-flow step comes last, after the block has moved, rotated and been
                 // relabelled, and it keys on the final axis uid.
-                SignTrafficMarkerService.ApplyFaceFlowByUid(tr, db, block.ObjectId, axis.ObjectId, decision.AxisUid4);
+                SignTrafficMarkerService.ApplyFaceFlowByUid(tr, db, block.ObjectId, axis.ObjectId, decision.AxisUid);
 
                 tr.Commit();
             }
@@ -655,21 +655,21 @@ namespace AutocadPlugin.Services.Cad
 
         private sealed class CompositeLayout
         {
-            public string Kind2;
-            public string KindCode;
-            public string Label;
-            public string OwnerHandle2;
-            public string AxisUid2;
-            public string AxisName2;
-            public string Direction;
-            public string AxisHandle2;
-            public string Stationing;
-            public string PicketText2;
-            public string Side;
-            public string SideNote;
-            public string Creator;
-            public string CreatedAt;
-            public string Comment;
+            public string PublicCode;
+            public string BlockCode;
+            public string BlockHandle;
+            public string LeaderHandle;
+            public string AxisUid;
+            public string AxisKind;
+            public string AxisName;
+            public string AxisHandle;
+            public string SideCode;
+            public string PicketText;
+            public string PicketNote;
+            public string Note;
+            public string LabelHandle;
+            public string PicketHandle;
+            public string PicketNoteHandle;
         }
 
         private sealed class HorizontalExtent
@@ -687,44 +687,44 @@ namespace AutocadPlugin.Services.Cad
 
         private sealed class PlacementGeometry
         {
-            public Point3d StartPoint;
-            public double ScaleX;
-            public Point3d EndPoint;
-            public Point3d CenterPoint;
-            public double ScaleY;
-            public double Angle;
-            public bool IsClosed;
+            public Point3d DefaultAnchor;
+            public double GivenRotation;
+            public Point3d GivenAnchor;
+            public Point3d OwnerBase;
+            public double TextHeight;
+            public double DefaultRotation;
+            public bool IsLegacy;
         }
 
         private sealed class SignDefinition
         {
             public string Code;
-            public string Label;
-            public string Kind3;
-            public string Note2;
-            public string AxisUid3;
-            public string Picket;
-            public string AxisName3;
+            public string DisplayCode;
+            public string Title;
+            public string BlockName;
+            public string LeftBlockName;
+            public string RightBlockName;
+            public string Layer;
         }
 
         private sealed class AxisContext
         {
             public string SideCode;
-            public string AxisHandle3;
-            public string AxisName4;
-            public string AxisUid4;
-            public string AxisKind2;
-            public string PicketText3;
-            public string PicketNote2;
-            public string Note3;
+            public string AxisHandle;
+            public string AxisName;
+            public string AxisUid;
+            public string AxisKind;
+            public string PicketText;
+            public string PicketNote;
+            public string Note;
         }
 
         private sealed class LeaderResult
         {
-            public ObjectId AxisId = ObjectId.Null;
-            public ObjectId SourceId = ObjectId.Null;
-            public ObjectId BlockId = ObjectId.Null;
-            public ObjectId MarkerId = ObjectId.Null;
+            public ObjectId LeaderId = ObjectId.Null;
+            public ObjectId LabelId = ObjectId.Null;
+            public ObjectId PicketId = ObjectId.Null;
+            public ObjectId PicketNoteId = ObjectId.Null;
         }
 
         public sealed class CompositeMarker
@@ -745,7 +745,7 @@ namespace AutocadPlugin.Services.Cad
         private sealed class OffsetVector
         {
             public Vector3d Direction;
-            public double Distance;
+            public double Rotation;
         }
     }
 }
