@@ -100,11 +100,11 @@ namespace AutocadPlugin.Services.Cad
                 return false;
             }
 
-            bool allSlogosReverse = (signData.Slaves ?? Enumerable.Empty<SlaveSpec>())
+            bool hasReverseSlave = (signData.Slaves ?? Enumerable.Empty<SlaveSpec>())
                 .Any(d => d != null && SignLayoutPlacement.Normalize(d.Placement) == "REVERSE");
             position = leader.GetPoint3dAt(0);
             Vector3d flowVector;
-            if (!TryGetFlowVector(axis, axisInfo, position, signData.Side, allSlogosReverse,
+            if (!TryGetFlowVector(axis, axisInfo, position, signData.Side, hasReverseSlave,
                 SignTrafficOrientation.Normalize(signData.TrafficOrientation), out flowVector))
             {
                 return false;
@@ -368,7 +368,7 @@ namespace AutocadPlugin.Services.Cad
             }
 
             ObjectId axisId = SignAxisBindingService.ResolveAxisId(db, tr, signData);
-            bool allSlogosReverse = (signData.Slaves ?? Enumerable.Empty<SlaveSpec>())
+            bool hasReverseSlave = (signData.Slaves ?? Enumerable.Empty<SlaveSpec>())
                 .Any(d => d != null && SignLayoutPlacement.Normalize(d.Placement) == "REVERSE");
             UpdateCalloutMarker(
                 tr,
@@ -378,7 +378,7 @@ namespace AutocadPlugin.Services.Cad
                 axisId,
                 signData.Side,
                 SignTrafficOrientation.Normalize(signData.TrafficOrientation),
-                allSlogosReverse,
+                hasReverseSlave,
                 "SIGN",
                 signData.HasCustomTrafficMarkerAngle,
                 signData.CustomTrafficMarkerAngleOffset);
@@ -392,7 +392,7 @@ namespace AutocadPlugin.Services.Cad
             ObjectId axisId,
             string signSide,
             string trafficOrientation,
-            bool allSlogosReverse,
+            bool hasReverseSlave,
             string source,
             bool hasCustomAngle = false,
             double customAngleOffset = 0.0)
@@ -421,14 +421,14 @@ namespace AutocadPlugin.Services.Cad
 
             Point3d markerPoint = leader.GetPoint3dAt(0);
             Vector3d directionVector;
-            if (!TryGetFlowVector(axis, axisInfo, markerPoint, signSide, allSlogosReverse,
+            if (!TryGetFlowVector(axis, axisInfo, markerPoint, signSide, hasReverseSlave,
                     trafficOrientation, out directionVector))
             {
                 RemoveMarkerBlock(tr, leader);
                 return;
             }
 
-            string blockName = allSlogosReverse ? TwoWayBlockName : OneWayBlockName;
+            string blockName = hasReverseSlave ? TwoWayBlockName : OneWayBlockName;
             ObjectId defId = FindBlockDefinition(tr, db, blockName);
             if (defId.IsNull)
             {
@@ -438,22 +438,22 @@ namespace AutocadPlugin.Services.Cad
             BlockReference marker = FindMarkerBlock(tr, leader);
             if (marker == null)
             {
-                BlockTableRecord owner = tr.GetObject(((DBObject)leader).OwnerId, OpenMode.ForWrite, false) as BlockTableRecord;
+                BlockTableRecord owner = tr.GetObject(leader.OwnerId, OpenMode.ForWrite, false) as BlockTableRecord;
                 if (owner == null)
                 {
                     return;
                 }
                 marker = new BlockReference(markerPoint, defId);
-                ((Entity)marker).Layer = "Знаки";
+                marker.Layer = "Знаки";
                 owner.AppendEntity(marker);
                 tr.AddNewlyCreatedDBObject(marker, true);
             }
             else
             {
-                if (!marker.IsWriteEnabled) ((DBObject)marker).UpgradeOpen();
+                if (!marker.IsWriteEnabled) marker.UpgradeOpen();
                 marker.BlockTableRecord = defId;
                 marker.Position = markerPoint;
-                ((Entity)marker).Layer = "Знаки";
+                marker.Layer = "Знаки";
             }
 
             ProjectSettings projectSettings = ProjectSettingsService.Load(db, tr);
@@ -464,12 +464,12 @@ namespace AutocadPlugin.Services.Cad
                               && hasCustomAngle
                 ? centeredRotation + customAngleOffset
                 : centeredRotation;
-            AttachMarkerLink(tr, leader, ((DBObject)marker).ObjectId);
-            AttachMarkerBackLink(tr, marker, ((DBObject)leader).ObjectId, measuredLeaderId, source);
-            ((Entity)marker).RecordGraphicsModified(true);
+            AttachMarkerLink(tr, leader, marker.ObjectId);
+            AttachMarkerBackLink(tr, marker, leader.ObjectId, measuredLeaderId, source);
+            marker.RecordGraphicsModified(true);
         }
 
-        private static bool TryGetFlowVector(Polyline axis, StationingPlugin.AxisStorage.AxisInfo axisInfo, Point3d markerPoint, string signSide, bool allSlogosReverse, string trafficOrientation, out Vector3d flowVector)
+        private static bool TryGetFlowVector(Polyline axis, StationingPlugin.AxisStorage.AxisInfo axisInfo, Point3d markerPoint, string signSide, bool hasReverseSlave, string trafficOrientation, out Vector3d flowVector)
         {
             flowVector = Vector3d.XAxis;
             Vector3d axisTangent;
@@ -478,7 +478,7 @@ namespace AutocadPlugin.Services.Cad
                 return false;
             }
 
-            if (allSlogosReverse)
+            if (hasReverseSlave)
             {
                 flowVector = axisTangent;
                 return true;
