@@ -22,9 +22,9 @@ namespace AutocadPlugin.Domain
             {
                 if (String.IsNullOrWhiteSpace(master.LayoutElementId))
                     master.LayoutElementId = SignLayoutRules.NewElementId();
-                String p0 = SignLayoutPlacement.Normalize(master.LayoutPlacement);
+                String placement = SignLayoutPlacement.Normalize(master.LayoutPlacement);
                 // Only the master may be ROOT, so a non-master carrying it is moved to BELOW.
-                master.LayoutPlacement = p0 == "ROOT" ? "BELOW" : p0;
+                master.LayoutPlacement = placement == "ROOT" ? "BELOW" : placement;
                 master.Slaves = new List<SlaveSpec>();
                 return;
             }

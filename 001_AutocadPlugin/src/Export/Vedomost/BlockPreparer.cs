@@ -20,20 +20,20 @@ namespace AutocadPlugin.Export.Vedomost
             // Signs marked WithoutSchedule are dropped before any grouping, so they never take
             // part in a block.
             var workable = allSigns.Where(s => s != null && !s.WithoutSchedule).ToList();
-            var rows = BuildColumnRows(workable);
+            var rows = BuildGroupEntries(workable);
 
             var blocks = new List<PicketBlock>();
 
             foreach (var g in rows
                 .Where(IsNormalAxisRow)
-                .GroupBy(r => AxisHandle(r), StringComparer.OrdinalIgnoreCase)
+                .GroupBy(r => AxisGroupKey(r), StringComparer.OrdinalIgnoreCase)
                 .OrderBy(s => s.Min(x => PicketRank(x.Sign)))
-                .ThenBy(s => s.Min(x => PicketPriceSortValue(x.Sign)))
+                .ThenBy(s => s.Min(x => LetterPicketSortValue(x.Sign)))
                 .ThenBy(s => s.Min(x => x.Sign.PicketValue))
                 .ThenBy(s => s.Key, StringComparer.OrdinalIgnoreCase))
             {
                 var block = g.OrderBy(x => x.Sign.PicketValue)
-                    .ThenByDescending(x => PicketValue(x.Sign))
+                    .ThenByDescending(x => PicketNoteDistance(x.Sign))
                     .ThenBy(x => Norm(x.Sign.PicketNote), StringComparer.OrdinalIgnoreCase)
                     .ThenBy(x => Norm(x.Sign.Code), StringComparer.OrdinalIgnoreCase)
                     .ToList();
@@ -50,8 +50,8 @@ namespace AutocadPlugin.Export.Vedomost
                     new PicketKey(master.PicketText, ""),
                     "На съезде",
                     true,
-                    AxisHandle(block.First()),
-                    Code(master),
+                    AxisGroupKey(block.First()),
+                    RoadName(master),
                     rowSigns,
                     rowKeys,
                     CalculateRampRows(block)
@@ -62,13 +62,13 @@ namespace AutocadPlugin.Export.Vedomost
                 .Where(s => !IsNormalAxisRow(s))
                 .GroupBy(s => GroupKey(s.Sign), StringComparer.Ordinal)
                 .OrderBy(s => s.Min(x => PicketRank(x.Sign)))
-                .ThenBy(s => s.Min(x => PicketPriceSortValue(x.Sign)))
+                .ThenBy(s => s.Min(x => LetterPicketSortValue(x.Sign)))
                 .ThenBy(s => s.Min(x => x.Sign.PicketValue))
                 .ThenBy(s => s.Key, StringComparer.Ordinal))
             {
                 var block = g.OrderBy(x => x.Sign.PicketValue)
                     .ThenBy(x => Norm(x.Sign.PicketText), StringComparer.Ordinal)
-                    .ThenByDescending(x => PicketValue(x.Sign))
+                    .ThenByDescending(x => PicketNoteDistance(x.Sign))
                     .ThenBy(x => Norm(x.Sign.PicketNote), StringComparer.Ordinal)
                     .ThenBy(x => Norm(x.Sign.Code), StringComparer.Ordinal)
                     .ToList();
@@ -80,17 +80,17 @@ namespace AutocadPlugin.Export.Vedomost
                     .Select(x => new RowKey(x.Sign.PostType, x.Sign.FoundationType, x.Sign.PostCount))
                     .ToList();
 
-                bool anyNormal = block.Any(x => !string.IsNullOrWhiteSpace(x.Sign.PicketNote));
+                bool hasPicketNotes = block.Any(x => !string.IsNullOrWhiteSpace(x.Sign.PicketNote));
                 // One extra header line is counted when any entry has a picket note, matching the
                 // header PrepareForExcel adds in that case. The result is never less than 1.
-                int rowCount = Math.Max(1, CalculatePhysicalRows(block) + (anyNormal ? 1 : 0));
+                int rowCount = Math.Max(1, CalculatePhysicalRows(block) + (hasPicketNotes ? 1 : 0));
 
                 blocks.Add(new PicketBlock(
                     new PicketKey(master.PicketText, ""),
                     master.Note ?? "",
                     false,
                     "",
-                    Code(master),
+                    RoadName(master),
                     rowSigns,
                     rowKeys,
                     rowCount
@@ -101,7 +101,7 @@ namespace AutocadPlugin.Export.Vedomost
             // sign when there is no master, so a block sorts by its best master.
             return blocks
                 .OrderBy(s => PicketRank(s))
-                .ThenBy(s => PicketPriceSortValue(s))
+                .ThenBy(s => LetterPicketSortValue(s))
                 .ThenBy(s => PicketValue(s))
                 .ThenBy(s => s == null ? "" : Norm(s.Key.PicketText), StringComparer.Ordinal)
                 .ThenBy(s => s == null ? "" : Norm(s.AxisHandle), StringComparer.OrdinalIgnoreCase)
@@ -115,7 +115,7 @@ namespace AutocadPlugin.Export.Vedomost
             if (block == null)
                 return new PreparedBlock(new PicketBlock(new PicketKey("", ""), "", new List<SignRowDto>(), new List<RowKey>(), 1), lines, "", "");
 
-            var rows = BuildColumnRows(block.Signs);
+            var rows = BuildGroupEntries(block.Signs);
 
             if (block.IsRampBlock)
             {
@@ -128,7 +128,7 @@ namespace AutocadPlugin.Export.Vedomost
 
                 foreach (var g in rows
                     .OrderBy(s => s.Sign.PicketValue)
-                    .ThenByDescending(s => PicketValue(s.Sign))
+                    .ThenByDescending(s => PicketNoteDistance(s.Sign))
                     .ThenBy(s => Norm(s.Sign.PicketNote), StringComparer.OrdinalIgnoreCase)
                     .ThenBy(s => Norm(s.Sign.Code), StringComparer.OrdinalIgnoreCase))
                 {
@@ -137,11 +137,11 @@ namespace AutocadPlugin.Export.Vedomost
             }
             else
             {
-                bool anyNormal = rows.Any(s => !string.IsNullOrWhiteSpace(s.Sign.PicketNote));
+                bool hasPicketNotes = rows.Any(s => !string.IsNullOrWhiteSpace(s.Sign.PicketNote));
 
                 // This header holds the picket text, so the rows below can show their own notes in
                 // the picket column.
-                if (anyNormal)
+                if (hasPicketNotes)
                 {
                     lines.Add(new BlockLine
                     {
@@ -153,13 +153,13 @@ namespace AutocadPlugin.Export.Vedomost
 
                 foreach (var g in rows
                     .OrderBy(s => s.Sign.PicketValue)
-                    .ThenByDescending(s => PicketValue(s.Sign))
+                    .ThenByDescending(s => PicketNoteDistance(s.Sign))
                     .ThenBy(s => Norm(s.Sign.PicketNote), StringComparer.Ordinal)
                     .ThenBy(s => Norm(s.Sign.Code), StringComparer.Ordinal))
                 {
                     // With a header present, each row shows its note. Without one, each row shows
                     // the picket itself.
-                    var picketCell = anyNormal ? g.Sign.PicketNote : g.Sign.PicketText;
+                    var picketCell = hasPicketNotes ? g.Sign.PicketNote : g.Sign.PicketText;
                     AppendColumnLine(lines, g, picketCell);
                 }
             }
@@ -176,7 +176,7 @@ namespace AutocadPlugin.Export.Vedomost
         /// ignoring case, masters first, then by code. A master with a blank PostGroupId gets only
         /// itself. Signs that no master picks up do not appear in the result.
         /// </summary>
-        private static List<SignGroupEntry> BuildColumnRows(IEnumerable<SignRowDto> signs)
+        private static List<SignGroupEntry> BuildGroupEntries(IEnumerable<SignRowDto> signs)
         {
             var source = signs != null ? signs.Where(s => s != null).ToList() : new List<SignRowDto>();
             var masters = source.Where(s => s.IsMaster).ToList();
@@ -185,30 +185,30 @@ namespace AutocadPlugin.Export.Vedomost
             foreach (var master in masters)
             {
                 string key = Norm(master.PostGroupId);
-                var others = source
-                    .Where(s => IsMasterForRow(s, key, master))
+                var members = source
+                    .Where(s => IsInGroup(s, key, master))
                     .OrderByDescending(s => s.IsMaster)
                     .ThenBy(s => Norm(s.Code), StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
                 // Keeps the master as the first row even if none of the collected signs is flagged
                 // as master.
-                if (!others.Any(s => s.IsMaster))
-                    others.Insert(0, master);
+                if (!members.Any(s => s.IsMaster))
+                    members.Insert(0, master);
 
-                result.Add(new SignGroupEntry(master, others));
+                result.Add(new SignGroupEntry(master, members));
             }
 
             return result;
         }
 
-        private static bool IsMasterForRow(SignRowDto? s, string rowKey, SignRowDto first)
+        private static bool IsInGroup(SignRowDto? s, string groupKey, SignRowDto master)
         {
             if (s == null) return false;
             string key = Norm(s.PostGroupId);
-            return !string.IsNullOrWhiteSpace(rowKey)
-                ? string.Equals(key, rowKey, StringComparison.OrdinalIgnoreCase)
-                : ReferenceEquals(s, first);
+            return !string.IsNullOrWhiteSpace(groupKey)
+                ? string.Equals(key, groupKey, StringComparison.OrdinalIgnoreCase)
+                : ReferenceEquals(s, master);
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace AutocadPlugin.Export.Vedomost
         /// The U|, A| and P| prefixes keep uid, handle and road/picket keys apart, so equal text
         /// from different sources never merges two groups.
         /// </summary>
-        private static string AxisHandle(SignGroupEntry row)
+        private static string AxisGroupKey(SignGroupEntry row)
         {
             string uid = Norm(row.Sign.AxisUid);
             if (!string.IsNullOrWhiteSpace(uid))
@@ -405,13 +405,13 @@ namespace AutocadPlugin.Export.Vedomost
                 .Min(s => PicketRank(s));
         }
 
-        private static int PicketPriceSortValue(PicketBlock block)
+        private static int LetterPicketSortValue(PicketBlock block)
         {
             if (block == null || block.Signs == null || block.Signs.Count == 0) return int.MaxValue;
             return block.Signs
                 .Where(s => s != null && s.IsMaster)
                 .DefaultIfEmpty(block.Signs.FirstOrDefault(s => s != null))
-                .Min(s => PicketPriceSortValue(s));
+                .Min(s => LetterPicketSortValue(s));
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace AutocadPlugin.Export.Vedomost
         /// 52. For "ПК12б3+40" it is "б3", so 3 * 26 + 26 = 104. Pickets without a letter return
         /// int.MaxValue and sort after all lettered ones.
         /// </summary>
-        private static int PicketPriceSortValue(SignRowDto? s)
+        private static int LetterPicketSortValue(SignRowDto? s)
         {
             string picket = LetterPicket(s?.PicketText);
             if (string.IsNullOrWhiteSpace(picket))
@@ -483,7 +483,7 @@ namespace AutocadPlugin.Export.Vedomost
         /// token such as "1.2.3" gives double.MinValue. Callers sort this descending, so those rows
         /// go last.
         /// </summary>
-        private static double PicketValue(SignRowDto? s)
+        private static double PicketNoteDistance(SignRowDto? s)
         {
             string p = Norm(s?.PicketNote);
             if (string.IsNullOrWhiteSpace(p))
@@ -524,7 +524,7 @@ namespace AutocadPlugin.Export.Vedomost
             return double.MinValue;
         }
 
-        private static string Code(SignRowDto? s)
+        private static string RoadName(SignRowDto? s)
         {
             return Norm(s?.RoadName);
         }

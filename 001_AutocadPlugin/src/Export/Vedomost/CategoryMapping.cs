@@ -19,7 +19,7 @@ namespace AutocadPlugin.Export.Vedomost
                 return 5;
 
             char c = s[0];
-            if (c >= '1' && c <= '7') return (int)(c - '0');
+            if (c >= '1' && c <= '7') return c - '0';
             return 0;
         }
 

@@ -24,8 +24,8 @@ namespace AutocadPlugin.Export.Vedomost
         // shields or category members.
         public static TotalsData ComputeTotals(List<SignRowDto> allRows)
         {
-            var _ = new TotalsData();
-            if (allRows is null || allRows.Count == 0) return _;
+            var totals = new TotalsData();
+            if (allRows is null || allRows.Count == 0) return totals;
 
             for (int i = 0; i < allRows.Count; i++)
             {
@@ -34,51 +34,51 @@ namespace AutocadPlugin.Export.Vedomost
 
                 // Each component of a combined sign group is counted like a standalone sign;
                 // a composite АПП sign block is counted once as a composite element.
-                if (r.IsCompositeApp) { _.TotalCompositeApps++; continue; }
+                if (r.IsCompositeApp) { totals.TotalCompositeApps++; continue; }
                 // Each row is one shield, so the "else if" branch never runs. ExtraShields counts
                 // the slave rows.
                 int nShields = 1;
-                _.TotalShields += nShields;
+                totals.TotalShields += nShields;
                 // extra shields of a combined sign group must not be counted again
-                if (!r.IsMaster) _.ExtraShields += nShields;
-                else if (nShields > 1) _.ExtraShields += nShields - 1;
+                if (!r.IsMaster) totals.ExtraShields += nShields;
+                else if (nShields > 1) totals.ExtraShields += nShields - 1;
 
                 // per-post totals
                 if (r.IsMaster)
                 {
                     int cntPosts = r.PostCount;
                     // A master with 3 posts adds 3 to TotalPosts and 2 to ExtraPosts.
-                    if (cntPosts > 1) _.ExtraPosts += cntPosts - 1;
+                    if (cntPosts > 1) totals.ExtraPosts += cntPosts - 1;
 
                     if (cntPosts > 0)
                     {
-                        _.TotalPosts += cntPosts;
+                        totals.TotalPosts += cntPosts;
                         // the per-type summary is keyed by total post count, not by group count
-                        Add(_.PostsByType, r.PostType, cntPosts);
+                        Add(totals.PostsByType, r.PostType, cntPosts);
                     }
 
                     // per-foundation totals
                     if (cntPosts > 0 && !string.IsNullOrWhiteSpace(r.FoundationType))
                     {
-                        _.TotalFoundations++;
-                        Add(_.FoundationsByType, r.FoundationType, 1);
+                        totals.TotalFoundations++;
+                        Add(totals.FoundationsByType, r.FoundationType, 1);
                     }
                 }
 
                 // per-category
                 switch (Category(r.Code))
                 {
-                    case 1: _.Cat1 += nShields; break;
-                    case 2: _.Cat2 += nShields; break;
-                    case 3: _.Cat3 += nShields; break;
-                    case 4: _.Cat4 += nShields; break;
-                    case 5: _.Cat5 += nShields; break;
-                    case 6: _.Cat6 += nShields; break;
-                    case 7: _.Cat7 += nShields; break;
+                    case 1: totals.Cat1 += nShields; break;
+                    case 2: totals.Cat2 += nShields; break;
+                    case 3: totals.Cat3 += nShields; break;
+                    case 4: totals.Cat4 += nShields; break;
+                    case 5: totals.Cat5 += nShields; break;
+                    case 6: totals.Cat6 += nShields; break;
+                    case 7: totals.Cat7 += nShields; break;
                 }
             }
 
-            return _;
+            return totals;
         }
 
         private static void Add(Dictionary<string, int> dict, string key, int count)

@@ -17,7 +17,7 @@ namespace AutocadPlugin.Services.Cad
     {
         private const string ConnectorsLayerName = "Знаки";
         private const string ConnectorsXrecordKey = "SOLREDOR_SIGN_CONNECTORS";
-        private const string LegacyConnectorXrecordKey = "SOLREDOR_SIGN_CONNECTOR";
+        private const string EdgeXrecordKey = "SOLREDOR_SIGN_CONNECTOR";
 
         /// <summary>
         /// Must run inside an open transaction. Edges are matched by key: existing polylines are
@@ -446,9 +446,9 @@ namespace AutocadPlugin.Services.Cad
             ResultBuffer values = new ResultBuffer(
                 new TypedValue((int)DxfCode.Text, postGroupId ?? string.Empty),
                 new TypedValue((int)DxfCode.Text, edgeKey ?? string.Empty));
-            if (extDict.Contains(LegacyConnectorXrecordKey))
+            if (extDict.Contains(EdgeXrecordKey))
             {
-                Xrecord xrec = (Xrecord)tr.GetObject(extDict.GetAt(LegacyConnectorXrecordKey), OpenMode.ForWrite);
+                Xrecord xrec = (Xrecord)tr.GetObject(extDict.GetAt(EdgeXrecordKey), OpenMode.ForWrite);
                 xrec.Data = values;
             }
             else
@@ -457,7 +457,7 @@ namespace AutocadPlugin.Services.Cad
                 {
                     Data = values
                 };
-                extDict.SetAt(LegacyConnectorXrecordKey, created);
+                extDict.SetAt(EdgeXrecordKey, created);
                 tr.AddNewlyCreatedDBObject(created, true);
             }
         }
