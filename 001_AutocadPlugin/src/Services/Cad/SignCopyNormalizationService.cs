@@ -13,7 +13,7 @@ namespace AutocadPlugin.Services.Cad
     /// </summary>
     public static class SignCopyNormalizationService
     {
-        private class SignItem2
+        private class CopiedSign
         {
             public BlockReference Block;
             public SignData Data;
@@ -38,29 +38,29 @@ namespace AutocadPlugin.Services.Cad
             // Connector, post and marker entities are erased before groups are read, so the new
             // groups never inherit fixtures that still point at the source group.
             DetachInheritedFixtures(tr, ids);
-            List<SignItem2> copiedGroups = ReadCopiedGroups(tr, ids);
+            List<CopiedSign> copiedGroups = ReadCopiedGroups(tr, ids);
             List<ObjectId> outputIds = new List<ObjectId>();
 
             // A missing group id is treated as the empty key, so all such signs fall into one
             // bucket; keys match case-insensitively.
-            foreach (IGrouping<string, SignItem2> sourceGroup in copiedGroups
+            foreach (IGrouping<string, CopiedSign> sourceGroup in copiedGroups
                 .GroupBy(x => x.Data.PostGroupId ?? "", StringComparer.OrdinalIgnoreCase))
             {
-                List<SignItem2> members = sourceGroup.ToList();
-                List<SignItem2> masters = members.Where(x => x.Data.IsMaster).ToList();
+                List<CopiedSign> members = sourceGroup.ToList();
+                List<CopiedSign> masters = members.Where(x => x.Data.IsMaster).ToList();
                 // With no master among the copies, each copied member becomes its own master, and
                 // history is taken from an uncopied master of the source group when one exists.
                 if (masters.Count == 0)
                 {
                     BlockReference firstAnchor = FindGroupAnchor(tr, db, sourceGroup.Key, ids);
-                    foreach (SignItem2 member in members)
+                    foreach (CopiedSign member in members)
                         outputIds.Add(NormalizeGroup(
-                            db, tr, member, new List<SignItem2> { member }, firstAnchor));
+                            db, tr, member, new List<CopiedSign> { member }, firstAnchor));
                     continue;
                 }
 
-                Dictionary<SignItem2, List<SignItem2>> slavesByMaster = AssignSlaves(masters, members);
-                foreach (SignItem2 master in masters)
+                Dictionary<CopiedSign, List<CopiedSign>> slavesByMaster = AssignSlaves(masters, members);
+                foreach (CopiedSign master in masters)
                     outputIds.Add(NormalizeGroup(
                         db, tr, master, slavesByMaster[master], master.Block));
             }
@@ -101,12 +101,12 @@ namespace AutocadPlugin.Services.Cad
         private static ObjectId NormalizeGroup(
             Database db,
             Transaction tr,
-            SignItem2 source,
-            List<SignItem2> slaves,
+            CopiedSign source,
+            List<CopiedSign> slaves,
             BlockReference anchorBlock)
         {
             bool sourceIsMaster = source.Data.IsMaster;
-            Dictionary<string, SignItem2> byElementId = slaves
+            Dictionary<string, CopiedSign> byElementId = slaves
                 .Where(x => !string.IsNullOrWhiteSpace(x.Data.LayoutElementId))
                 .GroupBy(x => x.Data.LayoutElementId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(x => x.Key, x => x.First(), StringComparer.OrdinalIgnoreCase);
@@ -120,7 +120,7 @@ namespace AutocadPlugin.Services.Cad
 
             // Each old element id maps to one new id, and the slave specs and the slave blocks are
             // both rewritten through this map.
-            Dictionary<string, string> reserved = byElementId.Keys.ToDictionary(
+            Dictionary<string, string> newElementIds = byElementId.Keys.ToDictionary(
                 key => key,
                 key => AutocadPlugin.Domain.SignLayoutRules.NewElementId(),
                 StringComparer.OrdinalIgnoreCase);
@@ -139,7 +139,7 @@ namespace AutocadPlugin.Services.Cad
                     history.Seed(pair.Key, pair.Value);
 
             Dictionary<string, ObjectId> allocated = history.RemapElements(
-                source.Block, reserved, blockByElement);
+                source.Block, newElementIds, blockByElement);
 
             // Connector and marker owner records are emptied on the copy so it no longer claims
             // the source group's fixtures.
@@ -148,7 +148,7 @@ namespace AutocadPlugin.Services.Cad
             SignData target = source.Data;
             target.PostGroupId = newPostGroup;
             target.IsMaster = true;
-            target.LayoutElementId = reserved[masterElement];
+            target.LayoutElementId = newElementIds[masterElement];
             target.LayoutParentElementId = "";
             target.LayoutPlacement = "ROOT";
             // Specs whose element is not among the copied blocks are dropped; a spec with an
@@ -161,9 +161,9 @@ namespace AutocadPlugin.Services.Cad
                     Code = x.Code,
                     Size = x.Size,
                     ShieldSize = x.ShieldSize,
-                    ElementId = reserved[x.ElementId],
+                    ElementId = newElementIds[x.ElementId],
                     ParentElementId = AutocadPlugin.Domain.SignLayoutRules.IsGroupPlate(x) ? target.LayoutElementId
-                        : reserved.ContainsKey(x.ParentElementId ?? "") ? reserved[x.ParentElementId] : target.LayoutElementId,
+                        : newElementIds.ContainsKey(x.ParentElementId ?? "") ? newElementIds[x.ParentElementId] : target.LayoutElementId,
                     Placement = x.Placement
                 }).ToList();
             // A non-master source was promoted only to stand alone, so it keeps no slave specs.
@@ -178,23 +178,24 @@ namespace AutocadPlugin.Services.Cad
             target.LayoutAnchorY = groupOrigin.Y;
             target.LayoutAnchorZ = groupOrigin.Z;
 
-            ObjectId master;
-            if (allocated.TryGetValue(target.LayoutElementId, out master))
-                source.Block.BlockTableRecord = master;
+            ObjectId masterDefinition;
+            if (allocated.TryGetValue(target.LayoutElementId, out masterDefinition))
+                source.Block.BlockTableRecord = masterDefinition;
             SignDataService.Write(tr, source.Block, target);
 
             // A slave whose element id was not reserved is left unchanged.
-            foreach (SignItem2 slave in slaves.Where(x => x.Block.ObjectId != source.Block.ObjectId))
+            foreach (CopiedSign slave in slaves.Where(x => x.Block.ObjectId != source.Block.ObjectId))
             {
                 string newElementId;
-                if (!reserved.TryGetValue(slave.Data.LayoutElementId ?? "", out newElementId))
+                if (!newElementIds.TryGetValue(slave.Data.LayoutElementId ?? "", out newElementId))
                     continue;
                 SlaveSpec spec = target.Slaves.FirstOrDefault(x =>
                     string.Equals(x.ElementId, newElementId, StringComparison.OrdinalIgnoreCase));
                 if (spec == null)
                 {
-                    // 复制时可能把母牌之外的主牌一起移走。一个牌号必须只属于一个牌面，
-                    // 因此不能再保留原 GROUP_ID，否则旧组会把“有历史但无从属子牌”读成母牌。
+                    // A copy may carry along faces of another master. An element belongs to one face
+                    // only, so it cannot keep the old group id, or the old group would read it as a
+                    // master with history but no slaves.
                     tr.GetObject(slave.Block.ObjectId, OpenMode.ForWrite).Erase(true);
                     continue;
                 }
@@ -262,17 +263,17 @@ namespace AutocadPlugin.Services.Cad
             }
         }
 
-        private static Dictionary<SignItem2, List<SignItem2>> AssignSlaves(
-            List<SignItem2> masters,
-            List<SignItem2> members)
+        private static Dictionary<CopiedSign, List<CopiedSign>> AssignSlaves(
+            List<CopiedSign> masters,
+            List<CopiedSign> members)
         {
             // Each master starts in its own list so that its element keeps an entry.
-            Dictionary<SignItem2, List<SignItem2>> result = masters.ToDictionary(x => x, x => new List<SignItem2> { x });
-            foreach (SignItem2 member in members.Where(x => !x.Data.IsMaster))
+            Dictionary<CopiedSign, List<CopiedSign>> result = masters.ToDictionary(x => x, x => new List<CopiedSign> { x });
+            foreach (CopiedSign member in members.Where(x => !x.Data.IsMaster))
             {
                 // A slave goes to the master with the nearest insertion point; on a tie, the first
                 // master in the list wins.
-                SignItem2 nearest = masters
+                CopiedSign nearest = masters
                     .OrderBy(x => x.Block.Position.DistanceTo(member.Block.Position))
                     .First();
                 result[nearest].Add(member);
@@ -299,11 +300,11 @@ namespace AutocadPlugin.Services.Cad
                 });
         }
 
-        private static List<SignItem2> ReadCopiedGroups(
+        private static List<CopiedSign> ReadCopiedGroups(
             Transaction tr,
             HashSet<ObjectId> ids)
         {
-            List<SignItem2> result = new List<SignItem2>();
+            List<CopiedSign> result = new List<CopiedSign>();
             foreach (ObjectId id in ids)
             {
                 // Erased objects are not opened.
@@ -311,7 +312,7 @@ namespace AutocadPlugin.Services.Cad
                 var block = tr.GetObject(id, OpenMode.ForRead, false) as BlockReference;
                 SignData data;
                 if (block != null && SignDataService.TryRead(tr, id, out data) && data != null)
-                    result.Add(new SignItem2 { Block = block, Data = data });
+                    result.Add(new CopiedSign { Block = block, Data = data });
             }
             return result;
         }

@@ -63,7 +63,7 @@ namespace AutocadPlugin.Services.Cad
                 if (line == null || !TryGetPostGroup(tr, line, out group, out order)
                     || !string.Equals(group, postGroupId, StringComparison.OrdinalIgnoreCase)) continue;
                 if (order >= 1 && order <= keep && !existing.ContainsKey(order)) existing[order] = line;
-                else ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
+                else tr.GetObject(id, OpenMode.ForWrite).Erase();
             }
             return existing;
         }

@@ -15,12 +15,12 @@ namespace AutocadPlugin.Services.Cad
     public static class SignScaleService
     {
         /// <summary>
-        /// With no document this returns 0.5 without reading settings; otherwise the stored scale
+        /// With no document this returns the default scale without reading settings; otherwise the stored scale
         /// passes through NormalizeSignScale.
         /// </summary>
         public static double GetProjectScale(Document doc)
         {
-            if (doc == null) return 0.5;
+            if (doc == null) return ProjectSettingsService.DefaultSignScale;
             return ProjectSettingsService.NormalizeSignScale(
                 ProjectSettingsService.Load(doc).SignScale);
         }
@@ -155,7 +155,7 @@ namespace AutocadPlugin.Services.Cad
                                     masters.Add(Tuple.Create(br.ObjectId, pair.Value));
                             }
 
-                            var compositeGroups = new List<ObjectId>();
+                            var singlePostMasters = new List<ObjectId>();
                             foreach (Tuple<ObjectId, SignData> item in masters)
                             {
                                 // Masters with several posts or a coded slave are rebuilt as post
@@ -167,12 +167,12 @@ namespace AutocadPlugin.Services.Cad
                                 }
                                 else
                                 {
-                                    compositeGroups.Add(item.Item1);
+                                    singlePostMasters.Add(item.Item1);
                                 }
                             }
 
                             SignPostGraphicsService.RefreshSinglePostsForScaleInTransaction(
-                                tr, db, compositeGroups, index);
+                                tr, db, singlePostMasters, index);
                         }
 
                         // Composite blocks are passed both old and new values so they can scale

@@ -190,7 +190,7 @@ namespace AutocadPlugin.Services.Cad
         {
             if (string.IsNullOrWhiteSpace(postGroupId)) return;
             var map = new Dictionary<int, ObjectId>();
-            foreach (var kv in slaves) map[kv.Key] = ((DBObject)kv.Value).ObjectId;
+            foreach (var kv in slaves) map[kv.Key] = kv.Value.ObjectId;
             postGroupSlaves[postGroupId.Trim()] = map;
         }
 
