@@ -41,12 +41,12 @@ namespace AutocadPlugin.Commands
             try
             {
                 // Диагностика: путь загруженной сборки и папка блоков.
-                var pluginInNet = typeof(BlockService).Assembly.Location;
+                var assemblyPath = typeof(BlockService).Assembly.Location;
                 // The directory is printed before any existence check so the resolved path is
                 // visible even when it is wrong.
                 var blocksDir = BlockService.GetBlocksDirectory();
 
-                ed.WriteMessage($"\n[RS_DEBUG] DLL: {pluginInNet}");
+                ed.WriteMessage($"\n[RS_DEBUG] DLL: {assemblyPath}");
                 ed.WriteMessage($"\n[RS_DEBUG] BlocksDir: {blocksDir}");
 
                 // Явная проверка, что тестовый файл блока существует.
@@ -75,12 +75,12 @@ namespace AutocadPlugin.Commands
 
                 // The trailing "*" after ".dwg" also lists names such as "2.1.dwg.bak", which
                 // shows stray suffixes that an exact name lookup would miss.
-                var m = Directory.GetFiles(blocksDir, $"{blockCodeToTest}*.dwg*")
+                var matches = Directory.GetFiles(blocksDir, $"{blockCodeToTest}*.dwg*")
                     .Select(Path.GetFileName)
                     .ToList();
 
-                ed.WriteMessage($"\n[RS_DEBUG] Matches '{blockCodeToTest}*.dwg*' ({m.Count}):");
-                foreach (var f in m) ed.WriteMessage($"\n  - {f}");
+                ed.WriteMessage($"\n[RS_DEBUG] Matches '{blockCodeToTest}*.dwg*' ({matches.Count}):");
+                foreach (var f in matches) ed.WriteMessage($"\n  - {f}");
             }
             catch (System.Exception ex)
             {

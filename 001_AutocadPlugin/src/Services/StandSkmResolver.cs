@@ -31,14 +31,14 @@ namespace AutocadPlugin.Services
             // options.
             int shieldsCount = 1 + (slaves == null ? 0 : slaves.Count);
             if (shieldsCount <= 1) return result;
-            var orderedCodes = new List<string>(shieldsCount);
-            bool singleSkmResolved = true;
+            var orderedShapes = new List<string>(shieldsCount);
+            bool allShapesResolved = true;
 
-            string masterSkm = ResolveStandShape(stand, root, masterCode);
-            if (string.IsNullOrWhiteSpace(masterSkm))
-                singleSkmResolved = false;
+            string masterShape = ResolveStandShape(stand, root, masterCode);
+            if (string.IsNullOrWhiteSpace(masterShape))
+                allShapesResolved = false;
             else
-                orderedCodes.Add(masterSkm);
+                orderedShapes.Add(masterShape);
 
             if (slaves != null)
             {
@@ -49,24 +49,24 @@ namespace AutocadPlugin.Services
                     if (s == null || string.IsNullOrWhiteSpace(s.Code))
                         return new List<string>();
 
-                    string skm = ResolveStandShape(stand, root, s.Code);
-                    if (string.IsNullOrWhiteSpace(skm))
-                        singleSkmResolved = false;
+                    string shape = ResolveStandShape(stand, root, s.Code);
+                    if (string.IsNullOrWhiteSpace(shape))
+                        allShapesResolved = false;
                     else
-                        orderedCodes.Add(skm);
+                        orderedShapes.Add(shape);
                 }
             }
 
             // Table lookup needs a shape for every shield, in order. If any shape is unknown, the
             // options are estimated from the total shield area instead.
-            if (!singleSkmResolved || orderedCodes.Count != shieldsCount)
+            if (!allShapesResolved || orderedShapes.Count != shieldsCount)
                 return ResolveSkmOptionsBySum(root, stand, windZone, masterSizeLabel, masterShieldSize, slaves);
 
-            bool hasLayoutSlave = HasLayoutSlave(slaves, orderedCodes);
-            bool hasVerticalSlave = HasVerticalSlave(slaves);
+            bool hasLayoutSlave = HasLayoutSlave(slaves, orderedShapes);
+            bool allSlavesBelow = AllSlavesBelow(slaves);
             // When no slave sits RIGHT or REVERSE, the exact group-total match is tried before the
             // shape signature.
-            var primary = ResolvePrimaryOptions(root, stand, windZone, masterSizeLabel, masterShieldSize, slaves, orderedCodes, hasVerticalSlave);
+            var primary = ResolvePrimaryOptions(root, stand, windZone, masterSizeLabel, masterShieldSize, slaves, orderedShapes, allSlavesBelow);
             if (primary == null || primary.Options.Count == 0)
                 return new List<string>();
             if (!hasLayoutSlave)
@@ -74,7 +74,7 @@ namespace AutocadPlugin.Services
 
             // Layout totals only replace the numeric suffix. The СКМ base still comes from the
             // primary options.
-            var layoutCalc = ResolveLayoutCalculated(stand, windZone, masterSizeLabel, orderedCodes, slaves, masterShieldSize);
+            var layoutCalc = ResolveLayoutCalculated(stand, windZone, masterSizeLabel, orderedShapes, slaves, masterShieldSize);
             if (layoutCalc == null || layoutCalc.Thicknesses.Count == 0)
                 return primary.Options;
 
@@ -96,12 +96,12 @@ namespace AutocadPlugin.Services
             string masterSizeLabel,
             string masterShieldSize,
             List<SlaveSpec> slaves,
-            List<string> orderedCodes,
+            List<string> orderedShapes,
             bool preferExactByGroupTotal)
         {
             // Shapes are joined in group order, e.g. "circle+tab7_h". A standMap entry must list
             // the same order to match, compared case-insensitively.
-            string key = string.Join("+", orderedCodes.ToArray());
+            string key = string.Join("+", orderedShapes.ToArray());
             string groupIdByArticles = ResolveGroupIdBySkmArticles(stand, key);
 
             if (preferExactByGroupTotal)
@@ -111,7 +111,7 @@ namespace AutocadPlugin.Services
                     return new SkmOptionsResult(exactByThickness, false);
             }
 
-            string groupIdByShapes = ResolveGroupIdByShapes(stand, orderedCodes);
+            string groupIdByShapes = ResolveGroupIdByShapes(stand, orderedShapes);
             List<string> byFlat = GetFlatMetalOptions(stand, groupIdByShapes, masterSizeLabel, windZone, masterShieldSize, slaves);
             if (byFlat != null && byFlat.Count > 0)
                 return new SkmOptionsResult(byFlat, false);
@@ -128,48 +128,48 @@ namespace AutocadPlugin.Services
         /// A layout counts as non-flat when the master or any slave is a tab7 plate, or any slave
         /// is REVERSE. It also counts when non-plate slaves use both BELOW and RIGHT.
         /// </summary>
-        private static bool HasLayoutSlave(List<SlaveSpec> slaves, List<string> orderedCodes)
+        private static bool HasLayoutSlave(List<SlaveSpec> slaves, List<string> orderedShapes)
         {
-            if (slaves == null || slaves.Count == 0 || orderedCodes == null || orderedCodes.Count == 0)
+            if (slaves == null || slaves.Count == 0 || orderedShapes == null || orderedShapes.Count == 0)
                 return false;
 
-            bool hasVertical = false;
-            bool hasHorizontal = IsTab7Shape(orderedCodes[0]);
-            bool hasHorizontalVertical = false;
-            bool hasHorizontalHorizontal = false;
+            bool hasReverse = false;
+            bool hasPlate = IsTab7Shape(orderedShapes[0]);
+            bool hasBelow = false;
+            bool hasRight = false;
             for (int i = 0; i < slaves.Count; i++)
             {
-                // orderedCodes[i + 1] belongs to slaves[i] because index 0 is the master. A
+                // orderedShapes[i + 1] belongs to slaves[i] because index 0 is the master. A
                 // missing entry is treated as not a plate.
-                bool verticalChild = IsTab7Shape((i + 1) < orderedCodes.Count ? orderedCodes[i + 1] : null);
-                if (verticalChild)
-                    hasHorizontal = true;
+                bool isPlate = IsTab7Shape((i + 1) < orderedShapes.Count ? orderedShapes[i + 1] : null);
+                if (isPlate)
+                    hasPlate = true;
 
                 var slave = slaves[i];
                 string placement = SignLayoutPlacement.Normalize(slave == null ? null : slave.Placement);
                 if (placement == "REVERSE")
                 {
-                    hasVertical = true;
+                    hasReverse = true;
                     continue;
                 }
 
-                if (verticalChild)
+                if (isPlate)
                     continue;
 
                 if (placement == "BELOW")
-                    hasHorizontalVertical = true;
+                    hasBelow = true;
                 else if (placement == "RIGHT")
-                    hasHorizontalHorizontal = true;
+                    hasRight = true;
             }
 
-            return hasHorizontal || hasVertical || (hasHorizontalVertical && hasHorizontalHorizontal);
+            return hasPlate || hasReverse || (hasBelow && hasRight);
         }
 
         /// <summary>
         /// True only when every slave is BELOW or has another placement, i.e. none is RIGHT or
         /// REVERSE. An empty or null slave list gives false.
         /// </summary>
-        private static bool HasVerticalSlave(List<SlaveSpec> slaves)
+        private static bool AllSlavesBelow(List<SlaveSpec> slaves)
         {
             if (slaves == null || slaves.Count == 0)
                 return false;
@@ -193,11 +193,11 @@ namespace AutocadPlugin.Services
             JObject stand,
             string windZone,
             string masterSizeLabel,
-            List<string> orderedCodes,
+            List<string> orderedShapes,
             List<SlaveSpec> slaves,
             string masterShieldSize)
         {
-            var nodes = BuildLayoutNodes(orderedCodes, slaves, masterShieldSize);
+            var nodes = BuildLayoutNodes(orderedShapes, slaves, masterShieldSize);
             if (nodes.Count == 0)
                 return null;
 
@@ -208,9 +208,9 @@ namespace AutocadPlugin.Services
             List<int> sums;
             // The exact pair lookup is only meaningful when the path holds no plates and at least
             // two coded shields.
-            if (!subtree.HasStandardShield && subtree.PendingCodes.Count >= 2)
+            if (!subtree.HasPlate && subtree.ShieldShapes.Count >= 2)
             {
-                var byStandMapPair = TryResolveByStandMapPair(stand, subtree.PendingCodes, masterSizeLabel, windZone);
+                var byStandMapPair = TryResolveByStandMapPair(stand, subtree.ShieldShapes, masterSizeLabel, windZone);
                 if (byStandMapPair != null && byStandMapPair.Count > 0)
                     return new SkmCountsResult(byStandMapPair, false);
             }
@@ -226,10 +226,10 @@ namespace AutocadPlugin.Services
         /// Node 0 is always the master, under the fixed id "__root__". Slaves follow in list order;
         /// null slaves are skipped.
         /// </summary>
-        private static List<ShieldNode> BuildLayoutNodes(List<string> orderedCodes, List<SlaveSpec> slaves, string masterShieldSize)
+        private static List<ShieldNode> BuildLayoutNodes(List<string> orderedShapes, List<SlaveSpec> slaves, string masterShieldSize)
         {
             var result = new List<ShieldNode>();
-            if (orderedCodes == null || orderedCodes.Count == 0)
+            if (orderedShapes == null || orderedShapes.Count == 0)
                 return result;
 
             var takenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -238,11 +238,11 @@ namespace AutocadPlugin.Services
                 NodeId = "__root__",
                 ParentId = "",
                 Placement = "ROOT",
-                Code = orderedCodes[0],
+                Shape = orderedShapes[0],
                 ShieldSize = masterShieldSize,
                 OrderIndex = 1,
                 IsRoot = true,
-                HasShield = IsTab7Shape(orderedCodes[0]),
+                IsPlate = IsTab7Shape(orderedShapes[0]),
                 IsReverse = false
             };
             result.Add(root);
@@ -273,18 +273,18 @@ namespace AutocadPlugin.Services
                     }
                     takenIds.Add(uniqueElementId);
 
-                    string skmCode = (i + 1) < orderedCodes.Count ? orderedCodes[i + 1] : null;
+                    string shape = (i + 1) < orderedShapes.Count ? orderedShapes[i + 1] : null;
                     string placement = SignLayoutPlacement.Normalize(slave.Placement);
                     result.Add(new ShieldNode
                     {
                         NodeId = uniqueElementId,
                         ParentId = (slave.ParentElementId ?? "").Trim(),
                         Placement = placement,
-                        Code = skmCode,
+                        Shape = shape,
                         ShieldSize = slave.ShieldSize,
                         OrderIndex = slave.OrderIndex > 0 ? slave.OrderIndex : (i + 2),
                         IsRoot = false,
-                        HasShield = IsTab7Shape(skmCode),
+                        IsPlate = IsTab7Shape(shape),
                         IsReverse = placement == "REVERSE"
                     });
                 }
@@ -324,19 +324,19 @@ namespace AutocadPlugin.Services
             var own = new ShieldTotals();
             // A plate adds its own size only when a non-plate stands BELOW it, directly or through
             // nested plates. A non-plate shield always adds its size.
-            bool ownVertical = node.HasShield && HasHorizontalChild(node, allNodes, path);
-            if ((!node.HasShield || ownVertical))
+            bool plateAboveShield = node.IsPlate && HasShieldBelow(node, allNodes, path);
+            if ((!node.IsPlate || plateAboveShield))
             {
                 // Only the first digit run is taken, so "900x600" counts as 900.
-                int ownThickness = ParseShieldSizeToInt(node.ShieldSize);
-                if (ownThickness > 0)
+                int ownSize = ParseShieldSizeToInt(node.ShieldSize);
+                if (ownSize > 0)
                 {
-                    own.Total = ownThickness;
+                    own.Total = ownSize;
                     own.ShieldSizes.Add(node.ShieldSize);
-                    if (node.HasShield)
-                        own.HasStandardShield = true;
-                    else if (!string.IsNullOrWhiteSpace(node.Code))
-                        own.PendingCodes.Add(node.Code);
+                    if (node.IsPlate)
+                        own.HasPlate = true;
+                    else if (!string.IsNullOrWhiteSpace(node.Shape))
+                        own.ShieldShapes.Add(node.Shape);
                 }
             }
 
@@ -368,7 +368,7 @@ namespace AutocadPlugin.Services
 
                 var childSubtree = CalculateLayoutSubtree(child, allNodes, path);
                 var combined = own.Clone();
-                AppendReverseChildren(combined, node, child, allNodes);
+                AppendPlatesBetween(combined, node, child, allNodes);
                 AppendSubtree(combined, childSubtree);
                 if (combined.Total > best.Total)
                     best = combined;
@@ -401,7 +401,7 @@ namespace AutocadPlugin.Services
             return result;
         }
 
-        private static bool HasHorizontalChild(
+        private static bool HasShieldBelow(
             ShieldNode parent,
             List<ShieldNode> allNodes,
             HashSet<string> path)
@@ -419,10 +419,10 @@ namespace AutocadPlugin.Services
                     continue;
                 if (SignLayoutPlacement.Normalize(child.Placement) != "BELOW")
                     continue;
-                if (child.HasShield)
+                if (child.IsPlate)
                 {
                     path.Add(child.NodeId);
-                    bool nested = HasHorizontalChild(child, allNodes, path);
+                    bool nested = HasShieldBelow(child, allNodes, path);
                     path.Remove(child.NodeId);
                     if (nested)
                         return true;
@@ -436,7 +436,7 @@ namespace AutocadPlugin.Services
             return false;
         }
 
-        private static void AppendReverseChildren(
+        private static void AppendPlatesBetween(
             ShieldTotals target,
             ShieldNode parent,
             ShieldNode belowNode,
@@ -447,7 +447,7 @@ namespace AutocadPlugin.Services
 
             foreach (var child in allNodes)
             {
-                if (child == null || !child.HasShield || child.IsReverse)
+                if (child == null || !child.IsPlate || child.IsReverse)
                     continue;
                 if (!string.Equals(child.ParentId ?? "", parent.NodeId ?? "", StringComparison.OrdinalIgnoreCase))
                     continue;
@@ -456,13 +456,13 @@ namespace AutocadPlugin.Services
                 if (child.OrderIndex <= parent.OrderIndex || child.OrderIndex >= belowNode.OrderIndex)
                     continue;
 
-                int thickness = ParseShieldSizeToInt(child.ShieldSize);
-                if (thickness <= 0)
+                int size = ParseShieldSizeToInt(child.ShieldSize);
+                if (size <= 0)
                     continue;
 
-                target.Total += thickness;
+                target.Total += size;
                 target.ShieldSizes.Add(child.ShieldSize);
-                target.HasStandardShield = true;
+                target.HasPlate = true;
             }
         }
 
@@ -472,8 +472,8 @@ namespace AutocadPlugin.Services
                 return;
 
             target.Total += source.Total;
-            target.HasStandardShield = target.HasStandardShield || source.HasStandardShield;
-            target.PendingCodes.AddRange(source.PendingCodes);
+            target.HasPlate = target.HasPlate || source.HasPlate;
+            target.ShieldShapes.AddRange(source.ShieldShapes);
             target.ShieldSizes.AddRange(source.ShieldSizes);
         }
 
@@ -483,14 +483,14 @@ namespace AutocadPlugin.Services
         /// </summary>
         private static List<int> TryResolveByStandMapPair(
             JObject stand,
-            List<string> orderedCodes,
+            List<string> orderedShapes,
             string masterSizeLabel,
             string windZone)
         {
-            if (stand == null || orderedCodes == null || orderedCodes.Count < 2)
+            if (stand == null || orderedShapes == null || orderedShapes.Count < 2)
                 return null;
 
-            string key = string.Join("+", orderedCodes.ToArray());
+            string key = string.Join("+", orderedShapes.ToArray());
             string groupId = ResolveGroupIdBySkmArticles(stand, key);
             if (string.IsNullOrWhiteSpace(groupId) || IsSkmSectionKey(groupId))
                 return null;
@@ -511,19 +511,18 @@ namespace AutocadPlugin.Services
         }
 
         /// <summary>
-        /// Despite the parameter name, this receives shield sizes. Any size without a positive
-        /// number cancels the whole calculation.
+        /// Any size without a positive number cancels the whole calculation.
         /// </summary>
-        private static List<int> BuildCalcSums(List<string> orderedCodes)
+        private static List<int> BuildCalcSums(List<string> shieldSizes)
         {
             var result = new List<int>();
-            if (orderedCodes == null || orderedCodes.Count == 0)
+            if (shieldSizes == null || shieldSizes.Count == 0)
                 return result;
 
             int sum = 0;
-            foreach (var code in orderedCodes)
+            foreach (var size in shieldSizes)
             {
-                int part = ParseShieldSizeToInt(code);
+                int part = ParseShieldSizeToInt(size);
                 if (part <= 0)
                     return new List<int>();
                 sum += part;
@@ -635,21 +634,21 @@ namespace AutocadPlugin.Services
         {
             var result = new List<string>();
 
-            var source2 = new List<string>();
+            var tokens = new List<string>();
             if (source != null)
             {
                 foreach (var token in source.Values<string>())
                 {
                     if (!string.IsNullOrWhiteSpace(token))
-                        source2.Add(token.Trim());
+                        tokens.Add(token.Trim());
                 }
             }
 
-            if (source2.Count == 0)
+            if (tokens.Count == 0)
                 return result;
 
-            int mineCrossSection = ParseShieldSizeToInt(masterShieldSize);
-            if (mineCrossSection <= 0)
+            int totalSize = ParseShieldSizeToInt(masterShieldSize);
+            if (totalSize <= 0)
                 return result;
 
             if (slaves != null)
@@ -659,15 +658,15 @@ namespace AutocadPlugin.Services
                     int size = ParseShieldSizeToInt(slave == null ? null : slave.ShieldSize);
                     if (size <= 0)
                         return new List<string>();
-                    mineCrossSection += size;
+                    totalSize += size;
                 }
             }
 
-            int min = CeilToStep5((int)Math.Ceiling(((double)mineCrossSection + 1500.0 + 700.0) / 100.0));
-            int max = CeilToStep5((int)Math.Ceiling(((double)mineCrossSection + 2000.0 + 700.0) / 100.0));
+            int min = CeilToStep5((int)Math.Ceiling(((double)totalSize + 1500.0 + 700.0) / 100.0));
+            int max = CeilToStep5((int)Math.Ceiling(((double)totalSize + 2000.0 + 700.0) / 100.0));
 
-            string baseMin = ExtractSkmBase(source2[0]);
-            string baseMax = source2.Count > 1 ? ExtractSkmBase(source2[1]) : baseMin;
+            string baseMin = ExtractSkmBase(tokens[0]);
+            string baseMax = tokens.Count > 1 ? ExtractSkmBase(tokens[1]) : baseMin;
 
             if (string.IsNullOrWhiteSpace(baseMin))
                 return result;
@@ -698,8 +697,8 @@ namespace AutocadPlugin.Services
             if (shieldsCount <= 1)
                 return result;
 
-            double mineCrossSection = ParseDimensionsToSquareMillimeters(masterShieldSize);
-            if (mineCrossSection <= 0)
+            double totalArea = ParseDimensionsToSquareMillimeters(masterShieldSize);
+            if (totalArea <= 0)
                 return result;
 
             if (slaves != null)
@@ -709,13 +708,13 @@ namespace AutocadPlugin.Services
                     double size = ParseDimensionsToSquareMillimeters(slave == null ? null : slave.ShieldSize);
                     if (size <= 0)
                         return new List<string>();
-                    mineCrossSection += size;
+                    totalArea += size;
                 }
             }
 
             // The chosen stand number becomes the СКМ base. Its suffixes are still derived from
             // the first-number sums of the shield sizes.
-            int crossSection = SelectSkmCrossSection(CollectSkmCandidates(root, stand, windZone, masterSizeLabel), shieldsCount, mineCrossSection);
+            int crossSection = SelectSkmCrossSection(CollectSkmCandidates(root, stand, windZone, masterSizeLabel), shieldsCount, totalArea);
             if (crossSection <= 0)
                 return result;
 
@@ -743,10 +742,10 @@ namespace AutocadPlugin.Services
             {
                 foreach (var property in standMap.Properties())
                 {
-                    string skmCode = property.Name;
+                    string groupId = property.Name;
                     // Each standMap group contributes its largest СКМ base for this size class and
                     // wind zone. Groups without one are skipped.
-                    int crossSection = GetMaxCrossSectionFromStandMap(stand["metal"]?[skmCode]?[masterSizeLabel]?[windZone] as JArray);
+                    int crossSection = GetMaxCrossSectionFromStandMap(stand["metal"]?[groupId]?[masterSizeLabel]?[windZone] as JArray);
                     if (crossSection <= 0)
                         continue;
 
@@ -763,11 +762,11 @@ namespace AutocadPlugin.Services
                         if (codes.Length < 2)
                             continue;
 
-                        double weight = SumSkmDimensions(root, codes, masterSizeLabel);
-                        if (weight <= 0)
+                        double area = SumSkmDimensions(root, codes, masterSizeLabel);
+                        if (area <= 0)
                             continue;
 
-                        candidates.Add(new SampleThickness(codes.Length, weight, crossSection));
+                        candidates.Add(new SampleThickness(codes.Length, area, crossSection));
                     }
                 }
             }
@@ -781,13 +780,13 @@ namespace AutocadPlugin.Services
         /// with at least as many parts. Without such a sample, it falls back to the largest stand
         /// number seen.
         /// </summary>
-        private static int SelectSkmCrossSection(List<SampleThickness> candidates, int shieldCount, double targetWeight)
+        private static int SelectSkmCrossSection(List<SampleThickness> candidates, int shieldCount, double targetArea)
         {
-            if (candidates == null || candidates.Count == 0 || targetWeight <= 0)
+            if (candidates == null || candidates.Count == 0 || targetArea <= 0)
                 return 0;
 
             int exactMatch = 0;
-            double bestDelta = double.MaxValue;
+            double bestArea = double.MaxValue;
             int fallback = 0;
             foreach (var candidate in candidates)
             {
@@ -801,12 +800,12 @@ namespace AutocadPlugin.Services
 
                 // Samples below the target area still feed the fallback because that check runs
                 // first.
-                if (candidate.Area < targetWeight)
+                if (candidate.Area < targetArea)
                     continue;
 
-                if (candidate.Area < bestDelta)
+                if (candidate.Area < bestArea)
                 {
-                    bestDelta = candidate.Area;
+                    bestArea = candidate.Area;
                     exactMatch = candidate.Thickness;
                 }
             }
@@ -832,29 +831,29 @@ namespace AutocadPlugin.Services
                 if (items == null || items.Count < 2)
                     continue;
 
-                double weight = 0;
+                double area = 0;
                 int count = 0;
                 foreach (var token in items.Values<string>())
                 {
                     double size = ParseDimensionsToSquareMillimeters(token);
                     if (size <= 0)
                     {
-                        weight = 0;
+                        area = 0;
                         break;
                     }
 
-                    weight += size;
+                    area += size;
                     count++;
                 }
 
-                if (weight <= 0 || count < 2)
+                if (area <= 0 || count < 2)
                     continue;
 
                 int crossSection = GetMaxThicknessByWindZone(sample["thicknessByWind"] as JObject, windZone);
                 if (crossSection <= 0)
                     continue;
 
-                candidates.Add(new SampleThickness(count, weight, crossSection));
+                candidates.Add(new SampleThickness(count, area, crossSection));
             }
         }
 
@@ -927,8 +926,8 @@ namespace AutocadPlugin.Services
             if (string.IsNullOrWhiteSpace(skmBase))
                 return result;
 
-            int mineCrossSection = ParseShieldSizeToInt(masterShieldSize);
-            if (mineCrossSection <= 0)
+            int totalSize = ParseShieldSizeToInt(masterShieldSize);
+            if (totalSize <= 0)
                 return result;
 
             if (slaves != null)
@@ -938,12 +937,12 @@ namespace AutocadPlugin.Services
                     int size = ParseShieldSizeToInt(slave == null ? null : slave.ShieldSize);
                     if (size <= 0)
                         return new List<string>();
-                    mineCrossSection += size;
+                    totalSize += size;
                 }
             }
 
-            int min = CeilToStep5((int)Math.Ceiling(((double)mineCrossSection + 1500.0 + 700.0) / 100.0));
-            int max = CeilToStep5((int)Math.Ceiling(((double)mineCrossSection + 2000.0 + 700.0) / 100.0));
+            int min = CeilToStep5((int)Math.Ceiling(((double)totalSize + 1500.0 + 700.0) / 100.0));
+            int max = CeilToStep5((int)Math.Ceiling(((double)totalSize + 2000.0 + 700.0) / 100.0));
 
             result.Add(FormatSkmOption(skmBase, min));
             result.Add(FormatSkmOption(skmBase, max));
@@ -1119,9 +1118,9 @@ namespace AutocadPlugin.Services
         /// always resolve to a tab7 shape, with tab7_h as the default. Other codes return null when
         /// no shapeRules rule matches.
         /// </summary>
-        private static string ResolveStandShape(JObject stand, JObject root, string skmCode)
+        private static string ResolveStandShape(JObject stand, JObject root, string signCode)
         {
-            var code = (skmCode ?? "").Trim();
+            var code = (signCode ?? "").Trim();
             if (code.Length == 0)
                 return null;
 
@@ -1398,13 +1397,13 @@ namespace AutocadPlugin.Services
         /// The first rule in JSON order that matches and does not exclude the code gives the shape.
         /// Exclusions are checked before matches.
         /// </summary>
-        private static string ResolveShapeByCode(JObject root, string skmCode)
+        private static string ResolveShapeByCode(JObject root, string signCode)
         {
             var rules = root?["shapeRules"] as JObject;
-            if (rules == null || string.IsNullOrWhiteSpace(skmCode))
+            if (rules == null || string.IsNullOrWhiteSpace(signCode))
                 return null;
 
-            string code = skmCode.Trim();
+            string code = signCode.Trim();
 
             foreach (var prop in rules.Properties())
             {
@@ -1540,27 +1539,27 @@ namespace AutocadPlugin.Services
             public string NodeId;
             public string ParentId;
             public string Placement;
-            public string Code;
+            public string Shape;
             public string ShieldSize;
             public int OrderIndex;
             public bool IsRoot;
-            public bool HasShield;
+            public bool IsPlate;
             public bool IsReverse;
         }
 
         private sealed class ShieldTotals
         {
             public int Total;
-            public bool HasStandardShield;
-            public readonly List<string> PendingCodes = new List<string>();
+            public bool HasPlate;
+            public readonly List<string> ShieldShapes = new List<string>();
             public readonly List<string> ShieldSizes = new List<string>();
 
             public ShieldTotals Clone()
             {
                 var copy = new ShieldTotals();
                 copy.Total = Total;
-                copy.HasStandardShield = HasStandardShield;
-                copy.PendingCodes.AddRange(PendingCodes);
+                copy.HasPlate = HasPlate;
+                copy.ShieldShapes.AddRange(ShieldShapes);
                 copy.ShieldSizes.AddRange(ShieldSizes);
                 return copy;
             }

@@ -27,7 +27,7 @@ namespace AutocadPlugin.Services.Cad
             Point3d attachPoint,
             Point3d tailPoint,
             string presetAxisUid,
-            string resumeExpectedInput)
+            string note)
         {
             CompositeBlockParametersForm.AxisChoice selectedAxis;
             var axisChoices = CollectAxisChoices(database, presetAxisUid, out selectedAxis);
@@ -35,7 +35,7 @@ namespace AutocadPlugin.Services.Cad
                 axisChoices,
                 selectedAxis,
                 axis => BuildPreview(database, axis, attachPoint, tailPoint),
-                resumeExpectedInput))
+                note))
             {
                 if (Application.ShowModalDialog(form) != DialogResult.OK)
                     return null;
