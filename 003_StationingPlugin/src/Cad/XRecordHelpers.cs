@@ -1,6 +1,5 @@
 using System;
 using Autodesk.AutoCAD.DatabaseServices;
-using ApsTypedValue = Autodesk.AutoCAD.DatabaseServices.TypedValue;
 
 namespace Cad
 {
@@ -10,9 +9,9 @@ namespace Cad
         /// These three codes match what the readers check: keys by type code 1, values by the CLR
         /// type int or double.
         /// </summary>
-        public static ApsTypedValue CreateStringValue(string s) => new ApsTypedValue((int)DxfCode.Text, s);
-        public static ApsTypedValue CreateIntValue(int i) => new ApsTypedValue((int)DxfCode.Int32, i);
-        public static ApsTypedValue CreateRealValue(double d) => new ApsTypedValue((int)DxfCode.Real, d);
+        public static TypedValue CreateStringValue(string s) => new TypedValue((int)DxfCode.Text, s);
+        public static TypedValue CreateIntValue(int i) => new TypedValue((int)DxfCode.Int32, i);
+        public static TypedValue CreateRealValue(double d) => new TypedValue((int)DxfCode.Real, d);
 
         public static bool HasExtensionRecord(Entity ent, string key)
         {
@@ -32,7 +31,7 @@ namespace Cad
             }
         }
 
-        public static void WriteExtensionRecord(Entity ent, string key, ApsTypedValue[] values)
+        public static void WriteExtensionRecord(Entity ent, string key, TypedValue[] values)
         {
             // Creating the dictionary requires the entity to be open for write.
             EnsureExtensionDictionary(ent);
@@ -55,7 +54,7 @@ namespace Cad
             xr.Data = new ResultBuffer(values);
         }
 
-        public static bool TryReadExtensionRecord(Entity ent, string key, out ApsTypedValue[] values)
+        public static bool TryReadExtensionRecord(Entity ent, string key, out TypedValue[] values)
         {
             values = null;
             if (ent == null || ent.ExtensionDictionary.IsNull) return false;
@@ -87,7 +86,7 @@ namespace Cad
         /// No null checks or catches here. A null tr or an unopenable object throws, unlike the
         /// extension-record helpers.
         /// </summary>
-        public static void WriteNamedRecord(Database db, Transaction tr, string key, ApsTypedValue[] values)
+        public static void WriteNamedRecord(Database db, Transaction tr, string key, TypedValue[] values)
         {
             var dict = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
             Xrecord xr;
@@ -104,7 +103,7 @@ namespace Cad
             xr.Data = new ResultBuffer(values);
         }
 
-        public static bool TryReadNamedRecord(Database db, Transaction tr, string key, out ApsTypedValue[] values)
+        public static bool TryReadNamedRecord(Database db, Transaction tr, string key, out TypedValue[] values)
         {
             values = null;
             var dict = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);

@@ -13,13 +13,13 @@ namespace StationingPlugin
         /// <summary>
         /// Axes are stored by kind; the byUid map spans all three kinds.
         /// </summary>
-        readonly List<MainRoadAxis> _mainsA = new List<MainRoadAxis>();
-        readonly List<IndependentSecondaryAxis> _secondariesA = new List<IndependentSecondaryAxis>();
-        readonly List<DependentAdditionalAxis> _additionalsA = new List<DependentAdditionalAxis>();
+        readonly List<MainRoadAxis> _mains = new List<MainRoadAxis>();
+        readonly List<IndependentSecondaryAxis> _secondaries = new List<IndependentSecondaryAxis>();
+        readonly List<DependentAdditionalAxis> _additionals = new List<DependentAdditionalAxis>();
         /// <summary>
         /// Uid lookups ignore case, matching UidEquals.
         /// </summary>
-        readonly Dictionary<string, RoadAxisBase> _byUidA = new Dictionary<string, RoadAxisBase>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, RoadAxisBase> _byUid = new Dictionary<string, RoadAxisBase>(StringComparer.OrdinalIgnoreCase);
 
         AxisDependencyGraph()
         {
@@ -54,12 +54,12 @@ namespace StationingPlugin
                 if (info.IsMain)
                 {
                     axis = new MainRoadAxis(info);
-                    graph._mainsA.Add((MainRoadAxis)axis);
+                    graph._mains.Add((MainRoadAxis)axis);
                 }
                 else if (info.IsAdditional)
                 {
                     axis = new IndependentSecondaryAxis(info);
-                    graph._secondariesA.Add((IndependentSecondaryAxis)axis);
+                    graph._secondaries.Add((IndependentSecondaryAxis)axis);
                 }
                 else if (info.IsSecondary)
                 {
@@ -77,16 +77,16 @@ namespace StationingPlugin
                 // only one level deep.
                 RoadAxisBase parent = graph.FindByUid(info.ParentUid);
                 DependentAdditionalAxis secondary = new DependentAdditionalAxis(info, parent);
-                graph._additionalsA.Add(secondary);
+                graph._additionals.Add(secondary);
                 graph.Register(secondary);
 
                 MainRoadAxis mainParent = parent as MainRoadAxis;
                 if (mainParent != null)
-                    mainParent.A(secondary);
+                    mainParent.AddDependent(secondary);
 
                 IndependentSecondaryAxis secondaryParent = parent as IndependentSecondaryAxis;
                 if (secondaryParent != null)
-                    secondaryParent.A(secondary);
+                    secondaryParent.AddDependent(secondary);
             }
 
             return graph;
@@ -94,17 +94,17 @@ namespace StationingPlugin
 
         public List<MainRoadAxis> MainAxes
         {
-            get { return new List<MainRoadAxis>(_mainsA); }
+            get { return new List<MainRoadAxis>(_mains); }
         }
 
         public List<IndependentSecondaryAxis> SecondaryAxes
         {
-            get { return new List<IndependentSecondaryAxis>(_secondariesA); }
+            get { return new List<IndependentSecondaryAxis>(_secondaries); }
         }
 
         public List<DependentAdditionalAxis> AdditionalAxes
         {
-            get { return new List<DependentAdditionalAxis>(_additionalsA); }
+            get { return new List<DependentAdditionalAxis>(_additionals); }
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace StationingPlugin
                 string parentUid = deletedAxis.Uid;
                 if (!string.IsNullOrWhiteSpace(parentUid))
                 {
-                    foreach (DependentAdditionalAxis dependent in _additionalsA)
+                    foreach (DependentAdditionalAxis dependent in _additionals)
                     {
                         if (UidEquals(dependent.ParentUid, parentUid))
                             result.Add(dependent.Info);
@@ -192,7 +192,7 @@ namespace StationingPlugin
                 string parentUid = createdAxis.Uid;
                 if (!string.IsNullOrWhiteSpace(parentUid))
                 {
-                    foreach (DependentAdditionalAxis dependent in _additionalsA)
+                    foreach (DependentAdditionalAxis dependent in _additionals)
                     {
                         if (UidEquals(dependent.ParentUid, parentUid))
                             result.Add(dependent.Info);
@@ -205,13 +205,13 @@ namespace StationingPlugin
 
         IEnumerable<RoadAxisBase> EnumerateAll()
         {
-            foreach (MainRoadAxis axis in _mainsA)
+            foreach (MainRoadAxis axis in _mains)
                 yield return axis;
 
-            foreach (IndependentSecondaryAxis axis in _secondariesA)
+            foreach (IndependentSecondaryAxis axis in _secondaries)
                 yield return axis;
 
-            foreach (DependentAdditionalAxis axis in _additionalsA)
+            foreach (DependentAdditionalAxis axis in _additionals)
                 yield return axis;
         }
 
@@ -229,7 +229,7 @@ namespace StationingPlugin
                 string parentUid = AxisStorage.NormalizeAxisUid(parentInfo.Uid);
                 if (!string.IsNullOrWhiteSpace(parentUid))
                 {
-                    foreach (DependentAdditionalAxis dependent in _additionalsA)
+                    foreach (DependentAdditionalAxis dependent in _additionals)
                     {
                         if (UidEquals(dependent.ParentUid, parentUid))
                             result.Add(dependent.Info);
@@ -247,7 +247,7 @@ namespace StationingPlugin
                 return null;
 
             RoadAxisBase result;
-            if (_byUidA.TryGetValue(uid, out result))
+            if (_byUid.TryGetValue(uid, out result))
                 return result;
 
             return null;
@@ -262,8 +262,8 @@ namespace StationingPlugin
             if (axis == null || string.IsNullOrWhiteSpace(axis.Uid))
                 return;
 
-            if (!_byUidA.ContainsKey(axis.Uid))
-                _byUidA.Add(axis.Uid, axis);
+            if (!_byUid.ContainsKey(axis.Uid))
+                _byUid.Add(axis.Uid, axis);
         }
 
         static bool UidEquals(string left, string right)

@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Cad;
 using AcadException = Autodesk.AutoCAD.Runtime.Exception;
-using WinPath = System.IO.Path;
 
 namespace StationingPlugin
 {
@@ -545,7 +544,7 @@ namespace StationingPlugin
 
         public static int NormalizeAxisIdentities(Database db, Transaction tr)
         {
-            return NormalizeAxisIdentities(db, tr, (Func<AxisInfo, string>)null);
+            return NormalizeAxisIdentities(db, tr, null);
         }
 
         /// <summary>

@@ -319,7 +319,7 @@ namespace StationingPlugin
                     return;
                 }
 
-                ObjectId bigAxisId = ObjectId.Null;
+                ObjectId longestAxisId = ObjectId.Null;
                 double maxLen = -1.0;
 
                 foreach (var axId in axes)
@@ -344,11 +344,11 @@ namespace StationingPlugin
                     if (len > maxLen)
                     {
                         maxLen = len;
-                        bigAxisId = axId;
+                        longestAxisId = axId;
                     }
                 }
 
-                if (bigAxisId.IsNull)
+                if (longestAxisId.IsNull)
                 {
                     ed.WriteMessage("\nНе удалось выбрать большую ось.");
                     return;
@@ -364,7 +364,7 @@ namespace StationingPlugin
                         bool needsRelink = m.AxisId.IsNull || !m.AxisId.IsValid || m.AxisId.IsErased;
                         if (needsRelink)
                         {
-                            m.AxisId = bigAxisId;
+                            m.AxisId = longestAxisId;
                             MeasuredStorage.WriteMeasured(m, tr);
                             relinkedCount++;
                         }
@@ -372,7 +372,7 @@ namespace StationingPlugin
                 }
 
                 // The longest axis becomes current even when nothing needed relinking.
-                DocStateStorage.SetCurrentAxis(bigAxisId, tr);
+                DocStateStorage.SetCurrentAxis(longestAxisId, tr);
 
                 int recalcCount = RecalcService.RecalcAll(db, tr);
 

@@ -2,7 +2,6 @@ using System;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Cad;
-using ApsTypedValue = Autodesk.AutoCAD.DatabaseServices.TypedValue;
 
 namespace StationingPlugin
 {
@@ -53,7 +52,7 @@ namespace StationingPlugin
             out ObjectId axisId)
         {
             axisId = ObjectId.Null;
-            if (!XRecordHelpers.TryReadNamedRecord(db, tr, "PK_DOCSTATE", out ApsTypedValue[] xr))
+            if (!XRecordHelpers.TryReadNamedRecord(db, tr, "PK_DOCSTATE", out TypedValue[] xr))
                 return false;
             string axisHandle = null;
             // Same pair walk as the measured record. If the key repeats, the last one wins.
@@ -73,7 +72,7 @@ namespace StationingPlugin
         {
             startAnchor = new Point2d(0, 0);
             endAnchor = new Point2d(0, 0);
-            if (!XRecordHelpers.TryReadNamedRecord(db, tr, "PK_DOCSTATE", out ApsTypedValue[] xr))
+            if (!XRecordHelpers.TryReadNamedRecord(db, tr, "PK_DOCSTATE", out TypedValue[] xr))
                 return false;
             double sx = 0, sy = 0, ex = 0, ey = 0;
             bool hSX = false, hSY = false, hEX = false, hEY = false;
@@ -101,7 +100,7 @@ namespace StationingPlugin
         /// </summary>
         public static void Clear(Database db, Transaction tr)
         {
-            XRecordHelpers.WriteNamedRecord(db, tr, "PK_DOCSTATE", new ApsTypedValue[0]);
+            XRecordHelpers.WriteNamedRecord(db, tr, "PK_DOCSTATE", new TypedValue[0]);
         }
     }
 }

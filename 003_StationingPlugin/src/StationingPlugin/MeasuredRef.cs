@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Cad;
-using ApsTypedValue = Autodesk.AutoCAD.DatabaseServices.TypedValue;
 
 namespace StationingPlugin
 {
@@ -67,7 +66,7 @@ namespace StationingPlugin
             if (!TryOpenMeasuredEntity(entId, tr, OpenMode.ForRead, out Entity ent))
                 return false;
 
-            if (!XRecordHelpers.TryReadExtensionRecord(ent, "PK_MEASURED", out ApsTypedValue[] xr))
+            if (!XRecordHelpers.TryReadExtensionRecord(ent, "PK_MEASURED", out TypedValue[] xr))
                 return false;
 
             string axisHandle = null;

@@ -30,13 +30,13 @@ namespace StationingPlugin
         /// command, ReconcileKnownAxisLineage matches them against the joined polyline to decide
         /// which identity it inherits.
         /// </summary>
-        static readonly List<AxisEndpoints> PreparedCopyLineage = new List<AxisEndpoints>();
+        static readonly List<AxisEndpoints> JoinedAxisLineage = new List<AxisEndpoints>();
         /// <summary>
         /// Normalized uids of axes whose measurements were reset on erase. Their traffic markers
         /// are removed at command end. Comparison ignores case, matching how uids are compared
         /// elsewhere.
         /// </summary>
-        static readonly HashSet<string> ExplicitCopyAxisUids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> ResetAxisUids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         static Document _doc;
         static Database _database;
@@ -55,7 +55,7 @@ namespace StationingPlugin
         static bool _recalcScheduled;
         static bool _cancelPending;
         static bool _normalizeScheduled;
-        static bool _normalizePending;
+        static bool _polylineEditPending;
         static string _currentCommand = "";
 
         sealed class AxisEndpoints
@@ -116,8 +116,8 @@ namespace StationingPlugin
             }
             Modified.Clear();
             Copied.Clear();
-            PreparedCopyLineage.Clear();
-            ExplicitCopyAxisUids.Clear();
+            JoinedAxisLineage.Clear();
+            ResetAxisUids.Clear();
             _attached = false;
             _executing = false;
             _copyPending = false;
@@ -125,7 +125,7 @@ namespace StationingPlugin
             _recalcScheduled = false;
             _cancelPending = false;
             _normalizeScheduled = false;
-            _normalizePending = false;
+            _polylineEditPending = false;
             _currentCommand = "";
             _doc = null;
             _database = null;
@@ -146,8 +146,8 @@ namespace StationingPlugin
             // endpoints recorded rather than their measurements reset.
             if (IsPolylineEditCommand(cmd))
             {
-                _normalizePending = true;
-                PreparedCopyLineage.Clear();
+                _polylineEditPending = true;
+                JoinedAxisLineage.Clear();
             }
 
             if (IsSignCoreCommand(cmd))
@@ -192,9 +192,9 @@ namespace StationingPlugin
                 _recalcScheduled = false;
                 _normalizeScheduled = false;
                 Copied.Clear();
-                _normalizePending = false;
-                PreparedCopyLineage.Clear();
-                ExplicitCopyAxisUids.Clear();
+                _polylineEditPending = false;
+                JoinedAxisLineage.Clear();
+                ResetAxisUids.Clear();
                 _currentCommand = "";
                 return;
             }
@@ -212,9 +212,9 @@ namespace StationingPlugin
                 _recalcScheduled = false;
                 _normalizeScheduled = false;
                 Copied.Clear();
-                _normalizePending = false;
-                PreparedCopyLineage.Clear();
-                ExplicitCopyAxisUids.Clear();
+                _polylineEditPending = false;
+                JoinedAxisLineage.Clear();
+                ResetAxisUids.Clear();
                 _currentCommand = "";
                 return;
             }
@@ -226,9 +226,9 @@ namespace StationingPlugin
                 Modified.Clear();
                 _recalcScheduled = false;
                 _cancelPending = false;
-                _normalizePending = false;
-                PreparedCopyLineage.Clear();
-                ExplicitCopyAxisUids.Clear();
+                _polylineEditPending = false;
+                JoinedAxisLineage.Clear();
+                ResetAxisUids.Clear();
                 _currentCommand = "";
                 return;
             }
@@ -429,9 +429,9 @@ namespace StationingPlugin
                 Modified.Clear();
                 _recalcScheduled = false;
                 _cancelPending = false;
-                _normalizePending = false;
-                PreparedCopyLineage.Clear();
-                ExplicitCopyAxisUids.Clear();
+                _polylineEditPending = false;
+                JoinedAxisLineage.Clear();
+                ResetAxisUids.Clear();
                 _currentCommand = "";
                 _executing = false;
             }
@@ -479,14 +479,14 @@ namespace StationingPlugin
             DiscardDeletedSignCapture();
             Modified.Clear();
             Copied.Clear();
-            PreparedCopyLineage.Clear();
-            ExplicitCopyAxisUids.Clear();
+            JoinedAxisLineage.Clear();
+            ResetAxisUids.Clear();
             _copyPending = false;
             _undoPending = false;
             _recalcScheduled = false;
             _cancelPending = false;
             _normalizeScheduled = false;
-            _normalizePending = false;
+            _polylineEditPending = false;
             _currentCommand = "";
             _executing = false;
         }
@@ -524,11 +524,11 @@ namespace StationingPlugin
 
                     // A join erases its source axes but keeps their geometry in the joined result.
                     // Measurements are therefore left bound, and only the endpoints are recorded.
-                    if (_normalizePending && IsPolylineEditCommand(_currentCommand))
+                    if (_polylineEditPending && IsPolylineEditCommand(_currentCommand))
                     {
                         if (TryBuildKnownAxisLineage(axisInfo, tr, out var lineageInfo))
                         {
-                            PreparedCopyLineage.Add(lineageInfo);
+                            JoinedAxisLineage.Add(lineageInfo);
                         }
                         Modified.Remove(id);
                         tr.Commit();
@@ -545,7 +545,7 @@ namespace StationingPlugin
                         var uid = AxisStorage.NormalizeAxisUid(info?.Uid ?? "");
                         if (!string.IsNullOrWhiteSpace(uid))
                         {
-                            ExplicitCopyAxisUids.Add(uid);
+                            ResetAxisUids.Add(uid);
                         }
                     }
                     ResetMeasuredObjectsForAxis(_database, tr, axisInfo);
@@ -772,9 +772,9 @@ namespace StationingPlugin
                 RefreshTrafficMarkers(roots);
             }
 
-            if (ExplicitCopyAxisUids.Count > 0)
+            if (ResetAxisUids.Count > 0)
             {
-                CleanupDeletedAxisTrafficMarkers(ExplicitCopyAxisUids.ToArray());
+                CleanupDeletedAxisTrafficMarkers(ResetAxisUids.ToArray());
             }
         }
 
@@ -1114,12 +1114,12 @@ namespace StationingPlugin
         /// </summary>
         static bool ReconcileKnownAxisLineage(Database db, Transaction tr, string commandName, List<ObjectId> modifiedIds)
         {
-            if (!_normalizePending || !IsPolylineEditCommand(commandName) || PreparedCopyLineage.Count == 0)
+            if (!_polylineEditPending || !IsPolylineEditCommand(commandName) || JoinedAxisLineage.Count == 0)
             {
                 return false;
             }
 
-            ObjectId joinedAxisId = FindJoinedAxis(db, tr, modifiedIds, PreparedCopyLineage);
+            ObjectId joinedAxisId = FindJoinedAxis(db, tr, modifiedIds, JoinedAxisLineage);
             if (joinedAxisId.IsNull)
             {
                 return false;
@@ -1128,7 +1128,7 @@ namespace StationingPlugin
             // The erased source axes are candidates that carry endpoints. The surviving polyline,
             // if it was already an axis, is added without endpoints and flagged IsMainSource.
             var candidates = new List<AxisCandidate>();
-            foreach (var lineage in PreparedCopyLineage)
+            foreach (var lineage in JoinedAxisLineage)
             {
                 if (lineage == null || lineage.Axis == null)
                 {

@@ -290,9 +290,9 @@ namespace StationingPlugin
                 : "";
             string pkDisplay = StationFormat.FormatOne(pkStationValue, forcedSuffix);
             string distDisplay = PicketPlugin.SignDataPicketWriter.FormatAxisDistance(dist);
-            string sidecarHandle = infoSecondary != null ? infoSecondary.HandleString : "";
-            string sidecarName = infoSecondary != null ? infoSecondary.Name : "";
-            string sidecarUid = infoSecondary != null ? infoSecondary.Uid : "";
+            string secondaryHandle = infoSecondary != null ? infoSecondary.HandleString : "";
+            string secondaryName = infoSecondary != null ? infoSecondary.Name : "";
+            string secondaryUid = infoSecondary != null ? infoSecondary.Uid : "";
 
             return PicketPlugin.SignDataPicketWriter.TryWriteSecondaryPicket(
                 br,
@@ -301,9 +301,9 @@ namespace StationingPlugin
                 pkDisplay,
                 side,
                 distDisplay,
-                sidecarHandle,
-                sidecarName,
-                sidecarUid,
+                secondaryHandle,
+                secondaryName,
+                secondaryUid,
                 out err);
         }
 
@@ -399,14 +399,14 @@ namespace StationingPlugin
                     BlockReference br;
                     if (MeasuredStorage.TryOpenCalloutBlock(m, tr, OpenMode.ForRead, out br))
                     {
-                        string tk;
-                        string axisUidInGroup;
-                        string storageUidInGroup;
-                        string icGrUidInGroup;
-                        if (PicketPlugin.SignDataPicketWriter.TryReadAxisBinding(br, tr, out tk, out axisUidInGroup, out storageUidInGroup, out icGrUidInGroup))
+                        string bindingHandle;
+                        string bindingName;
+                        string bindingUid;
+                        string bindingKind;
+                        if (PicketPlugin.SignDataPicketWriter.TryReadAxisBinding(br, tr, out bindingHandle, out bindingName, out bindingUid, out bindingKind))
                         {
                             AxisStorage.AxisInfo byUid;
-                            if (familyByUid.TryGetValue(AxisStorage.NormalizeAxisUid(storageUidInGroup), out byUid))
+                            if (familyByUid.TryGetValue(AxisStorage.NormalizeAxisUid(bindingUid), out byUid))
                             {
                                 target = byUid;
                             }

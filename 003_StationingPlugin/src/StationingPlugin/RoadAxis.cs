@@ -28,7 +28,7 @@ namespace StationingPlugin
 
         public MainRoadAxis(AxisStorage.AxisInfo info) : base(info) { }
 
-        public void A(DependentAdditionalAxis dependent) => _dependents.Add(dependent);
+        public void AddDependent(DependentAdditionalAxis dependent) => _dependents.Add(dependent);
     }
 
     /// <summary>
@@ -40,6 +40,6 @@ namespace StationingPlugin
 
         public IndependentSecondaryAxis(AxisStorage.AxisInfo info) : base(info) { }
 
-        public void A(DependentAdditionalAxis dependent) => _dependents.Add(dependent);
+        public void AddDependent(DependentAdditionalAxis dependent) => _dependents.Add(dependent);
     }
 }

@@ -25,8 +25,8 @@ namespace StationingPlugin
             double sign = Math.Sign(meters);
             double abs = Math.Abs(meters);
 
-            long pkInt = (long)Math.Floor(abs / 100.0);
-            double rem = abs - pkInt * 100.0;
+            long hundreds = (long)Math.Floor(abs / 100.0);
+            double rem = abs - hundreds * 100.0;
 
             // округление
             double scale = Math.Pow(10, decimals);
@@ -37,16 +37,16 @@ namespace StationingPlugin
             // может получиться 100.0
             if (rem >= 100.0)
             {
-                pkInt += 1;
+                hundreds += 1;
                 rem -= 100.0;
             }
 
-            string sstr = (sign < 0) ? "-" : "";
+            string signPrefix = (sign < 0) ? "-" : "";
             // Decimals affect only rounding and carrying, because the printed metres are truncated
             // to whole numbers with two digits.
-            int meterInt = (int)Math.Floor(rem);
+            int wholeMeters = (int)Math.Floor(rem);
 
-            return sstr + "ПК" + pkInt.ToString(ci) + axisLetter + "+" + meterInt.ToString("00", ci);
+            return signPrefix + "ПК" + hundreds.ToString(ci) + axisLetter + "+" + wholeMeters.ToString("00", ci);
         }
 
         public static string FormatRange(double minMeters, double maxMeters, int decimals = 1)
