@@ -101,7 +101,7 @@ namespace Bootstrap
             {
                 // Each call restarts the countdown, so a burst of requests collapses into one
                 // attempt 350 ms after the last one.
-                debounceTimer = new Timer { Interval = 350 };
+                debounceTimer = new Timer { Interval = DebounceIntervalMs };
                 debounceTimer.Tick += OnDebounceTick;
             }
 
@@ -261,7 +261,7 @@ namespace Bootstrap
                 return;
             }
 
-            retryTimer = new Timer { Interval = 250 };
+            retryTimer = new Timer { Interval = RetryIntervalMs };
             retryTimer.Tick += OnRetryTick;
             retryTimer.Start();
         }
