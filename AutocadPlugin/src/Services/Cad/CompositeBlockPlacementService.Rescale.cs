@@ -10,9 +10,6 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StationingPlugin;
-using AcadColor = Autodesk.AutoCAD.Colors.Color;
-using AcadColorMethod = Autodesk.AutoCAD.Colors.ColorMethod;
-using Draw = System.Drawing;
 
 namespace AutocadPlugin.Services.Cad
 {
