@@ -135,12 +135,12 @@ namespace AutocadPlugin.Services.Cad
                 }
             }
 
-            foreach (var rowElements2 in rowElements)
+            foreach (var row in rowElements)
             {
-                int pos = rowElements2.FindIndex(id => string.Equals(id, elementId, StringComparison.OrdinalIgnoreCase));
+                int pos = row.FindIndex(id => string.Equals(id, elementId, StringComparison.OrdinalIgnoreCase));
                 if (pos < 0) continue;
                 // Only the first sign of a row with more than one member labels on the left.
-                return rowElements2.Count > 1 && pos == 0;
+                return row.Count > 1 && pos == 0;
             }
 
             var plateSlave = SignLayoutRules.FindByElementId(masterData, elementId);
@@ -168,7 +168,7 @@ namespace AutocadPlugin.Services.Cad
             List<PlacementGroup> rowGroups = BuildRowGroups(roots);
             // Only the lowest-OrderIndex reverse sign per parent is laid out beside it. Further
             // reverse signs for the same parent get no position here.
-            Dictionary<string, SignLayoutPlanItem> codeByParent = ordered
+            Dictionary<string, SignLayoutPlanItem> reverseByParent = ordered
                 .Where(i => i.IsReverse && !string.IsNullOrWhiteSpace(i.ParentElementId))
                 .GroupBy(i => i.ParentElementId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
@@ -205,71 +205,71 @@ namespace AutocadPlugin.Services.Cad
                 // tallest sign.
                 double rowTopY = firstRow ? 0.0 : (previousRowBottom - baseGap - rowHeight);
 
-                var widths = new List<ItemSlot>();
+                var slots = new List<ItemSlot>();
                 foreach (SignLayoutPlanItem item in row.Items)
                 {
-                    SignLayoutPlanItem code;
-                    codeByParent.TryGetValue(item.ElementId, out code);
-                    double blockDepth = GetDepthHeight(item.ElementId, platesByParent);
+                    SignLayoutPlanItem reverse;
+                    reverseByParent.TryGetValue(item.ElementId, out reverse);
+                    double plateWidth = GetWidestPlateWidth(item.ElementId, platesByParent);
                     // A slot is as wide as the sign or the widest plate hanging under it,
                     // whichever is larger, so plate columns never collide sideways.
-                    double memberLeft = Math.Min(-item.Width * 0.5, -blockDepth * 0.5);
-                    double memberRight = Math.Max(item.Width * 0.5, blockDepth * 0.5);
-                    if (code != null)
+                    double memberLeft = Math.Min(-item.Width * 0.5, -plateWidth * 0.5);
+                    double memberRight = Math.Max(item.Width * 0.5, plateWidth * 0.5);
+                    if (reverse != null)
                     {
                         // A reverse-side sign is drawn to the right of its parent, codeGap away,
                         // so the parent's slot must reach that far.
-                        memberRight = Math.Max(memberRight, (item.Width * 0.5) + codeGap + code.Width);
+                        memberRight = Math.Max(memberRight, (item.Width * 0.5) + codeGap + reverse.Width);
                     }
 
-                    widths.Add(new ItemSlot { Item = item, LabelItem = code, LeftExtent = memberLeft, RightExtent = memberRight });
+                    slots.Add(new ItemSlot { Item = item, ReverseItem = reverse, LeftExtent = memberLeft, RightExtent = memberRight });
                 }
 
                 // With exactly three signs in a row, the middle one is centred on the row axis and
                 // the outer two hang off its extents. Any other count is centred as one block
                 // instead.
-                if (widths.Count == 3)
+                if (slots.Count == 3)
                 {
-                    widths[1].Item.X = rowX;
-                    widths[0].Item.X = rowX + widths[1].LeftExtent - plateGap - widths[0].RightExtent;
-                    widths[2].Item.X = rowX + widths[1].RightExtent + plateGap - widths[2].LeftExtent;
+                    slots[1].Item.X = rowX;
+                    slots[0].Item.X = rowX + slots[1].LeftExtent - plateGap - slots[0].RightExtent;
+                    slots[2].Item.X = rowX + slots[1].RightExtent + plateGap - slots[2].LeftExtent;
                 }
                 else
                 {
                     // Total span is the sum of member extents plus plateGap between neighbours.
                     // For two 600-wide signs and a 2 gap: total 1202, cursor starts at -601, X
                     // values are -301 and 301.
-                    double total = widths.Sum(w => w.RightExtent - w.LeftExtent);
-                    if (widths.Count > 1) total += plateGap * (widths.Count - 1);
+                    double total = slots.Sum(w => w.RightExtent - w.LeftExtent);
+                    if (slots.Count > 1) total += plateGap * (slots.Count - 1);
                     double cursor = rowX - (total * 0.5);
-                    foreach (ItemSlot bounds in widths)
+                    foreach (ItemSlot slot in slots)
                     {
                         // X is the sign centre, so subtracting the negative left extent moves the
                         // centre right of the cursor by half the slot.
-                        bounds.Item.X = cursor - bounds.LeftExtent;
-                        cursor += bounds.RightExtent - bounds.LeftExtent + plateGap;
+                        slot.Item.X = cursor - slot.LeftExtent;
+                        cursor += slot.RightExtent - slot.LeftExtent + plateGap;
                     }
                 }
 
-                for (int i = 0; i < widths.Count; i++)
+                for (int i = 0; i < slots.Count; i++)
                 {
-                    ItemSlot bounds = widths[i];
-                    SignLayoutPlanItem item = bounds.Item;
+                    ItemSlot slot = slots[i];
+                    SignLayoutPlanItem item = slot.Item;
                     item.Y = rowTopY;
-                    item.CodeLabelOnLeft = widths.Count > 1 && i == 0;
-                    item.CodeLabelPlacement = GetVerticalCodeLabelPlacement(widths.Count, i);
+                    item.CodeLabelOnLeft = slots.Count > 1 && i == 0;
+                    item.CodeLabelPlacement = GetVerticalCodeLabelPlacement(slots.Count, i);
                     // A sign with a reverse-side partner always gets its label below-left and the
                     // partner's below-right, overriding the position-in-row rule.
-                    if (bounds.LabelItem != null)
+                    if (slot.ReverseItem != null)
                     {
                         item.CodeLabelOnLeft = true;
                         item.CodeLabelPlacement = SignCodeLabelPlacement.BelowLeft;
                         // The partner's centre is the parent's right edge plus codeGap plus half
                         // the partner width.
-                        bounds.LabelItem.X = item.X + (item.Width * 0.5) + codeGap + (bounds.LabelItem.Width * 0.5);
-                        bounds.LabelItem.Y = rowTopY;
-                        bounds.LabelItem.CodeLabelOnLeft = false;
-                        bounds.LabelItem.CodeLabelPlacement = SignCodeLabelPlacement.BelowRight;
+                        slot.ReverseItem.X = item.X + (item.Width * 0.5) + codeGap + (slot.ReverseItem.Width * 0.5);
+                        slot.ReverseItem.Y = rowTopY;
+                        slot.ReverseItem.CodeLabelOnLeft = false;
+                        slot.ReverseItem.CodeLabelPlacement = SignCodeLabelPlacement.BelowRight;
                     }
                 }
 
@@ -298,7 +298,7 @@ namespace AutocadPlugin.Services.Cad
                 PlacementGroup current = rowGroups[i];
                 // A single-member row followed by a multi-member row moves its label above centre.
                 // A reverse-side partner counts as an extra member.
-                if (GetGroupMemberCount(previous, codeByParent) != 1 || GetGroupMemberCount(current, codeByParent) <= 1) continue;
+                if (GetGroupMemberCount(previous, reverseByParent) != 1 || GetGroupMemberCount(current, reverseByParent) <= 1) continue;
 
                 SignLayoutPlanItem previousItem = previous.Items[0];
                 previousItem.CodeLabelOnLeft = false;
@@ -309,7 +309,7 @@ namespace AutocadPlugin.Services.Cad
         private static void AppendStandalonePlates(
             List<SignLayoutPlanItem> plates,
             List<SignLayoutPlanItem> roots,
-            double plateGap)
+            double gap)
         {
             // Group plates are placed only when there are at least two root signs. Otherwise they
             // keep whatever position they had.
@@ -324,7 +324,7 @@ namespace AutocadPlugin.Services.Cad
             foreach (SignLayoutPlanItem plate in plates)
             {
                 plate.X = centerX;
-                plate.Y = topY - plateGap - plate.Height;
+                plate.Y = topY - gap - plate.Height;
                 plate.CodeLabelOnLeft = false;
                 plate.CodeLabelPlacement = SignCodeLabelPlacement.BelowCenter;
                 topY = plate.Y;
@@ -339,13 +339,13 @@ namespace AutocadPlugin.Services.Cad
             return SignCodeLabelPlacement.BelowCenter;
         }
 
-        private static int GetGroupMemberCount(PlacementGroup group, Dictionary<string, SignLayoutPlanItem> codeByParent)
+        private static int GetGroupMemberCount(PlacementGroup group, Dictionary<string, SignLayoutPlanItem> reverseByParent)
         {
             if (group == null) return 0;
             int count = group.Items.Count;
             foreach (SignLayoutPlanItem item in group.Items)
             {
-                if (item != null && codeByParent.ContainsKey(item.ElementId))
+                if (item != null && reverseByParent.ContainsKey(item.ElementId))
                 {
                     count++;
                 }
@@ -383,7 +383,7 @@ namespace AutocadPlugin.Services.Cad
             SignLayoutPlan plan,
             SignLayoutPlanItem parent,
             Dictionary<string, List<SignLayoutPlanItem>> platesByParent,
-            double plateGap)
+            double gap)
         {
             if (parent == null) return 0.0;
             List<SignLayoutPlanItem> plates;
@@ -396,7 +396,7 @@ namespace AutocadPlugin.Services.Cad
             foreach (SignLayoutPlanItem plate in plates)
             {
                 plate.X = parent.X;
-                plate.Y = nextTop - plateGap - plate.Height;
+                plate.Y = nextTop - gap - plate.Height;
                 plate.CodeLabelOnLeft = parent.CodeLabelOnLeft;
                 // A plate under a parent never copies above-centre; it uses below-centre instead.
                 plate.CodeLabelPlacement = parent.CodeLabelPlacement == SignCodeLabelPlacement.AboveCenter
@@ -404,7 +404,7 @@ namespace AutocadPlugin.Services.Cad
                     : parent.CodeLabelPlacement;
                 // Plates may carry their own plates. Recursion returns the lowest Y of the whole
                 // sub-column, so the next sibling goes below it.
-                nextTop = LayoutPlateColumn(plan, plate, platesByParent, plateGap);
+                nextTop = LayoutPlateColumn(plan, plate, platesByParent, gap);
             }
 
             return nextTop;
@@ -412,9 +412,9 @@ namespace AutocadPlugin.Services.Cad
 
         /// <summary>
         /// The result is the largest plate width anywhere in the sub-tree, used as horizontal
-        /// extent, not a height.
+        /// extent.
         /// </summary>
-        private static double GetDepthHeight(string parentElementId, Dictionary<string, List<SignLayoutPlanItem>> platesByParent)
+        private static double GetWidestPlateWidth(string parentElementId, Dictionary<string, List<SignLayoutPlanItem>> platesByParent)
         {
             List<SignLayoutPlanItem> plates;
             if (!platesByParent.TryGetValue(parentElementId, out plates) || plates.Count == 0)
@@ -422,14 +422,14 @@ namespace AutocadPlugin.Services.Cad
                 return 0.0;
             }
 
-            double depth = 0.0;
+            double widest = 0.0;
             foreach (SignLayoutPlanItem plate in plates)
             {
-                depth = Math.Max(depth, plate.Width);
-                depth = Math.Max(depth, GetDepthHeight(plate.ElementId, platesByParent));
+                widest = Math.Max(widest, plate.Width);
+                widest = Math.Max(widest, GetWidestPlateWidth(plate.ElementId, platesByParent));
             }
 
-            return depth;
+            return widest;
         }
 
         private static bool IsStandalonePlate(SignLayoutPlanItem item)
@@ -493,7 +493,7 @@ namespace AutocadPlugin.Services.Cad
                 if (btr == null) return;
 
                 var fullBounds = new ExtentsAccumulator();
-                var textBounds = new ExtentsAccumulator();
+                var signBounds = new ExtentsAccumulator();
                 foreach (ObjectId entityId in btr)
                 {
                     var entity = tr.GetObject(entityId, OpenMode.ForRead, false) as Entity;
@@ -508,7 +508,7 @@ namespace AutocadPlugin.Services.Cad
                         // inflate the sign size. If only text exists, the full bounds are used.
                         if (!IsLabelEntity(entity))
                         {
-                            textBounds.Include(ext);
+                            signBounds.Include(ext);
                         }
                     }
                     catch
@@ -517,7 +517,7 @@ namespace AutocadPlugin.Services.Cad
                 }
 
                 if (!fullBounds.HasExtents) return;
-                ExtentsAccumulator selectedBounds = textBounds.HasExtents ? textBounds : fullBounds;
+                ExtentsAccumulator selectedBounds = signBounds.HasExtents ? signBounds : fullBounds;
                 width = selectedBounds.Width > 0.000001 ? selectedBounds.Width : fullBounds.Width;
                 height = selectedBounds.Height > 0.000001 ? selectedBounds.Height : fullBounds.Height;
             }
@@ -581,7 +581,7 @@ namespace AutocadPlugin.Services.Cad
         private sealed class ItemSlot
         {
             public SignLayoutPlanItem Item;
-            public SignLayoutPlanItem LabelItem;
+            public SignLayoutPlanItem ReverseItem;
             public double LeftExtent;
             public double RightExtent;
         }
